@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using DravoLix.Core.Measurement;
+using DravoLix.Core.Platform;
+
+namespace DravoLix.Modules.Monitor;
+
+/// <summary>Compact Monitor measurement history entry.</summary>
+public sealed record MonitorMeasurementRecord(
+    DateTimeOffset CapturedAtUtc,
+    int Frames,
+    double AverageFps,
+    double OnePercentLowFps,
+    double P99FrameTimeMs)
+{
+    public static MonitorMeasurementRecord From(FrameCaptureSummary summary, DateTimeOffset capturedAtUtc)
+        => new(capturedAtUtc, summary.Frames, summary.AverageFps, summary.OnePercentLowFps, summary.P99FrameTimeMs);
+}
+
+public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHistoryStore
+{
+    /// <summary>
+    /// Once the cap is passed the oldest entries are dropped, keeping the newest 50 in append
+    /// order.
+    /// </summary>
+    private const int MaxEntriesPerGame = 50;
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = false };
+    private readonly IAppPaths _appPaths;
+    /// <summary>
+    /// Serialises appends on this instance only. LoadAsync does not take the gate.
+    /// </summary>
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
+    public FileMonitorMeasurementHistoryStore(IAppPaths appPaths) => _appPaths = appPaths;
+
+    public async Task<IReadOnlyList<MonitorMeasurementRecord>> LoadAsync(string gameId, CancellationToken ct = default)
+    {
+        // Any failure (missing directory, unreadable or malformed file, cancellation) yields an
+        // empty history. A later append then rewrites the file holding only the new record.
+        try
+        {
+            var path = PathFor(gameId);
+            if (!File.Exists(path)) return Array.Empty<MonitorMeasurementRecord>();
+            var json = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
+            // A file holding JSON null also gives an empty list.
+            return JsonSerializer.Deserialize<List<MonitorMeasurementRecord>>(json, JsonOptions) ?? [];
+        }
+        catch
+        {
+            return Array.Empty<MonitorMeasurementRecord>();
+        }
+    }
+
+    public async Task AppendAsync(string gameId, MonitorMeasurementRecord record, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var entries = (await LoadAsync(gameId, ct).ConfigureAwait(false)).ToList();
+            entries.Add(record);
+            // With 51 entries, RemoveRange(0, 1) drops the single oldest.
+            if (entries.Count > MaxEntriesPerGame)
+                entries.RemoveRange(0, entries.Count - MaxEntriesPerGame);
+
+            var path = PathFor(gameId);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // The history is written to a uniquely named temp file and then moved over the target,
+            // so the old file is replaced in one step rather than rewritten in place.
+            var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
+            var json = JsonSerializer.Serialize(entries, JsonOptions);
+            await File.WriteAllTextAsync(temp, json, ct).ConfigureAwait(false);
+            File.Move(temp, path, overwrite: true);
+        }
+        finally { _gate.Release(); }
+    }
+
+    private string PathFor(string gameId)
+    {
+        // Only letters, digits and '-' survive, e.g. "my game/1" becomes "mygame1". Ids differing
+        // only in removed characters share one file.
+        var safe = new string(gameId.Where(c => char.IsLetterOrDigit(c) || c is '-').ToArray());
+        return Path.Combine(_appPaths.GetModuleDataDirectory("monitor"), safe + ".json");
+    }
+}
