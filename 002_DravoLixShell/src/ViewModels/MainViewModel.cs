@@ -299,7 +299,7 @@ public sealed partial class MainViewModel : ObservableObject
         var result = await _update.CheckAsync().ConfigureAwait(true);
         switch (result.Status)
         {
-            case UpdateStatus.Available:
+            case UpdateStatus.UpdateAvailable:
                 // The link is stored even in fallback mode, because the download button opens
                 // whatever this holds.
                 _updateDownloadUrl = result.DownloadUrl;
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel : ObservableObject
             case UpdateStatus.UpToDate:
                 _telemetry.Track(UpdateUpToDateEvent, new { latestVersion = result.LatestVersion });
                 break;
-            case UpdateStatus.Error:
+            case UpdateStatus.Failed:
                 _telemetry.Track(UpdateErrorEvent);
                 break;
         }
