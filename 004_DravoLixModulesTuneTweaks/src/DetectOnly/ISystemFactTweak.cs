@@ -28,3 +28,21 @@ public interface ISystemFactTweak : ITweak
     /// </summary>
     Task<SystemFact> ReadFactAsync(CancellationToken ct = default);
 }
+
+/// <summary>
+/// Recommendation-engine status taxonomy: the host's "is this optimally configured?"
+/// classification, which gates <i>whether a recommendation should be raised</i>.
+/// </summary>
+public enum SystemFactStatus
+{
+    /// <summary>No reading. Probe failed or the tweak ran on a host without the relevant capability.</summary>
+    Unknown = 0,
+
+    /// <summary>
+    /// Fact reading shows correctly + optimally configured.
+    /// </summary>
+    Optimal = 1,
+
+    /// <summary>Fact reading shows a sub-optimal configuration.</summary>
+    Suboptimal = 2,
+}

@@ -44,11 +44,11 @@ public static class VisualEffectsTweak
 
     /// <summary>The declarative definition (also the source the tweak catalog uses).</summary>
     public static RegistryTweakDefinition Definition { get; } = new RegistryTweakDefinition(
-        id: TweakId,
-        name: "Visual Effects (Adjust for Best Performance)",
-        category: TweakCategory.Windows,
-        risk: TweakRisk.Low,
-        explanation: "Sets VisualFXSetting to 2 ('Adjust for best performance') under HKCU\\Software\\Microsoft\\Windows\\" +
+        Id: TweakId,
+        Name: "Visual Effects (Adjust for Best Performance)",
+        Category: TweakCategory.Windows,
+        Risk: TweakRisk.Low,
+        Explanation: "Sets VisualFXSetting to 2 ('Adjust for best performance') under HKCU\\Software\\Microsoft\\Windows\\" +
                      "CurrentVersion\\Explorer\\VisualEffects - the same selector as the radio button in Performance Options " +
                      "(sysdm.cpl -> Advanced -> Performance -> Settings). It turns off desktop animations, shadows and fades. " +
                      "Two honest caveats. First, the Performance Options dialog also writes a set of per-effect flags " +
@@ -59,10 +59,10 @@ public static class VisualEffectsTweak
                      "single this one out. Treat this as desktop responsiveness/tidiness, not a gaming performance lever: a " +
                      "fullscreen game is not drawing the desktop compositor's fade animations in the first place. Reverting " +
                      "restores whatever the selector was set to before.",
-        articleUrl: "https://gaming-guides.example/windows-11-24h2-best-gaming-settings/",
-        hive: TweakRegistryHive.CurrentUser,
-        subKeyPath: SubKeyPath,
-        valueName: ValueName,
-        appliedValue: AdjustForBestPerformance,
-        valueKind: TweakRegistryValueKind.DWord);
+        ArticleUrl: "https://gaming-guides.example/windows-11-24h2-best-gaming-settings/",
+        Hive: TweakRegistryHive.CurrentUser,
+        SubKeyPath: SubKeyPath,
+        ValueName: ValueName,
+        DesiredValue: AdjustForBestPerformance,
+        DesiredKind: TweakRegistryValueKind.DWord);
 }

@@ -43,16 +43,16 @@ public sealed class WmiStorageDeviceProbe : IStorageDeviceProbe
             foreach (ManagementBaseObject disk in searcher.Get())
             {
                 // DeviceId is compared with the boot partition's DiskNumber. If either is missing,
-                // IsBootDisk stays null (unknown) rather than false.
+                // IsSystemDisk stays null (unknown) rather than false.
                 var deviceId = ToInt32(disk["DeviceId"]);
                 disks.Add(new PhysicalDiskReading(
                     FriendlyName: disk["FriendlyName"] is string name && !string.IsNullOrWhiteSpace(name)
                         ? name.Trim()
                         : null,
-                    MediaKind: ToMediaKind(ToInt32(disk["MediaType"])),
-                    BusKind: ToBusKind(ToInt32(disk["BusType"])),
+                    Media: ToMediaKind(ToInt32(disk["MediaType"])),
+                    Bus: ToBusKind(ToInt32(disk["BusType"])),
                     SizeBytes: ToInt64(disk["Size"]),
-                    IsBootDisk: bootDiskNumber.HasValue && deviceId.HasValue
+                    IsSystemDisk: bootDiskNumber.HasValue && deviceId.HasValue
                         ? bootDiskNumber == deviceId
                         : null));
             }

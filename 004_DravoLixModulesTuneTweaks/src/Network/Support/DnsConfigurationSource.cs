@@ -8,14 +8,14 @@ namespace DravoLix.Modules.Tune.Tweaks.Network.Support;
 public enum DnsConfigurationSource
 {
     /// <summary>A static (manual) server list is configured on the adapter.</summary>
-    Static,
+    Static = 2,
 
     /// <summary>The adapter is in a DHCP state, so its resolver came from DHCP.</summary>
-    Dhcp,
+    Dhcp = 1,
 
     /// <summary>
     /// The adapter's configuration could not be read. Distinct from <see cref="Dhcp"/>:
     /// "could not determine" is a real and useful answer, while "DHCP" would be a lie.
     /// </summary>
-    Unknown,
+    Unknown = 0,
 }

@@ -43,12 +43,12 @@ public enum StandbyListAction
 {
     /// <summary>Do nothing: free memory is not under pressure, the standby list is not worth
     /// clearing, or the inputs needed to decide responsibly were not available.</summary>
-    NoAction,
+    NoAction = 0,
 
     /// <summary>Request a standby-list purge for this pass if - and only if - the caller's
     /// gaming-process gate allows it at the same moment. The policy decides "would a purge
     /// help"; the gate decides "is now a moment a purge is safe", independently.</summary>
-    Clear,
+    Clear = 1,
 }
 
 /// <summary>Why <see cref="StandbyListPolicy.Evaluate"/> chose its action, so an operator can
@@ -57,26 +57,26 @@ public enum StandbyListReason
 {
     /// <summary>Both thresholds were met: free memory was under policy AND the standby list was
     /// over policy - i.e. there IS redundant standby cache worth reclaiming.</summary>
-    ThresholdsMet,
+    ThresholdsMet = 0,
 
     /// <summary>Free memory is at or above the configured floor - nothing needs reclaiming.</summary>
-    FreeMemoryAboveThreshold,
+    FreeMemoryAboveThreshold = 1,
 
     /// <summary>Free memory is under the floor, but the standby list itself is at or below the
     /// configured ceiling: free memory genuinely is low, but there's nothing redundant worth
     /// clearing. Clearing a near-empty standby list releases nothing - present so a
     /// "no clear happened" log line says WHICH half of the policy didn't hold.</summary>
-    StandbyListBelowThreshold,
+    StandbyListBelowThreshold = 2,
 
     /// <summary>Available physical memory itself could not be read - the policy refuses to act
     /// on an unknown reading, since "low free memory" cannot be confirmed (or ruled out) from
     /// it at all.</summary>
-    AvailableMemoryUnavailable,
+    AvailableMemoryUnavailable = 3,
 
     /// <summary>Free memory is under the floor, but the standby-list size could not be read. A
     /// missing StandbyBytes is treated as "this half of the condition was NOT met" - never a
     /// free pass to clear on a guess.</summary>
-    StandbyListSizeUnavailable,
+    StandbyListSizeUnavailable = 4,
 }
 
 /// <summary>

@@ -6,10 +6,10 @@ namespace DravoLix.Modules.Tune.Tweaks.Windows.Support;
 public enum StartupItemScope
 {
     /// <summary>HKCU\...\CurrentVersion\Run + HKCU\...\StartupApproved\Run (per-user autorun).</summary>
-    CurrentUser,
+    CurrentUser = 0,
 
     /// <summary>HKLM\...\CurrentVersion\Run + HKLM\...\StartupApproved\Run (machine-wide autorun).</summary>
-    AllUsers,
+    AllUsers = 1,
 }
 
 /// <summary>
