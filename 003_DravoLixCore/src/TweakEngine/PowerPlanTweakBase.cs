@@ -102,7 +102,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
 
             PowerPlanReadResult ac = _powerPlan.TryReadAcValueIndex(scheme.Value, _def.SubGroupGuid, _def.SettingGuid);
             PowerPlanReadResult dc = _powerPlan.TryReadDcValueIndex(scheme.Value, _def.SubGroupGuid, _def.SettingGuid);
-            // Both AC and DC must be readable. A partial read counts as Unknown, not Drifted.
+            // Both AC and DC must be readable. A partial read counts as Unknown, not PartiallyApplied.
             if (!ac.Found || !dc.Found)
             {
                 return Task.FromResult(new TweakDetectionResult(
@@ -113,13 +113,13 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
 
             bool acMatches = ac.Value == _def.DesiredAcValue;
             bool dcMatches = dc.Value == _def.DesiredDcValue;
-            // Example: desired AC=1, DC=0 and read AC=1, DC=3 gives Drifted, because only one side
+            // Example: desired AC=1, DC=0 and read AC=1, DC=3 gives PartiallyApplied, because only one side
             // matches.
             TweakState state = (acMatches, dcMatches) switch
             {
                 (true, true) => TweakState.Applied,
                 (false, false) => TweakState.NotApplied,
-                _ => TweakState.Drifted
+                _ => TweakState.PartiallyApplied
             };
 
             string summary = $"AC={ac.Value} (desired {_def.DesiredAcValue}), DC={dc.Value} (desired {_def.DesiredDcValue}) under scheme {scheme.Value}.";
@@ -150,7 +150,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
         {
             return new TweakApplyResult(
                 Success: false,
-                Message: "Cannot apply '" + Name + "': this process is not running elevated (administrator).",
+                Detail: "Cannot apply '" + Name + "': this process is not running elevated (administrator).",
                 NewState: TweakState.Unknown,
                 Reason: TweakFailureReason.NotElevated);
         }
@@ -162,7 +162,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
             {
                 return new TweakApplyResult(
                     Success: false,
-                    Message: "Cannot apply '" + Name + "': could not determine the active power scheme.",
+                    Detail: "Cannot apply '" + Name + "': could not determine the active power scheme.",
                     NewState: TweakState.Unknown,
                     Reason: TweakFailureReason.WriteFailed);
             }
@@ -184,7 +184,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
                 {
                     return new TweakApplyResult(
                         Success: false,
-                        Message: "Cannot apply '" + Name + "': could not read the current power setting to capture prior state.",
+                        Detail: "Cannot apply '" + Name + "': could not read the current power setting to capture prior state.",
                         NewState: TweakState.Unknown,
                         Reason: TweakFailureReason.WriteFailed);
                 }
@@ -225,7 +225,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
 
                 return new TweakApplyResult(
                     Success: false,
-                    Message: $"Failed to write power setting {_def.SettingGuid} (access denied or invalid setting).",
+                    Detail: $"Failed to write power setting {_def.SettingGuid} (access denied or invalid setting).",
                     NewState: TweakState.Unknown,
                     Reason: TweakFailureReason.WriteFailed);
             }
@@ -236,7 +236,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
 
             return new TweakApplyResult(
                 Success: true,
-                Message: $"Power setting {_def.SettingGuid} set to AC={_def.DesiredAcValue}, DC={_def.DesiredDcValue}.",
+                Detail: $"Power setting {_def.SettingGuid} set to AC={_def.DesiredAcValue}, DC={_def.DesiredDcValue}.",
                 NewState: TweakState.Applied,
                 Reason: TweakFailureReason.None);
         }
@@ -249,7 +249,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
         {
             return new TweakApplyResult(
                 Success: false,
-                Message: "Unexpected error applying '" + Name + "': " + ex.Message,
+                Detail: "Unexpected error applying '" + Name + "': " + ex.Message,
                 NewState: TweakState.Unknown,
                 Reason: TweakFailureReason.Exception);
         }
@@ -265,7 +265,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
         {
             return new TweakApplyResult(
                 Success: false,
-                Message: "Cannot revert '" + Name + "': this process is not running elevated (administrator).",
+                Detail: "Cannot revert '" + Name + "': this process is not running elevated (administrator).",
                 NewState: TweakState.Unknown,
                 Reason: TweakFailureReason.NotElevated);
         }
@@ -279,7 +279,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
             {
                 return new TweakApplyResult(
                     Success: true,
-                    Message: "No prior state on record for '" + Name + "'; nothing to revert.",
+                    Detail: "No prior state on record for '" + Name + "'; nothing to revert.",
                     NewState: TweakState.NotApplied,
                     Reason: TweakFailureReason.None);
             }
@@ -299,7 +299,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
                 await _stateStore.ClearAsync(_def.Id, ct).ConfigureAwait(false);
                 return new TweakApplyResult(
                     Success: true,
-                    Message: "No prior state to restore (the setting could not be read at apply time).",
+                    Detail: "No prior state to restore (the setting could not be read at apply time).",
                     NewState: TweakState.Unknown,
                     Reason: TweakFailureReason.None);
             }
@@ -311,7 +311,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
             {
                 return new TweakApplyResult(
                     Success: false,
-                    Message: $"Failed to restore power setting {_def.SettingGuid} to its prior value while reverting.",
+                    Detail: $"Failed to restore power setting {_def.SettingGuid} to its prior value while reverting.",
                     NewState: TweakState.Unknown,
                     Reason: TweakFailureReason.WriteFailed);
             }
@@ -328,7 +328,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
 
             return new TweakApplyResult(
                 Success: true,
-                Message: $"Power setting {_def.SettingGuid} restored to AC={captured.AcValue}, DC={captured.DcValue}.",
+                Detail: $"Power setting {_def.SettingGuid} restored to AC={captured.AcValue}, DC={captured.DcValue}.",
                 NewState: postRevert,
                 Reason: TweakFailureReason.None);
         }
@@ -341,7 +341,7 @@ public sealed class PowerPlanTweakBase : IApplicableTweak, ITweak, IElevationAwa
         {
             return new TweakApplyResult(
                 Success: false,
-                Message: "Unexpected error reverting '" + Name + "': " + ex.Message,
+                Detail: "Unexpected error reverting '" + Name + "': " + ex.Message,
                 NewState: TweakState.Unknown,
                 Reason: TweakFailureReason.Exception);
         }

@@ -100,7 +100,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Cannot apply '{Name}': this process is not running elevated (administrator).",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.NotElevated);
+                    Reason: TweakFailureReason.NotElevated);
             }
 
             // Set only when this call created the snapshot. Failure paths clear the store only
@@ -137,14 +137,14 @@ namespace DravoLix.Core.TweakEngine
                         Success: false,
                         Detail: $"Failed to write {DescribeLocation()} (access denied or invalid path).",
                         NewState: TweakState.Unknown,
-                        FailureReason: TweakFailureReason.WriteFailed);
+                        Reason: TweakFailureReason.WriteFailed);
                 }
 
                 return new TweakApplyResult(
                     Success: true,
                     Detail: $"{DescribeLocation()} set to {DescribeValue(_def.DesiredValue, _def.DesiredKind)}.",
                     NewState: TweakState.Applied,
-                    FailureReason: TweakFailureReason.None);
+                    Reason: TweakFailureReason.None);
             }
             catch (OperationCanceledException)
             {
@@ -162,7 +162,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Windows refused the change to {DescribeLocation()}.",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.WriteFailed);
+                    Reason: TweakFailureReason.WriteFailed);
             }
             catch (Exception ex)
             {
@@ -170,7 +170,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Unexpected error applying '{Name}': {ex.Message}",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.Exception);
+                    Reason: TweakFailureReason.Exception);
             }
         }
 
@@ -184,7 +184,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Cannot revert '{Name}': this process is not running elevated (administrator).",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.NotElevated);
+                    Reason: TweakFailureReason.NotElevated);
             }
 
             try
@@ -198,7 +198,7 @@ namespace DravoLix.Core.TweakEngine
                         Success: true,
                         Detail: $"No prior state on record for '{Name}'; nothing to revert.",
                         NewState: TweakState.NotApplied,
-                        FailureReason: TweakFailureReason.None);
+                        Reason: TweakFailureReason.None);
                 }
 
                 // A JSON null payload is turned into an exception here, which the generic catch
@@ -262,7 +262,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Windows refused the change to {DescribeLocation()}.",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.WriteFailed);
+                    Reason: TweakFailureReason.WriteFailed);
             }
             catch (Exception ex)
             {
@@ -270,7 +270,7 @@ namespace DravoLix.Core.TweakEngine
                     Success: false,
                     Detail: $"Unexpected error reverting '{Name}': {ex.Message}",
                     NewState: TweakState.Unknown,
-                    FailureReason: TweakFailureReason.Exception);
+                    Reason: TweakFailureReason.Exception);
             }
         }
 

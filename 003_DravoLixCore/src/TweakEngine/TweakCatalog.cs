@@ -71,3 +71,60 @@ public enum TweakStepStatus
     RevertFailed = 4,
     SkippedAfterEarlierFailure = 5
 }
+
+/// <summary>The tweaks the running modules registered, looked up by id.</summary>
+public interface ITweakCatalog
+{
+    /// <summary>Every registered tweak, in registration order.</summary>
+    IReadOnlyList<ITweak> All { get; }
+
+    /// <summary>The tweak with this id, or null when no loaded module registered it.</summary>
+    ITweak? Find(string tweakId);
+
+    /// <summary>Adds a tweak; a second tweak with an id already registered is refused.</summary>
+    void Register(ITweak tweak);
+}
+
+/// <summary>
+/// The in-memory catalog the modules' <c>RegisterAll</c> calls fill at startup. Ids compare
+/// ordinally, as the engine's transaction records store them.
+/// </summary>
+public sealed class TweakCatalog : ITweakCatalog
+{
+    private readonly object _gate = new();
+    private readonly List<ITweak> _ordered = new();
+    private readonly Dictionary<string, ITweak> _byId = new(StringComparer.Ordinal);
+
+    public IReadOnlyList<ITweak> All
+    {
+        get
+        {
+            lock (_gate)
+            {
+                return _ordered.ToList();
+            }
+        }
+    }
+
+    public ITweak? Find(string tweakId)
+    {
+        ArgumentNullException.ThrowIfNull(tweakId);
+        lock (_gate)
+        {
+            return _byId.GetValueOrDefault(tweakId);
+        }
+    }
+
+    public void Register(ITweak tweak)
+    {
+        ArgumentNullException.ThrowIfNull(tweak);
+        lock (_gate)
+        {
+            if (!_byId.TryAdd(tweak.Id, tweak))
+            {
+                throw new InvalidOperationException($"A tweak with id '{tweak.Id}' is already registered.");
+            }
+            _ordered.Add(tweak);
+        }
+    }
+}

@@ -450,10 +450,10 @@ public sealed class TweakEngine : ITweakEngine
     }
 
     /// <summary>
-    /// A batch of only Low-risk tweaks skips the restore point entirely.
+    /// A batch of only Safe-risk tweaks skips the restore point entirely.
     /// </summary>
     private static bool ShouldAttemptRestorePoint(IReadOnlyList<IApplicableTweak> tweaks)
-        => tweaks.Any(t => t.Risk is TweakRisk.Medium or TweakRisk.High);
+        => tweaks.Any(t => t.Risk is TweakRisk.Moderate or TweakRisk.Advanced);
 
     /// <summary>
     /// Converts a tweak's outcome into a result and never lets a tweak exception escape. Canceled
