@@ -249,7 +249,7 @@ public static class ServiceRegistration
             sp.GetRequiredService<IWatchdogReportStore>(),
             sp.GetRequiredService<IWatchdogTierGate>(),
             log: sp.GetRequiredService<ILog>(),
-            isHealAllowed: t => !t.NeedsElevation()));
+            watchFilter: t => !t.NeedsElevation()));
         services.AddSingleton<ITweakStateStore>(sp => new FileTweakStateStore(sp.GetRequiredService<IAppPaths>()));
         // The catalog is built once, on first request, and the state store is shared with the
         // catalogs that take it.

@@ -18,10 +18,10 @@ namespace DravoLix.Shell.ViewModels
             // returns fixed text, with no details of the failure.
             return reason switch
             {
-                TweakFailureReason.NeedsElevation => "This change affects all users, so Windows needs administrator rights. Restart as administrator to apply it.",
+                TweakFailureReason.NotElevated => "This change affects all users, so Windows needs administrator rights. Restart as administrator to apply it.",
                 TweakFailureReason.Denied => "Windows refused this change. It may be managed by your organisation or blocked by security software.",
                 TweakFailureReason.ProtectedByWindows => "Windows protects this setting from other apps. Change it in Windows Settings instead.",
-                TweakFailureReason.Cancelled => "Cancelled — nothing was changed.",
+                TweakFailureReason.Canceled => "Cancelled — nothing was changed.",
                 _ => "Something went wrong and nothing was changed. The details are in the DravoLix log file.",
             };
         }

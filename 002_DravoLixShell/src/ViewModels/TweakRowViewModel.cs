@@ -69,7 +69,7 @@ public sealed partial class TweakRowViewModel : ObservableObject
     public string ImpactSummary { get; }
 
     /// <summary>True for detect-only tweaks — no Apply surface at all.</summary>
-    public bool IsDetectOnly => _tweak.Category == TweakCategory.DriverGuard;
+    public bool IsDetectOnly => _tweak.Category == TweakCategory.DetectOnly;
 
     /// <summary>True when this row's tweak needs an unlock the license doesn't grant (§34).</summary>
     public bool IsLocked => !_tierPolicy.IsUnlocked(_tweak, _license.CurrentStatus);
@@ -147,7 +147,7 @@ public sealed partial class TweakRowViewModel : ObservableObject
             LastError = transaction.IsCommitted ? null : TweakFailureMessages.For(transaction.FailureReason);
             // Setting NeedsElevation disables ApplyCommand and swaps the Apply button for the
             // restart prompt through the change hooks below.
-            if (transaction.FailureReason == TweakFailureReason.NeedsElevation)
+            if (transaction.FailureReason == TweakFailureReason.NotElevated)
             {
                 NeedsElevation = true;
                 TrackElevationPromptedOnce();
@@ -259,7 +259,7 @@ public sealed partial class TweakRowViewModel : ObservableObject
         }
     }
 
-    private bool CanRevert() => !IsBusy && !IsDetectOnly && State != TweakState.Default;
+    private bool CanRevert() => !IsBusy && !IsDetectOnly && State != TweakState.NotApplied;
 
     /// <summary>
     /// Runs engine and tweak work on the thread pool. Callers await without ConfigureAwait(false),

@@ -85,7 +85,7 @@ public sealed class DnsTweak : IApplicableTweak
 
     public TweakCategory Category => TweakCategory.Network;
 
-    public TweakRisk Risk => TweakRisk.Caution;
+    public TweakRisk Risk => TweakRisk.Moderate;
 
     public string Explanation =>
         "Sets your active adapter's DNS resolvers to " + string.Join(" and ", _desiredServers) +
@@ -176,7 +176,7 @@ public sealed class DnsTweak : IApplicableTweak
                 false,
                 $"Cannot apply '{Name}': this process is not running elevated (administrator).",
                 TweakState.Unknown,
-                TweakFailureReason.InsufficientPrivilege);
+                TweakFailureReason.NotElevated);
         }
 
         try
@@ -230,7 +230,7 @@ public sealed class DnsTweak : IApplicableTweak
             {
                 // On a re-apply, the adapter comes from the stored snapshot rather than the
                 // current primary adapter, so the same adapter is always targeted. A payload that
-                // deserializes to null throws and ends up as an Unexpected result.
+                // deserializes to null throws and ends up as an Exception result.
                 snapshot = Deserialize(existing.PayloadJson);
             }
 
@@ -269,7 +269,7 @@ public sealed class DnsTweak : IApplicableTweak
                 false,
                 $"Unexpected error applying '{Name}': {ex.Message}",
                 TweakState.Unknown,
-                TweakFailureReason.Unexpected);
+                TweakFailureReason.Exception);
         }
     }
 
@@ -284,7 +284,7 @@ public sealed class DnsTweak : IApplicableTweak
                 false,
                 $"Cannot revert '{Name}': this process is not running elevated (administrator).",
                 TweakState.Unknown,
-                TweakFailureReason.InsufficientPrivilege);
+                TweakFailureReason.NotElevated);
         }
 
         try
@@ -348,7 +348,7 @@ public sealed class DnsTweak : IApplicableTweak
                 false,
                 $"Unexpected error reverting '{Name}': {ex.Message}",
                 TweakState.Unknown,
-                TweakFailureReason.Unexpected);
+                TweakFailureReason.Exception);
         }
     }
 

@@ -49,7 +49,7 @@ public static class NetworkThrottlingTweak
         TweakId,
         "Network Throttling Index (MMCSS)",
         TweakCategory.Network,
-        TweakRisk.Caution,
+        TweakRisk.Moderate,
         "Sets NetworkThrottlingIndex to 0xFFFFFFFF (disabled) under HKLM\\" + SubKeyPath + ". By default " +
         "Windows' multimedia scheduler (MMCSS) caps best-effort network packet processing to 10 packets " +
         "per millisecond whenever a multimedia-tagged process - a foreground game qualifies - is running, " +

@@ -70,7 +70,7 @@ public sealed class PageFileDetectTweak : StorageMemoryDetectOnlyTweakBase
         if (entries.Count == 0)
         {
             return Task.FromResult(new TweakDetectionResult(
-                TweakState.NeedsApply,
+                TweakState.NotApplied,
                 "No page file is configured. Windows and games commit more memory than they " +
                 "touch, so this can produce out-of-memory crashes with RAM apparently free, and " +
                 "it prevents a crash dump being written. Unless you disabled it deliberately and " +
@@ -85,12 +85,12 @@ public sealed class PageFileDetectTweak : StorageMemoryDetectOnlyTweakBase
 
         return Task.FromResult(allSystemManaged
             ? new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 "Page file is system-managed (" + string.Join("; ", described) +
                 ") - the right setting for almost everyone.",
                 DateTimeOffset.UtcNow)
             : new TweakDetectionResult(
-                TweakState.NeedsApply,
+                TweakState.NotApplied,
                 "Page file is set to a fixed size (" + string.Join("; ", described) +
                 "). That is defensible if it was deliberate, but a size too small for what " +
                 "your games commit causes out-of-memory errors on a machine with RAM to spare; " +

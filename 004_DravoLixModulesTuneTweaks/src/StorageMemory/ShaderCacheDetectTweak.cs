@@ -65,7 +65,7 @@ public sealed class ShaderCacheDetectTweak : StorageMemoryDetectOnlyTweakBase
         if (scan.Locations.Count == 0)
         {
             return Task.FromResult(new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 "No shader-cache directories found for NVIDIA, AMD, Intel or DirectX - nothing " +
                 "cached yet, or the caches live somewhere non-standard on this machine.",
                 DateTimeOffset.UtcNow));
@@ -103,12 +103,12 @@ public sealed class ShaderCacheDetectTweak : StorageMemoryDetectOnlyTweakBase
         // The test is strict, so a total of exactly 4 GB is already reported as worth reclaiming.
         return totalBytes < NotableTotalBytes
             ? Task.FromResult(new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 $"Shader caches total {FormatSize(totalBytes)}: {perLocation}.{unmeasuredNote} " +
                 "Normal - the caches are " + "doing their job. Clear them only if you are troubleshooting stutter after a driver update.",
                 DateTimeOffset.UtcNow))
             : Task.FromResult(new TweakDetectionResult(
-                TweakState.NeedsApply,
+                TweakState.NotApplied,
                 $"Shader caches total {FormatSize(totalBytes)}: {perLocation}.{unmeasuredNote} " +
                 "That is large enough to be " + "worth reclaiming if your system drive is tight - the games will rebuild what they need. Size alone is not a fault; clear them if you are chasing post-driver-update stutter.",
                 DateTimeOffset.UtcNow));

@@ -47,7 +47,7 @@ public static class VisualEffectsTweak
         id: TweakId,
         name: "Visual Effects (Adjust for Best Performance)",
         category: TweakCategory.Windows,
-        risk: TweakRisk.Low,
+        risk: TweakRisk.Safe,
         explanation: "Sets VisualFXSetting to 2 ('Adjust for best performance') under HKCU\\Software\\Microsoft\\Windows\\" +
                      "CurrentVersion\\Explorer\\VisualEffects - the same selector as the radio button in Performance Options " +
                      "(sysdm.cpl -> Advanced -> Performance -> Settings). It turns off desktop animations, shadows and fades. " +

@@ -26,7 +26,7 @@ namespace DravoLix.Modules.Tune.Tweaks.Network.Support;
 /// </description></item>
 /// <item><description>
 /// <b>Detection</b> passively reads EVERY owned value under the resolved key and folds
-/// them: all desired is <see cref="TweakState.Enabled"/>, none is
+/// them: all desired is <see cref="TweakState.Applied"/>, none is
 /// <see cref="TweakState.NotApplied"/>, and an intermediate subset is reported as
 /// <see cref="TweakState.PartiallyApplied"/> with an EXACT sentence naming each
 /// value's current (or absent) state against its desired value.
@@ -148,7 +148,7 @@ public sealed class AdapterRegistrySetTweakBase : IApplicableTweak, IElevationAw
             // For example, with three owned values and two matching, the state is
             // PartiallyApplied; with zero matching, it is NotApplied.
             var state = matching == _def.Values.Count
-                ? TweakState.Enabled
+                ? TweakState.Applied
                 : matching == 0
                     ? TweakState.NotApplied
                     : TweakState.PartiallyApplied;
@@ -264,7 +264,7 @@ public sealed class AdapterRegistrySetTweakBase : IApplicableTweak, IElevationAw
 
             return new TweakApplyResult(true,
                 $"{DescribeDesired()} written under {snapshot.SubKeyPath}.",
-                TweakState.Enabled, TweakFailureReason.None);
+                TweakState.Applied, TweakFailureReason.None);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)
@@ -315,7 +315,7 @@ public sealed class AdapterRegistrySetTweakBase : IApplicableTweak, IElevationAw
             var stillDesired = snapshot.Values.All(PriorMatchesDesired);
             return new TweakApplyResult(true,
                 $"Restored the prior values of {DescribeValueNames()} under {snapshot.SubKeyPath}.",
-                stillDesired ? TweakState.Enabled : TweakState.NotApplied,
+                stillDesired ? TweakState.Applied : TweakState.NotApplied,
                 TweakFailureReason.None);
         }
         catch (OperationCanceledException) { throw; }
@@ -422,7 +422,7 @@ public sealed class AdapterRegistrySetTweakBase : IApplicableTweak, IElevationAw
 
     private static string Describe(object? value, TweakRegistryValueKind kind) => kind switch
     {
-        TweakRegistryValueKind.Absent => "<absent>",
+        TweakRegistryValueKind.None => "<absent>",
         TweakRegistryValueKind.MultiString => value is string[] mz ? "[" + string.Join(", ", mz) + "]" : "<null>",
         TweakRegistryValueKind.Binary => value is byte[] b ? Convert.ToHexString(b) : "<null>",
         _ => value?.ToString() ?? "<null>",
