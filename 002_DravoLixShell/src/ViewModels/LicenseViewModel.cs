@@ -256,20 +256,20 @@ public sealed partial class LicenseViewModel : ObservableObject
         IsWaitingForPayment = false;
         switch (outcome)
         {
-            case ClaimPollOutcome.ActivatedFromClaim:
+            case ClaimPollOutcome.Activated:
                 Refresh();
                 StatusMessage = "Pro activated. Thank you!";
                 break;
-            case ClaimPollOutcome.HeldKeyActivationFailedOffline:
+            case ClaimPollOutcome.KeyHeld:
                 var held = poller.HeldKey;
                 StatusMessage = held is not null
                     ? $"Your key is {held}. Paste it into the box below to activate; we will also keep trying."
                     : "We have your key but could not activate it yet. Paste it below once you are online.";
                 break;
-            case ClaimPollOutcome.TimedOut:
+            case ClaimPollOutcome.Expired:
                 StatusMessage = "Still waiting? Check your email for the key, or paste it below.";
                 break;
-            case ClaimPollOutcome.Failed:
+            case ClaimPollOutcome.Rejected:
                 StatusMessage = "We could not activate that key. Check your email for the key and paste it below, or contact support.";
                 break;
         }

@@ -17,13 +17,26 @@ public static class LicenseGrace
 
     public static LicenseGraceDecision Decide(DateTime nowUtc, DateTime lastValidatedUtc, LicenseApiOutcome outcome)
     {
-        // Only Valid and Invalid decide outright. Any other outcome keeps the last state through
-        // day 45 inclusive, then turns Pro off.
+        // Only Valid and Invalid decide outright. Any other outcome keeps Pro, with the stale
+        // banner, through day 45 inclusive, then turns Pro off.
         return outcome switch
         {
             LicenseApiOutcome.Valid => LicenseGraceDecision.ProOn,
             LicenseApiOutcome.Invalid => LicenseGraceDecision.ProOff,
-            _ => (nowUtc - lastValidatedUtc) <= TimeSpan.FromDays(OfflineGraceDays) ? LicenseGraceDecision.KeepLastState : LicenseGraceDecision.ProOff
+            _ => (nowUtc - lastValidatedUtc) <= TimeSpan.FromDays(OfflineGraceDays) ? LicenseGraceDecision.ProOnWithBanner : LicenseGraceDecision.ProOff
         };
     }
+}
+
+/// <summary>What the startup re-validation does with Pro.</summary>
+public enum LicenseGraceDecision
+{
+    /// <summary>Pro stays on (or nothing needed checking).</summary>
+    ProOn,
+
+    /// <summary>The server could not be asked, inside the offline grace window: Pro stays on with a stale banner.</summary>
+    ProOnWithBanner,
+
+    /// <summary>The server refused the key, or the grace window has passed: Pro is off.</summary>
+    ProOff,
 }

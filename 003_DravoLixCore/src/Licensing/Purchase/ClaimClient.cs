@@ -1,4 +1,5 @@
 using System.Text.Json;
+using DravoLix.Core.Platform;
 using DravoLix.Core.Platform.Impl;
 
 namespace DravoLix.Core.Licensing.Purchase;

@@ -41,7 +41,7 @@ public sealed class ClaimPoller
         ILicenseService license,
         TimeProvider? time = null,
         TimeSpan? pollInterval = null,
-        Action<string, object?>? track = null,
+        Action<string, object?>? telemetry = null,
         ILog? log = null)
     {
         _settings = settings;
@@ -49,7 +49,7 @@ public sealed class ClaimPoller
         _license = license;
         _time = time ?? TimeProvider.System;
         _interval = pollInterval ?? DefaultPollInterval;
-        _track = track;
+        _track = telemetry;
         _log = log;
     }
 
@@ -122,7 +122,7 @@ public sealed class ClaimPoller
             // collected key is waiting for activation.
             var claim = LoadPending(dropExpired: true, out var expired);
             if (claim is null)
-                return expired ? ClaimPollOutcome.FellBack : ClaimPollOutcome.Idle;
+                return expired ? ClaimPollOutcome.Expired : ClaimPollOutcome.NoClaim;
 
             var result = await _client.RedeemAsync(claim, ct).ConfigureAwait(false);
             // Every answer resets the flag, so one non-429 reply returns the loop to the normal

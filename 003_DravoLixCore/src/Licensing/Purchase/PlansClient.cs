@@ -27,10 +27,10 @@ public sealed class PlansClient
     private readonly IHttpTransport _http;
     private readonly ISettingsStore? _cache;
 
-    public PlansClient(IHttpTransport? http = null, ISettingsStore? cache = null)
+    public PlansClient(IHttpTransport? http = null, ISettingsStore? settings = null)
     {
         _http = http ?? HttpClientTransport.Shared;
-        _cache = cache;
+        _cache = settings;
     }
 
     public async Task<PlansLoadResult> LoadAsync(CancellationToken ct = default)

@@ -10,7 +10,7 @@ public sealed record TrialNoticeFlags(bool StartShown, bool Day5Shown, bool Summ
     /// Tokens are matched exactly after trimming, so " day5 " counts but "Day5" does not; null or
     /// empty input gives all flags false except as summaryShown says.
     /// </summary>
-    public static TrialNoticeFlags Parse(string? noticeShown, int summaryShown)
+    public static TrialNoticeFlags Parse(string? noticeShown, int summaryShown = 0)
     {
         var tokens = (noticeShown ?? string.Empty)
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -71,4 +71,15 @@ public static class TrialNoticePlanner
                 return TrialNotice.None;
         }
     }
+}
+
+/// <summary>
+/// The notices that can be shown during a trial, None meaning no notice.
+/// </summary>
+public enum TrialNotice
+{
+    None,
+    Start,
+    Day5,
+    Summary,
 }

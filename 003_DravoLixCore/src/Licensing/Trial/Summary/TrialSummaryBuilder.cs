@@ -33,7 +33,7 @@ public static class TrialSummaryBuilder
 
     /// <summary>
     /// Counts the trial window from existing logs: a restore is an
-    /// <see cref="UpkeepKind.Restore"/> entry inside the inclusive window, a
+    /// <see cref="UpkeepEntryKind.SettingRestored"/> entry inside the inclusive window, a
     /// switched launch is a session with a stretch, an alert is a two-field record
     /// in the alert ring.
     /// </summary>
@@ -46,7 +46,7 @@ public static class TrialSummaryBuilder
     {
         // Both window ends are inclusive; null logs count as zero rather than throwing.
         var restored = (upkeepLog ?? Array.Empty<UpkeepEntry>())
-            .Count(e => e.Kind == UpkeepKind.Restore && e.AtUtc >= from && e.AtUtc <= to);
+            .Count(e => e.Kind == UpkeepEntryKind.SettingRestored && e.AtUtc >= from && e.AtUtc <= to);
         // A session without a stretch is not a switched launch, even inside the window.
         var launches = (sessions ?? Array.Empty<GameSessionRecord>())
             .Count(s => s.StartedUtc >= from && s.StartedUtc <= to && s.Stretch is not null);

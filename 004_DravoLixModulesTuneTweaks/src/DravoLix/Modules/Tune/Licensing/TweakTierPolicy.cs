@@ -6,7 +6,7 @@ namespace DravoLix.Modules.Tune.Licensing;
 /// <summary>
 /// The <see cref="ITweakTierPolicy"/> Tune supplies: Core ships the mechanism, the module ships the
 /// tiering. The essential latency, input, network, storage and Windows tweaks and every Diagnostics
-/// category tweak stay free; every other tweak needs the Tuner tier.
+/// category tweak stay free; every other tweak needs Pro.
 ///
 /// Not registered by this project — the app's composition root does that:
 ///
@@ -46,7 +46,7 @@ public sealed class TweakTierPolicy : ITweakTierPolicy
     }
 
     public bool IsUnlocked(ITweak tweak, LicenseStatus status)
-        => IsFreeTier(tweak) || status.Tier == LicenseTier.Tuner;
+        => IsFreeTier(tweak) || status.Tier == LicenseTier.Pro;
 
     public bool IsUnlocked(ITweak tweak, ILicenseService license)
     {
