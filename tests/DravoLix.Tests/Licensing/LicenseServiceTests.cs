@@ -76,4 +76,19 @@ public sealed class LicenseServiceTests : LicensingTestBase
         Assert.Equal(LicenseTier.Pro, renewed.CurrentStatus.Tier);
         Assert.False(renewed.CurrentStatus.SubscriptionEnded);
     }
+
+    [Theory]
+    [InlineData(0, "", false, LicenseTier.Pro)]
+    [InlineData(200, """{"deactivated":true}""", true, LicenseTier.Free)]
+    public async Task DeactivatingClearsTheLicenceOnlyWhenTheServerAnswered(int status, string body, bool ok, LicenseTier tier)
+    {
+        Http.Answer(ActivateUrl, 200, Accepted);
+        Assert.True((await Started(Restart()).ActivateAsync("KEY-FROM-SERVER")).Ok);
+        Http.Answer("https://license-api.example/license/deactivate", status, body);
+
+        var license = Started(Restart());
+        Assert.Equal(ok, (await license.DeactivateAsync()).Ok);
+
+        Assert.Equal(tier, Started(Restart()).CurrentStatus.Tier);
+    }
 }

@@ -123,19 +123,15 @@ public static class LicenseApiParser
         }
     }
 
-    /// <summary>True only when the server confirms the seat was released.</summary>
+    /// <summary>
+    /// True only when the server confirms the seat was released. Throws <see cref="JsonException"/> when no JSON
+    /// answer arrived, so an unreachable server is not taken for an answer.
+    /// </summary>
     public static bool ParseDeactivate(string? body)
     {
-        try
-        {
-            using var doc = JsonDocument.Parse(body ?? string.Empty);
-            return doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("deactivated", out var v) && v.ValueKind == JsonValueKind.True;
-        }
-        catch (JsonException)
-        {
-            return false;
-        }
+        using var doc = JsonDocument.Parse(body ?? string.Empty);
+        return doc.RootElement.ValueKind == JsonValueKind.Object
+            && doc.RootElement.TryGetProperty("deactivated", out var v) && v.ValueKind == JsonValueKind.True;
     }
 
     private static string RejectionText(string? code) => code switch
