@@ -22,7 +22,7 @@ public static class FullscreenOptimizationsTweak
         TweakId,
         "Fullscreen Optimizations",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets GameDVR_FSEBehaviorMode to 2 under HKCU\\" + SubKeyPath + ", asking Windows to run " +
         "exclusive-fullscreen games in true exclusive mode rather than its borderless-flip hybrid. " +
         "Some older DirectX 9-11 games show lower input latency or fewer frame-pacing hiccups in true " +

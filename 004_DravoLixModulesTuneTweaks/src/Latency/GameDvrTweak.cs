@@ -22,7 +22,7 @@ public static class GameDvrTweak
         TweakId,
         "Game DVR Background Recording",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets HistoricalCaptureEnabled to 0 under HKCU\\" + SubKeyPath + ", switching off 'Record what " +
         "happened'. While it is on, Windows keeps encoding the last minutes of every game in the " +
         "background, which costs GPU encoder time and disk writes for a clip you may never save. " +

@@ -24,7 +24,7 @@ public static class GamesGpuPriorityTweak
         TweakId,
         "Games Task GPU Priority",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets 'GPU Priority' to 8 under HKLM\\" + SubKeyPath + ", the GPU priority the multimedia " +
         "scheduler gives work from processes registered under its Games task. 8 is the highest value " +
         "and also the Windows default on a clean install, so on most PCs this already reads as applied; " +

@@ -23,7 +23,7 @@ public static class HagsTweak
         TweakId,
         "Hardware-Accelerated GPU Scheduling",
         TweakCategory.Windows,
-        TweakRisk.Medium,
+        TweakRisk.Moderate,
         "Sets HwSchMode to 2 under HKLM\\" + SubKeyPath + ", the value behind Settings -> Display -> " +
         "Graphics -> 'Hardware-accelerated GPU scheduling'. The GPU then manages its own memory and " +
         "work queue instead of the CPU doing it, which can lower latency slightly and is required for " +

@@ -39,15 +39,15 @@ public sealed class HpetDetectTweak : DetectOnlyTweakBase
         return Task.FromResult(_clock.TryRead() switch
         {
             PlatformClockSetting.Automatic => new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 "Windows chooses its clock source itself (useplatformclock is not set) - the right state.",
                 DateTimeOffset.UtcNow),
             PlatformClockSetting.ForcedOff => new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 "useplatformclock is set to No, which is what Windows does by default anyway.",
                 DateTimeOffset.UtcNow),
             PlatformClockSetting.ForcedOn => new TweakDetectionResult(
-                TweakState.NeedsApply,
+                TweakState.NotApplied,
                 "useplatformclock is forced on: every time query goes to the slow platform timer. Remove " +
                 "it with 'bcdedit /deletevalue useplatformclock' as administrator and restart.",
                 DateTimeOffset.UtcNow),

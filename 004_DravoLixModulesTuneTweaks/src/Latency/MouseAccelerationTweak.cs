@@ -23,7 +23,7 @@ public static class MouseAccelerationTweak
         TweakId,
         "Mouse Acceleration (Enhance Pointer Precision)",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets MouseSpeed to 0 under HKCU\\Control Panel\\Mouse - the value behind the 'Enhance pointer " +
         "precision' checkbox. With it on, a fast flick moves the cursor further than a slow one over the " +
         "same distance, which fights muscle memory. Scope, honestly: most shooters read raw input and " +

@@ -25,7 +25,7 @@ public static class SystemResponsivenessTweak
         TweakId,
         "System Responsiveness (MMCSS)",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets SystemResponsiveness to 10 under HKLM\\" + SubKeyPath + ". The multimedia scheduler " +
         "reserves this percentage of CPU time for low-priority work while multimedia-tagged tasks run; " +
         "the default is 20. 10 is the lowest value it honours (0 is read as 10, which is why guides " +

@@ -50,12 +50,12 @@ public sealed class TimerResolutionDetectTweak : DetectOnlyTweakBase
         string finest = reading.FinestMs.ToString("0.###", CultureInfo.InvariantCulture);
         return Task.FromResult(reading.CurrentMs <= RaisedThresholdMs
             ? new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 $"The timer currently ticks every {current} ms (finest possible: {finest} ms) - a running " +
                 "program has raised it.",
                 DateTimeOffset.UtcNow)
             : new TweakDetectionResult(
-                TweakState.NeedsApply,
+                TweakState.NotApplied,
                 $"The timer currently ticks every {current} ms (finest possible: {finest} ms). Normal " +
                 "at the desktop; if a game you play does not raise it, the Timer resolution tool can hold " +
                 "a finer period while it runs.",

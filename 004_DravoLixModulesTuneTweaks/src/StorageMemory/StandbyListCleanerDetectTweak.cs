@@ -74,8 +74,8 @@ public sealed class StandbyListCleanerDetectTweak : StorageMemoryDetectOnlyTweak
         TweakState state = decision.Reason switch
         {
             StandbyListReason.AvailableMemoryUnavailable or StandbyListReason.StandbyListSizeUnavailable => TweakState.Unknown,
-            StandbyListReason.ThresholdsMet => TweakState.NeedsApply,
-            _ => TweakState.Optimized,
+            StandbyListReason.ThresholdsMet => TweakState.NotApplied,
+            _ => TweakState.Applied,
         };
         return Task.FromResult(new TweakDetectionResult(state, decision.Summary, sample.ReadAtUtc));
     }

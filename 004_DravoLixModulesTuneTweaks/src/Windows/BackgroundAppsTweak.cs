@@ -22,7 +22,7 @@ public static class BackgroundAppsTweak
         TweakId,
         "Background Apps",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets GlobalUserDisabled to 1 under HKCU\\" + SubKeyPath + ", the global switch that stops Microsoft " +
         "Store apps running in the background. It frees a little CPU time and memory on machines with many " +
         "such apps installed; classic desktop programs (launchers, chat apps) are not affected - those are " +

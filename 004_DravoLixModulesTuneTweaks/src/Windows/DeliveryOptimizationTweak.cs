@@ -22,7 +22,7 @@ public static class DeliveryOptimizationTweak
         TweakId,
         "Delivery Optimization (Update Sharing)",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets the DODownloadMode policy to 0 under HKLM\\" + SubKeyPath + ", so Windows and Store updates " +
         "download over plain HTTP from Microsoft only, without peer-to-peer sharing. With sharing on, your " +
         "PC may upload update pieces to other PCs - on your network or, depending on settings, the " +

@@ -22,7 +22,7 @@ public static class GameBarCaptureTweak
         TweakId,
         "Game Bar Capture",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets AppCaptureEnabled to 0 under HKCU\\" + SubKeyPath + ", switching off Game Bar's capture " +
         "(Settings -> Gaming -> Captures). With capture on, Windows hooks every game for recording even " +
         "when you never press record, which can cost a little frame rate and adds overlay latency in some " +

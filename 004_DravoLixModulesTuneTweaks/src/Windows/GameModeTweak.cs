@@ -22,7 +22,7 @@ public static class GameModeTweak
         TweakId,
         "Game Mode",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets AutoGameModeEnabled to 1 under HKCU\\" + SubKeyPath + ", the Settings -> Gaming -> Game Mode " +
         "switch. While a game runs, Game Mode holds back Windows Update installs and restart prompts and " +
         "gives the game's threads priority over background work. It is on by default on most PCs; the " +

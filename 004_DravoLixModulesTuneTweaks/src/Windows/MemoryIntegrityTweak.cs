@@ -22,7 +22,7 @@ public static class MemoryIntegrityTweak
         TweakId,
         "Memory Integrity (HVCI)",
         TweakCategory.Windows,
-        TweakRisk.High,
+        TweakRisk.Advanced,
         "Sets Enabled to 0 under HKLM\\" + SubKeyPath + ", the Windows Security -> Device security -> Core " +
         "isolation -> Memory integrity switch. Memory integrity checks kernel code inside a virtualised " +
         "environment, which costs some performance, mostly on older CPUs without hardware support for it. " +

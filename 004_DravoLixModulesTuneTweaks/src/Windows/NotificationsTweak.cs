@@ -22,7 +22,7 @@ public static class NotificationsTweak
         TweakId,
         "Notifications",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets ToastEnabled to 0 under HKCU\\" + SubKeyPath + ", which stops apps showing notification " +
         "banners. A banner popping up over a borderless game forces the compositor to draw over it and can " +
         "cause a visible hitch, besides the distraction. You will miss notifications until you revert; " +

@@ -22,7 +22,7 @@ public static class PowerThrottlingTweak
         TweakId,
         "Power Throttling",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets PowerThrottlingOff to 1 under HKLM\\" + SubKeyPath + ". Power Throttling runs background and " +
         "minimised processes on efficient cores at low clocks to save power; on hybrid CPUs and laptops it " +
         "can also catch a game's helper processes, a streaming tool or a game that is alt-tabbed. With it " +

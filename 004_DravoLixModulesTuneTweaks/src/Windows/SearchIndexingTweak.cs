@@ -19,7 +19,7 @@ public static class SearchIndexingTweak
         TweakId,
         "Search Indexing",
         TweakCategory.Windows,
-        TweakRisk.Medium,
+        TweakRisk.Moderate,
         "Sets the Windows Search service (WSearch) to Disabled. The indexer crawls your files in the " +
         "background and can wake up mid-game after a big download or a game update, competing for disk " +
         "and CPU. The cost is real: searching in Start, File Explorer and Outlook becomes slow and " +

@@ -22,7 +22,7 @@ public static class StartupDelayTweak
         TweakId,
         "Startup App Delay",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets StartupDelayInMSec to 0 under HKCU\\" + SubKeyPath + ". Windows waits a few seconds after " +
         "sign-in before starting your startup apps, so the desktop appears sooner; with the delay removed " +
         "they start straight away. It changes nothing once the PC has settled - it only shortens the wait " +

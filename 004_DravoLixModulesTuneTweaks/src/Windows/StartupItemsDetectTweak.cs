@@ -46,13 +46,13 @@ public sealed class StartupItemsDetectTweak : WindowsDetectOnlyTweakBase
         if (enabled.Count == 0)
         {
             return Task.FromResult(new TweakDetectionResult(
-                TweakState.Optimized,
+                TweakState.Applied,
                 $"No startup apps are switched on ({disabled} switched off).",
                 DateTimeOffset.UtcNow));
         }
 
         return Task.FromResult(new TweakDetectionResult(
-            TweakState.NeedsApply,
+            TweakState.NotApplied,
             $"{enabled.Count} startup app(s) switched on: {string.Join(", ", enabled.Select(i => i.Name))}" +
             (disabled > 0 ? $" ({disabled} switched off)." : ".") +
             " Review them in Task Manager -> Startup apps.",

@@ -22,7 +22,7 @@ public static class TaskbarWidgetsTweak
         TweakId,
         "Taskbar Widgets",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets TaskbarDa to 0 under HKCU\\" + SubKeyPath + ", the Settings -> Personalization -> Taskbar -> " +
         "Widgets switch. The widgets board keeps a web view and its news feed loaded in the background; " +
         "hiding it frees that memory and stops the feed refreshing. Recent Windows 11 builds refuse this " +

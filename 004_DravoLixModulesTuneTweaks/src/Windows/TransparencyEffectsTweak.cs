@@ -22,7 +22,7 @@ public static class TransparencyEffectsTweak
         TweakId,
         "Transparency Effects",
         TweakCategory.Windows,
-        TweakRisk.Low,
+        TweakRisk.Safe,
         "Sets EnableTransparency to 0 under HKCU\\" + SubKeyPath + ", the Settings -> Personalization -> " +
         "Colors -> Transparency effects switch. The blur behind the taskbar, Start and window frames costs " +
         "the compositor GPU time; the saving matters on integrated graphics and is negligible on a " +

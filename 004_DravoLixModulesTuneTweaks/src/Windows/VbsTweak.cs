@@ -22,7 +22,7 @@ public static class VbsTweak
         TweakId,
         "Virtualization-Based Security (VBS)",
         TweakCategory.Windows,
-        TweakRisk.High,
+        TweakRisk.Advanced,
         "Sets EnableVirtualizationBasedSecurity to 0 under HKLM\\" + SubKeyPath + ". VBS runs parts of " +
         "Windows inside a hypervisor to isolate security secrets; the hypervisor layer costs a few percent " +
         "of performance in CPU-bound games, more on older CPUs. This is a security tradeoff: credential " +

@@ -8,7 +8,7 @@ namespace DravoLix.Modules.Tune.Tweaks.DetectOnly.Support;
 /// <param name="Bus">USB / SATA / NVMe / SCSI / etc.</param>
 /// <param name="SizeBytes">Total capacity in bytes, or <c>null</c> if WMI did not return it.</param>
 /// <param name="IsSystemDisk">True if Windows reports this as the OS boot disk.</param>
-public readonly record struct PhysicalDiskReading(
+public sealed record PhysicalDiskReading(
     string? FriendlyName,
     StorageMediaKind Media,
     StorageBusKind Bus,
