@@ -20,9 +20,8 @@ public sealed class GpuDriverDetectTweak : SystemFactTweakBase
     private static readonly TimeSpan StaleAfter = TimeSpan.FromDays(365);
 
     private readonly IGpuDriverProbe _probe;
-    private readonly TimeProvider _time;
 
-    public GpuDriverDetectTweak(IGpuDriverProbe? probe = null, TimeProvider? time = null) : base(
+    public GpuDriverDetectTweak(IGpuDriverProbe? probe = null) : base(
         TweakId,
         "Graphics Driver",
         TweakRisk.Safe,
@@ -35,7 +34,6 @@ public sealed class GpuDriverDetectTweak : SystemFactTweakBase
         articleUrl: "https://guides.example/how-to-update-graphics-drivers/")
     {
         _probe = probe ?? WmiGpuDriverProbe.Instance;
-        _time = time ?? TimeProvider.System;
     }
 
     protected override Task<SystemFact> ReadFactCoreAsync(CancellationToken ct)
@@ -49,36 +47,37 @@ public sealed class GpuDriverDetectTweak : SystemFactTweakBase
                 TweakId, "Could not read the graphics adapters, so the driver is unknown."));
         }
 
-        // The discrete card is the one games use; otherwise the first adapter with a known vendor.
-        GpuDriverAdapterReading? chosen = reading.Adapters.Where(a => a.Vendor is GpuVendor.Nvidia or GpuVendor.Amd)
+        // The discrete card is the one games use; otherwise the first Intel adapter.
+        List<GpuDriverAdapterReading> candidates = reading.Adapters
+            .Where(a => a.Vendor is GpuVendor.Nvidia or GpuVendor.Amd)
             .Concat(reading.Adapters.Where(a => a.Vendor == GpuVendor.Intel))
-            .Cast<GpuDriverAdapterReading?>()
-            .FirstOrDefault();
-        if (chosen is not { } adapter)
+            .ToList();
+        if (candidates.Count == 0)
         {
             return Task.FromResult(SystemFact.Undeterminable(
                 TweakId, "No NVIDIA, AMD or Intel graphics adapter was recognised, so there is no vendor driver to check."));
         }
 
+        GpuDriverAdapterReading adapter = candidates[0];
+        string? vendorVersion = GpuDriverVersionParser.ToVendorVersion(adapter.Vendor, adapter.WindowsDriverVersion);
         var values = new List<SystemFactValue>
         {
             new("adapterName", adapter.AdapterName),
             new("vendor", adapter.Vendor.ToString()),
             new("windowsDriverVersion", adapter.WindowsDriverVersion),
-            new("vendorDriverVersion", GpuDriverVersionParser.ToVendorVersion(adapter.Vendor, adapter.WindowsDriverVersion)),
+            new("vendorDriverVersion", vendorVersion),
             new("driverDate", adapter.DriverDate?.ToString("yyyy-MM-dd")),
         };
 
         string cardName = adapter.AdapterName ?? "The graphics adapter";
-        string version = GpuDriverVersionParser.ToVendorVersion(adapter.Vendor, adapter.WindowsDriverVersion)
-                         ?? adapter.WindowsDriverVersion ?? "an unreported version";
+        string version = vendorVersion ?? adapter.WindowsDriverVersion ?? "an unreported version";
         if (adapter.DriverDate is not { } date)
         {
             return Task.FromResult(new SystemFact(TweakId, SystemFactStatus.Unknown,
                 $"{cardName} runs driver {version}, but Windows did not report its date, so its age is unknown.", values));
         }
 
-        TimeSpan age = _time.GetUtcNow() - date;
+        TimeSpan age = DateTimeOffset.UtcNow - date;
         return Task.FromResult(age > StaleAfter
             ? new SystemFact(TweakId, SystemFactStatus.Suboptimal,
                 $"{cardName} runs driver {version} from {date:yyyy-MM-dd}, more than a year old. Updating " +

@@ -34,14 +34,10 @@ public sealed class StandbyListCleanerDetectTweak : StorageMemoryDetectOnlyTweak
 
     private readonly IMemoryStatusProvider _memory;
     private readonly IStandbyListFacade _standby;
-    private readonly StandbyListPolicy _policy;
-    private readonly TimeProvider _time;
 
     public StandbyListCleanerDetectTweak(
         IMemoryStatusProvider? memory = null,
-        IStandbyListFacade? standby = null,
-        StandbyListPolicy? policy = null,
-        TimeProvider? time = null)
+        IStandbyListFacade? standby = null)
         : base(
             id: TweakId,
             displayName: "Standby List (Memory Cache)",
@@ -57,8 +53,6 @@ public sealed class StandbyListCleanerDetectTweak : StorageMemoryDetectOnlyTweak
     {
         _memory = memory ?? Win32MemoryStatusProvider.Instance;
         _standby = standby ?? DeferredStandbyListFacade.Instance;
-        _policy = policy ?? StandbyListPolicy.Default;
-        _time = time ?? TimeProvider.System;
     }
 
     protected override Task<TweakDetectionResult> DetectCoreAsync(CancellationToken ct)
@@ -67,8 +61,8 @@ public sealed class StandbyListCleanerDetectTweak : StorageMemoryDetectOnlyTweak
 
         PhysicalMemoryReading? memory = _memory.TryRead();
         var sample = new MemoryPressureSample(
-            memory?.TotalBytes, memory?.AvailableBytes, _standby.TryGetStandbyBytes(), _time.GetUtcNow());
-        StandbyListDecision decision = _policy.Evaluate(sample);
+            memory?.TotalBytes, memory?.AvailableBytes, _standby.TryGetStandbyBytes(), DateTimeOffset.UtcNow);
+        StandbyListDecision decision = StandbyListPolicy.Default.Evaluate(sample);
 
         // A missing reading is Unknown; a verdict either way is reported with the policy's own summary.
         TweakState state = decision.Reason switch
