@@ -88,7 +88,7 @@ public sealed class GameCatalog : IGameCatalog
                 Merge(exe, known.DisplayName, known.Id, GameSourceKind.Known, null);
         // Seen entries get a name built by Tidy, e.g. "my-game_x.exe" shows as "My Game X".
         foreach (var exe in lastPlayed.Keys.Concat(profileExes))    // history / console profiles with no install to show
-            Merge(exe, Tidy(exe), null, GameSourceKind.Seen, null);
+            Merge(exe, Tidy(exe), null, GameSourceKind.SeenPlaying, null);
 
         // Running games first, then most recently played; never-played games sort as MinValue,
         // after every played one, then by name.

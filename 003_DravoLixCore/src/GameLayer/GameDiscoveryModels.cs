@@ -15,6 +15,8 @@ public enum GameSourceKind
     Rockstar,
     Ea,
     Seen,
+    Manual,
+    SeenPlaying,
 }
 
 public interface IInstalledGameSource

@@ -6,7 +6,7 @@ namespace DravoLix.Core.GameLayer;
 public interface IGameCatalog
 {
     IReadOnlyList<CatalogGame> GetGames();
-    CatalogGame Find(string exeName);
+    CatalogGame? Find(string exeName);
     string DisplayNameFor(string exeName);
     void Refresh();
     event Action Changed;

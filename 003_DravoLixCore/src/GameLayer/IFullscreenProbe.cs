@@ -5,5 +5,5 @@ namespace DravoLix.Core.GameLayer;
 /// </summary>
 public interface IFullscreenProbe
 {
-    string ForegroundFullscreenExe();
+    string? ForegroundFullscreenExe();
 }

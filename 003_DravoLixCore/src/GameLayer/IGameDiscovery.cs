@@ -5,5 +5,5 @@ namespace DravoLix.Core.GameLayer;
 /// </summary>
 public interface IGameDiscovery
 {
-    DiscoveredGame FindRunningGame();
+    DiscoveredGame? FindRunningGame();
 }

@@ -7,4 +7,4 @@ public sealed record InstalledGame(
     string DisplayName,
     GameSourceKind Source,
     string InstallDir,
-    string ExePath);
+    string? ExePath);

@@ -16,8 +16,8 @@ public sealed record GameSessionRecord(
     DateTimeOffset StartedUtc,
     DateTimeOffset EndedUtc,
     double? TimerResolutionMs,
-    StretchSessionMode Stretch,
-    GameSessionPerformance Performance);
+    StretchSessionMode? Stretch,
+    GameSessionPerformance? Performance);
 
 /// <summary>Watchdog outcome for one tweak observed during a session.</summary>
 public sealed record WatchdogSessionEvent(string TweakId, string TweakName, bool Reapplied);

@@ -80,7 +80,7 @@ public sealed record SessionCardContent(
             lines.Add(new SessionCardLine(
                 SessionCardLineKind.Stretch,
                 string.Format(c, "Played stretched at {0}×{1}{2}", stretch.Width, stretch.Height, hz),
-                Secondary: "Switched back to your normal resolution when the game closed."));
+                Detail: "Switched back to your normal resolution when the game closed."));
         }
 
         if (summary.Performance is { } perf)
