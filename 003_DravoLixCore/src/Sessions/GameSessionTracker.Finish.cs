@@ -58,7 +58,7 @@ public sealed partial class GameSessionTracker
                 performance,
                 previous,
                 watchdog,
-                _license.CurrentStatus.Tier == LicenseTier.Pro);
+                _license.CurrentStatus.HasRecurringPro());
 
             try
             {

@@ -1,0 +1,82 @@
+using DravoLix.Core.GameLayer;
+using DravoLix.Core.Licensing.Trial;
+using DravoLix.Core.Platform;
+using DravoLix.Core.Timer;
+
+namespace DravoLix.Tests.GameLayer;
+
+/// <summary>A process list the test sets; each name becomes one running process.</summary>
+internal sealed class FakeProcesses : IProcessSnapshot
+{
+    public string[] Running { get; set; } = [];
+
+    public IReadOnlyList<RunningProcessInfo> Snapshot() =>
+        Running.Select((exe, i) => new RunningProcessInfo(100 + i, exe, null, 1 << 20)).ToList();
+}
+
+internal sealed class FakeDiscovery(string? exe) : IGameDiscovery
+{
+    public DiscoveredGame? FindRunningGame() =>
+        exe is null ? null : new DiscoveredGame(exe, exe, null, GameDiscoverySource.Fullscreen);
+}
+
+/// <summary>A clock whose timers never fire: the test polls by hand.</summary>
+internal sealed class NoTimers : TimeProvider
+{
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) => new Idle();
+
+    private sealed class Idle : ITimer
+    {
+        public bool Change(TimeSpan dueTime, TimeSpan period) => true;
+        public void Dispose() { }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
+
+internal sealed class FakeTimerApi : ITimerResolutionApi
+{
+    public List<(uint Desired, bool Set)> Calls { get; } = new();
+
+    public int SetTimerResolution(uint desired100ns, bool set, out uint current100ns)
+    {
+        Calls.Add((desired100ns, set));
+        current100ns = set ? desired100ns : 156_250;
+        return 0;
+    }
+}
+
+internal sealed class MemoryProfiles(params GameProfile[] profiles) : IGameProfileStore
+{
+    private IReadOnlyList<GameProfile> _profiles = profiles;
+
+    public IReadOnlyList<GameProfile> Load() => _profiles;
+
+    public void Save(IReadOnlyList<GameProfile> profiles) => _profiles = profiles.ToList();
+}
+
+/// <summary>Every profile but the one for <paramref name="allowedExe"/> is locked.</summary>
+internal sealed class OnlyOneUsable(string allowedExe) : IProfileLockPolicy
+{
+    public bool IsActive => true;
+
+    public IReadOnlyList<GameProfile> Usable(IReadOnlyList<GameProfile> all) => all.Where(p => !IsLocked(p, all)).ToList();
+
+    public bool IsLocked(GameProfile profile, IReadOnlyList<GameProfile> all) =>
+        !profile.ExeName.Equals(allowedExe, StringComparison.OrdinalIgnoreCase);
+}
+
+internal sealed class ListLog : ILog
+{
+    public List<string> Lines { get; } = new();
+
+    public void Line(string message) => Lines.Add(message);
+}
+
+internal sealed class CountingTelemetry : ITelemetryService
+{
+    public List<string> Events { get; } = new();
+
+    public string AnonId => "test";
+
+    public void Track(string eventName, object? properties = null) => Events.Add(eventName);
+}
