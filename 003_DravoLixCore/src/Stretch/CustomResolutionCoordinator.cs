@@ -75,7 +75,7 @@ public sealed class CustomResolutionCoordinator
                 if (edid != null && EdidEditor.TryGetPreferredTiming(edid,
                     out int pc, out int ph, out int phb, out int phfp, out int phs, out int pv, out int pvb, out int pvfp, out int pvs))
                 {
-                    nativeTiming = new NvApiNativeTiming((ulong)pc, ph, phb, phfp, phs, pv, pvb, pvfp, pvs, 1, 1);
+                    nativeTiming = new NvApiNativeTiming(pc, ph, phb, phfp, phs, pv, pvb, pvfp, pvs, 1, 1);
                     tsrc = "edid-dtd";
                 }
             }
@@ -84,8 +84,7 @@ public sealed class CustomResolutionCoordinator
             if (nativeTiming.HasValue && refreshHz > 0)
             {
                 // Use the requested rate instead of the panel's native one.
-                var adjusted = nativeTiming.Value;
-                adjusted.RefreshHz = refreshHz;
+                var adjusted = nativeTiming.Value with { RefreshHz = refreshHz };
                 nativeTiming = adjusted;
             }
             _log.Line($"[stretch] CreateCustom nvapi route: timingSource={tsrc}{(nativeTiming.HasValue ? $" native={nativeTiming.Value.HVisible}x{nativeTiming.Value.VVisible}@{nativeTiming.Value.RefreshHz} hTotal={nativeTiming.Value.HTotal} vTotal={nativeTiming.Value.VTotal}" : "")}");

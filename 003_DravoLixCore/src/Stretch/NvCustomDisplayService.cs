@@ -46,7 +46,7 @@ public sealed class NvCustomDisplayService
     }
 
     /// <summary>The (width,height) custom modes currently registered. Empty if unavailable.</summary>
-    public List<(int w, int h)> ListCustomModes()
+    public List<(int Width, int Height)> ListCustomModes()
     {
         var list = new List<(int, int)>();
         var b = ReadCustomDisplay();

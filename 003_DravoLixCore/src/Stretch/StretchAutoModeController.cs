@@ -41,8 +41,8 @@ public sealed class StretchAutoModeController : IDisposable
         NvScalingService nvScaling,
         ITelemetryService telemetry,
         ILog log,
-        IProfileLockPolicy? profileLock = null,
-        Func<bool>? mayAutoSwitch = null)
+        IProfileLockPolicy? profileLockPolicy = null,
+        Func<bool>? isResolutionEnabled = null)
     {
         _games = games;
         _profileStore = profileStore;
@@ -51,8 +51,8 @@ public sealed class StretchAutoModeController : IDisposable
         _nvScaling = nvScaling;
         _telemetry = telemetry;
         _log = log;
-        _profileLock = profileLock;
-        _mayAutoSwitch = mayAutoSwitch;
+        _profileLock = profileLockPolicy;
+        _mayAutoSwitch = isResolutionEnabled;
 
         _games.Detection.GameDetected += OnGameDetected;
         _games.Detection.GameExited += OnGameExited;
