@@ -18,6 +18,9 @@ public sealed partial class StretchViewModel : ObservableObject
     private readonly NvScalingService _nvScaling;
     private readonly CustomResolutionCoordinator _coordinator;
     private readonly AutoRevertGuard _revertGuard;
+    /// <summary>
+    /// Not exposed to bindings, unlike the services above.
+    /// </summary>
     private readonly StretchAutoModeController _autoMode;
     private readonly ISettingsStore _settings;
     private readonly ITelemetryService _telemetry;
@@ -32,19 +35,6 @@ public sealed partial class StretchViewModel : ObservableObject
     private bool _isLoadingAutoModePreference;
 
     public ObservableCollection<StretchModeTile> Tiles { get; } = new();
-
-    [ObservableProperty] private string _nativeText = string.Empty;
-    [ObservableProperty] private string _gpuText = string.Empty;
-    [ObservableProperty] private string _currentText = string.Empty;
-    [ObservableProperty] private string _statusText = string.Empty;
-    [ObservableProperty] private bool _revertPending;
-    [ObservableProperty] private int _desiredWidth = 1440;
-    [ObservableProperty] private int _desiredHeight = 1080;
-    [ObservableProperty] private int _desiredHz;
-    [ObservableProperty] private string _customStatusText = string.Empty;
-    [ObservableProperty] private bool _customNeedsElevation;
-    [ObservableProperty] private bool _autoModeEnabled;
-    [ObservableProperty] private string _autoModeStatusText = string.Empty;
 
     // Drives the inline "Pro required" upgrade prompt for the recurring Stretch
     // Auto Mode entitlement. Refreshed from _license.CurrentStatus on
@@ -157,9 +147,9 @@ public sealed partial class StretchViewModel : ObservableObject
             var gdi = _scaling.TrySetFullPanelScaling(out var gdiDetail);
             switch (gdi)
             {
-                case ScalingResult.NotSupported:
-                case ScalingResult.Failed:
-                    // NotSupported here is informational: vendor unknown, or a
+                case ScalingResult.Unsupported:
+                case ScalingResult.NotWritten:
+                    // Unsupported here is informational: vendor unknown, or a
                     // vendor without a defined per-resolution scaling override.
                     StatusText = gdiDetail;
                     break;
@@ -262,7 +252,7 @@ public sealed partial class StretchViewModel : ObservableObject
 
         // Free tier includes one custom resolution; more require Pro.
         RefreshLicenseState();
-        if (!_tierPolicy.CanCreateCustomResolution(_coordinator.HasOtherCustomResolution(DesiredWidth, DesiredHeight), _license))
+        if (!_tierPolicy.CanCreateCustomResolution(_coordinator.HasOtherCustomResolution(DesiredWidth, DesiredHeight), _license.CurrentStatus))
         {
             CustomStatusText = _tierPolicy.CustomResolutionLimitMessage;
             return;
@@ -388,4 +378,7 @@ public sealed partial class StretchViewModel : ObservableObject
     }
 }
 
+/// <summary>
+/// One selectable display mode with its caption and hover text. As a record it compares by value.
+/// </summary>
 public sealed record StretchModeTile(RawDisplayMode Mode, string Headline, string Caption);

@@ -6,53 +6,16 @@ using DravoLix.Core.Stretch.Support;
 
 namespace DravoLix.Modules.Stretch.ViewModels;
 
-/// <summary>
-/// One selectable display mode with its caption and hover text. As a record it compares by value.
-/// </summary>
-public sealed record StretchModeTile(RawDisplayMode Mode, string Label, string Tooltip);
-
 public sealed partial class StretchViewModel : ObservableObject
 {
-    public StretchViewModel(
-        DisplayService displayService,
-        ScalingService scalingService,
-        NvScalingService nvScalingService,
-        CustomResolutionCoordinator resolutionCoordinator,
-        AutoRevertGuard autoRevertGuard,
-        StretchAutoModeController autoMode,
-        ISettingsStore settings,
-        ITelemetryService telemetry,
-        ILicenseService license,
-        StretchTierPolicy tierPolicy,
-        IElevationPrompt elevationPrompt)
-    {
-        DisplayService = displayService;
-        ScalingService = scalingService;
-        NvScalingService = nvScalingService;
-        ResolutionCoordinator = resolutionCoordinator;
-        AutoRevertGuard = autoRevertGuard;
-        _autoModeController = autoMode;
-        Settings = settings;
-        Telemetry = telemetry;
-        _license = license;
-        TierPolicy = tierPolicy;
-        _elevationPrompt = elevationPrompt;
-    }
-
-    private readonly ILicenseService _license;
-    private readonly IElevationPrompt? _elevationPrompt;
-    public DisplayService DisplayService { get; }
-    public ScalingService ScalingService { get; }
-    public NvScalingService NvScalingService { get; }
-    public CustomResolutionCoordinator ResolutionCoordinator { get; }
-    public AutoRevertGuard AutoRevertGuard { get; }
-    /// <summary>
-    /// Not exposed to bindings, unlike the services above.
-    /// </summary>
-    private readonly StretchAutoModeController _autoModeController;
-    public ISettingsStore Settings { get; }
-    public ITelemetryService Telemetry { get; }
-    public StretchTierPolicy TierPolicy { get; }
+    public DisplayService DisplayService => _display;
+    public ScalingService ScalingService => _scaling;
+    public NvScalingService NvScalingService => _nvScaling;
+    public CustomResolutionCoordinator ResolutionCoordinator => _coordinator;
+    public AutoRevertGuard AutoRevertGuard => _revertGuard;
+    public ISettingsStore Settings => _settings;
+    public ITelemetryService Telemetry => _telemetry;
+    public IStretchTierPolicy TierPolicy => _tierPolicy;
 
     // ── Observable properties ──
 
@@ -77,5 +40,4 @@ public sealed partial class StretchViewModel : ObservableObject
     [ObservableProperty] private bool _customNeedsElevation;
     [ObservableProperty] private bool _autoModeEnabled;
     [ObservableProperty] private string _autoModeStatusText = "";
-    [ObservableProperty] private bool _isProUnlocked;
 }
