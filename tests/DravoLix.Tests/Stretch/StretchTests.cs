@@ -1,4 +1,5 @@
 using DravoLix.Core.GameLayer;
+using DravoLix.Core.Licensing;
 using DravoLix.Core.Stretch;
 using DravoLix.Core.Stretch.Support;
 
@@ -112,6 +113,17 @@ public sealed class StretchTests
 
         Assert.Equal(expected, scaling.TrySetFullPanelScaling(out _));
         Assert.Equal(sub is null ? Array.Empty<(string, int)>() : new[] { (sub, 3) }, registry.Writes);
+    }
+
+    [Theory]
+    [InlineData(false, LicenseTier.Free, false, true)]
+    [InlineData(true, LicenseTier.Free, false, false)]
+    [InlineData(true, LicenseTier.Free, true, true)]
+    [InlineData(true, LicenseTier.Pro, false, true)]
+    public void FreeTier_HoldsOneCustomResolution(bool hasOther, LicenseTier tier, bool trial, bool allowed)
+    {
+        var status = new LicenseStatus(tier, null, false, TrialActive: trial);
+        Assert.Equal(allowed, new StretchTierPolicy().CanCreateCustomResolution(hasOther, status));
     }
 
     [Theory]
