@@ -71,7 +71,7 @@ public static class CrashDiagnoser
         {
             var latest = gpuResets.Max(e => e.TimeUtc);
             findings.Add(new CrashFinding(
-                FindingCode: "gpu_driver_reset",
+                Code: "gpu_driver_reset",
                 Confidence: CrashFindingConfidence.High,
                 Message: $"Most likely cause: your graphics driver stopped responding and Windows restarted it " +
                          $"({gpuResets.Count} time(s), last on {latest:d}). This is the classic cause of " +
@@ -116,7 +116,7 @@ public static class CrashDiagnoser
             if (GpuDriverModulePrefixes.Any(prefix => moduleName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             {
                 findings.Add(new CrashFinding(
-                    FindingCode: "game_crash_gpu_module",
+                    Code: "game_crash_gpu_module",
                     Confidence: CrashFindingConfidence.High,
                     Message: $"Most likely cause: {gameName} crashed inside the graphics driver.",
                     GuideUrl: BuildGuideUrl("/dxgi-error-device-removed-fix/", "game_crash_gpu_module")));
@@ -142,7 +142,7 @@ public static class CrashDiagnoser
                 }
 
                 findings.Add(new CrashFinding(
-                    FindingCode: "game_crash_access_violation",
+                    Code: "game_crash_access_violation",
                     Confidence: CrashFindingConfidence.Medium,
                     Message: $"Most likely cause: {gameName} crashed with an access violation (0xC0000005) in {moduleName}.",
                     GuideUrl: guideUrl));
@@ -162,7 +162,7 @@ public static class CrashDiagnoser
         if (wheaFatal > 0)
         {
             findings.Add(new CrashFinding(
-                FindingCode: "hardware_fatal",
+                Code: "hardware_fatal",
                 Confidence: CrashFindingConfidence.High,
                 Message: "Most likely cause: Windows logged a fatal hardware error. Unstable overclocks or memory " +
                          "(XMP/EXPO) are the most common cause on gaming PCs.",
@@ -171,7 +171,7 @@ public static class CrashDiagnoser
         else if (wheaCorrectedCpuMem >= 3)
         {
             findings.Add(new CrashFinding(
-                FindingCode: "hardware_corrected_cpu_mem",
+                Code: "hardware_corrected_cpu_mem",
                 Confidence: CrashFindingConfidence.Medium,
                 Message: $"Most likely cause: Windows corrected {wheaCorrectedCpuMem} CPU/memory errors. Often " +
                          "harmless, but a sign of an unstable overclock or undervolt.",
@@ -182,7 +182,7 @@ public static class CrashDiagnoser
         if (wheaCorrectedLink >= 50)
         {
             findings.Add(new CrashFinding(
-                FindingCode: "hardware_corrected_pcie",
+                Code: "hardware_corrected_pcie",
                 Confidence: CrashFindingConfidence.Low,
                 Message: $"Many corrected PCIe errors ({wheaCorrectedLink}) — usually harmless link power-saving " +
                          "noise; worth checking only if you also see crashes.",
@@ -213,7 +213,7 @@ public static class CrashDiagnoser
             var codesSuffix = codes.Count > 0 ? $" ({string.Join(", ", codes.Distinct())})" : string.Empty;
 
             findings.Add(new CrashFinding(
-                FindingCode: "bluescreen",
+                Code: "bluescreen",
                 Confidence: CrashFindingConfidence.High,
                 Message: $"Most likely cause: your PC blue-screened ({bugchecks.Count} time(s)){codesSuffix}.",
                 GuideUrl: guideUrl));
@@ -230,7 +230,7 @@ public static class CrashDiagnoser
         if (unexpectedShutdowns.Count > 0)
         {
             findings.Add(new CrashFinding(
-                FindingCode: "unexpected_shutdown",
+                Code: "unexpected_shutdown",
                 Confidence: CrashFindingConfidence.Medium,
                 Message: $"Most likely cause: your PC turned off unexpectedly {unexpectedShutdowns.Count} time(s) " +
                          "(power loss, PSU, or a hard freeze).",
@@ -249,7 +249,7 @@ public static class CrashDiagnoser
 
             var gameName = selectedGame?.DisplayName ?? appName;
             findings.Add(new CrashFinding(
-                FindingCode: "game_hang",
+                Code: "game_hang",
                 Confidence: CrashFindingConfidence.Medium,
                 Message: $"Most likely cause: {gameName} stopped responding and was closed.",
                 GuideUrl: null));
@@ -263,15 +263,15 @@ public static class CrashDiagnoser
             // Fallback: nothing correlated in the last 7 days.
             return new CrashDiagnosisResult(
                 Findings: Array.Empty<CrashFinding>(),
-                Summary: "Windows recorded no crash, driver reset or hardware error in the last 7 days. " +
+                SummaryText: "Windows recorded no crash, driver reset or hardware error in the last 7 days. " +
                          "If your game still won't start, the anti-cheat guides are the next place to look.",
-                FooterGuideUrl: BuildGuideUrl(AntiCheatGuidePath, "already_optimal"));
+                AntiCheatGuideUrl: BuildGuideUrl(AntiCheatGuidePath, "already_optimal"));
         }
 
         return new CrashDiagnosisResult(
             Findings: findings,
-            Summary: "These are clues from Windows' own logs, not certainty.",
-            FooterGuideUrl: null);
+            SummaryText: "These are clues from Windows' own logs, not certainty.",
+            AntiCheatGuideUrl: null);
     }
 
     /// <summary>

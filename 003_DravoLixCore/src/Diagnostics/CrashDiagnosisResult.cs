@@ -9,7 +9,7 @@ namespace DravoLix.Core.Diagnostics;
 public sealed record CrashDiagnosisResult(
     IReadOnlyList<CrashFinding> Findings,
     string                      SummaryText,
-    string                      AntiCheatGuideUrl
+    string?                     AntiCheatGuideUrl
 )
 {
     /// <summary>True when at least one crash pattern was matched.</summary>

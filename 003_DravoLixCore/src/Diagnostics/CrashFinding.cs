@@ -11,5 +11,5 @@ public sealed record CrashFinding(
     string             Code,
     CrashFindingConfidence Confidence,
     string             Message,
-    string             GuideUrl
+    string?            GuideUrl
 );

@@ -81,7 +81,7 @@ public sealed class StutterCheckJob : IJob
         var source = _frameTimeSourceFactory.Create(exe);
         // The same measurement instance goes to the baseline and after steps, so the after step
         // finishes what the baseline step started.
-        var measurement = new JobMeasurement(source, pipe: null, menuGate: null);
+        var measurement = new JobMeasurement(source);
         // Non-null here because exe was taken from the game and checked above.
         var gameLabel = context.Game!.DisplayName;
 
@@ -170,7 +170,7 @@ public sealed class StutterCheckJob : IJob
                 // empty sample sets, instead of leaving the measurement unset.
                 context.Measurement = EfficacyResult.Refused(
                     "job.stutter",
-                    new EfficacyMetricDescriptor("frame-time-ms", "Frame time", "ms", HigherIsBetter: true),
+                    new EfficacyMetricDescriptor("frame-time-ms", "Frame time", "ms", LowerIsBetter: true),
                     EfficacyVerdict.NotMeasured,
                     EfficacyInconclusiveReason.MetricUnavailable,
                     EfficacyDesign.Sequential,
