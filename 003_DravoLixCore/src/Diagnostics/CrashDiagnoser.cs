@@ -315,9 +315,11 @@ public static class CrashDiagnoser
         foreach (var property in evidence.Properties)
         {
             // The first property containing a match wins, and later properties are not scanned.
-            var match = Regex.Match(property, @"0x[0-9a-fA-F]+");
+            // Windows writes the code zero-padded ("0x00000116"); the leading zeros are dropped so
+            // it reads, and compares, as "0x116".
+            var match = Regex.Match(property, @"0x0*([0-9a-fA-F]+)");
             if (match.Success)
-                return match.Value;
+                return "0x" + match.Groups[1].Value;
         }
 
         return null;
