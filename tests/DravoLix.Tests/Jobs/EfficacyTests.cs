@@ -56,4 +56,34 @@ public sealed class EfficacyTests
         Assert.Equal(2.228139, EfficacyStatistics.StudentTQuantile(0.975, 10), 4);
         Assert.True(test.ConfidenceLow < 0 && test.ConfidenceHigh > 3);
     }
+
+    [Theory]
+    [InlineData(EfficacyDesign.Sequential, false, true)]
+    [InlineData(EfficacyDesign.InterleavedPaired, false, false)]
+    [InlineData(EfficacyDesign.InterleavedPaired, true, true)]
+    public async Task Runner_measures_a_tweak_that_helps(EfficacyDesign design, bool startedApplied, bool endsApplied)
+    {
+        var tweak = new FakeTweak("latency.game-dvr", startedApplied);
+        var source = new FakeMetricSource(() => tweak.Applied ? 15 : 20);
+
+        var result = await new EfficacyRunner(source).RunAsync(tweak, design: design);
+
+        Assert.Equal(EfficacyVerdict.Improvement, result.Verdict);
+        Assert.InRange(result.RelativeChange!.Value, -0.3, -0.2);
+        Assert.Equal(endsApplied, tweak.Applied);
+        Assert.True(source.Stopped);
+    }
+
+    [Fact]
+    public async Task Runner_refuses_when_the_metric_is_unavailable()
+    {
+        var tweak = new FakeTweak("latency.game-dvr");
+        var source = new FakeMetricSource(() => 20) { IsAvailable = false };
+
+        var result = await new EfficacyRunner(source).RunAsync(tweak);
+
+        Assert.Equal(EfficacyVerdict.NotMeasured, result.Verdict);
+        Assert.Equal("unavailable in test", result.Explanation);
+        Assert.False(tweak.Applied);
+    }
 }
