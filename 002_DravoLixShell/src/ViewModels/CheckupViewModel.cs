@@ -35,15 +35,15 @@ public static class CheckupText
         var e = f.Evidence;
         return f.Kind switch
         {
-            CheckupFindingKind.FixableRefreshRate =>
+            CheckupFindingKind.RefreshBelowMonitorMax =>
                 $"Your monitor can do {N(e, "displayMaxHz")} Hz. Windows is using {N(e, "displayHz")} Hz.",
             CheckupFindingKind.GpuBound => "Your graphics card is the limit",
             CheckupFindingKind.CpuBound => "The CPU side is holding you back",
             CheckupFindingKind.Stutter => "Frame-time spikes (stutter)",
-            CheckupFindingKind.RefreshRateLimit => "Your monitor is the limit",
-            CheckupFindingKind.SystemDriveIsHdd => "Windows runs from a hard drive",
-            CheckupFindingKind.ThinRam => $"{N(e, "ramGb")} GB of RAM",
-            CheckupFindingKind.SingleChannelRam => "One memory stick (single-channel)",
+            CheckupFindingKind.DisplayCapped => "Your monitor is the limit",
+            CheckupFindingKind.SystemDriveHdd => "Windows runs from a hard drive",
+            CheckupFindingKind.LowRam => $"{N(e, "ramGb")} GB of RAM",
+            CheckupFindingKind.SingleStickRam => "One memory stick (single-channel)",
             _ => f.Kind.ToString(),
         };
     }
@@ -59,7 +59,7 @@ public static class CheckupText
         var e = f.Evidence;
         return f.Kind switch
         {
-            CheckupFindingKind.FixableRefreshRate =>
+            CheckupFindingKind.RefreshBelowMonitorMax =>
                 "Free fix, takes a minute: Settings > System > Display > Advanced display, then choose " +
                 N(e, "displayMaxHz") + " Hz.",
             CheckupFindingKind.GpuBound =>
@@ -73,14 +73,14 @@ public static class CheckupText
             CheckupFindingKind.Stutter =>
                 $"Your 1% lows ({N(e, "onePercentLowFps")} fps) sit far below your average " +
                 $"({N(e, "avgFps")} fps). That gap is what stutter feels like.",
-            CheckupFindingKind.RefreshRateLimit =>
+            CheckupFindingKind.DisplayCapped =>
                 $"You're rendering {N(e, "avgFps")} fps on a {N(e, "displayHz")} Hz screen, so most of " +
                 "those frames are never shown. A 144 Hz+ monitor turns them into smoothness.",
-            CheckupFindingKind.SystemDriveIsHdd =>
+            CheckupFindingKind.SystemDriveHdd =>
                 "Loading and in-game asset streaming stall on a hard drive. An SSD is the biggest single upgrade for this.",
-            CheckupFindingKind.ThinRam =>
+            CheckupFindingKind.LowRam =>
                 "Games and Windows together often need more than this. 16 GB is the comfortable minimum today.",
-            CheckupFindingKind.SingleChannelRam =>
+            CheckupFindingKind.SingleStickRam =>
                 "One stick usually means single-channel memory, which can hold back 1% lows in CPU-heavy games. " +
                 "A matching second stick fixes that.",
             _ => string.Empty,
@@ -93,9 +93,9 @@ public static class CheckupText
     public static string LaneLabel(CheckupLane lane) =>
         lane switch
         {
-            CheckupLane.FreeFix => "Free fix",
-            CheckupLane.InPlan => "In your plan",
-            CheckupLane.GameSettings => "Game settings",
+            CheckupLane.FreeSetting => "Free fix",
+            CheckupLane.Tweaks => "In your plan",
+            CheckupLane.InGameSettings => "Game settings",
             CheckupLane.Hardware => "Hardware",
             _ => string.Empty,
         };
@@ -106,10 +106,10 @@ public static class CheckupText
     public static string UpgradeLabel(HardwareClass upgrade) =>
         upgrade switch
         {
-            HardwareClass.Display => "High-refresh monitor (144 Hz or faster)",
+            HardwareClass.Monitor => "High-refresh monitor (144 Hz or faster)",
             HardwareClass.Gpu => "Faster graphics card",
             HardwareClass.Cpu => "Faster gaming CPU",
-            HardwareClass.SystemDrive => "NVMe SSD for Windows and your games",
+            HardwareClass.Ssd => "NVMe SSD for Windows and your games",
             HardwareClass.Ram => "Dual-channel RAM kit (2 sticks)",
             _ => upgrade.ToString(),
         };

@@ -178,19 +178,19 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
                 + "and fix what Windows can fix.",
                 "Start the Checkup", "checkup"),
 
-            CheckupStage.BaseOnly => (
+            CheckupStage.AwaitingBaseline => (
                 "Finish your Checkup",
                 "Your PC is scanned. The last step is measuring a game, so we can tell what's really "
                 + "holding it back.",
                 "Continue", "checkup"),
 
-            CheckupStage.AwaitingPlay => (
+            CheckupStage.WaitingForNextGame => (
                 "Waiting for your next game",
                 "Go play. A few minutes into your next game we take a 60-second measurement in the background, "
                 + "and your report will be ready.",
                 "See status", "checkup"),
 
-            CheckupStage.BaselineOnly => report!.PlanTweakIds.Count > 0
+            CheckupStage.Reported => report!.PlanTweakIds.Count > 0
                 ? ("Apply your plan",
                    $"{report.PlanTweakIds.Count} Windows fix{(report.PlanTweakIds.Count == 1 ? string.Empty : "es")} "
                    + "matched to what we measured. Apply them, then we re-test the same game to prove the result.",
@@ -199,12 +199,12 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
                    "Your report names what's holding this PC back and what would help.",
                    "Open my report", "checkup"),
 
-            CheckupStage.AwaitingAfter => (
+            CheckupStage.Applied => (
                 "Prove it with a re-test",
                 "Play the same game the same way and we'll measure again, so you see the real before and after.",
                 "Re-test", "checkup"),
 
-            CheckupStage.Complete => (
+            CheckupStage.Retested => (
                 "Share your result",
                 "Your before and after are measured. Copy a picture of your tier, or open the web report.",
                 "Open my report", "checkup"),

@@ -65,21 +65,21 @@ public static class AdvisorChatRequestBuilder
 
         return new ChatReportDto(
             GoalFps: report.GoalFps,
-            GoalMeasured: analysis.Measured,
+            Measured: analysis.Measured,
             GoalMet: analysis.GoalMet,
-            BaselineGameId: report.BaselineGameId ?? report.GameId,
+            Game: report.BaselineGameId ?? report.GameId,
             Stage: report.Stage.ToString(),
             Profile: chatProfile,
             Baseline: baseline,
             Findings: findings,
-            PlanTweakIds: report.PlanTweakIds,
+            Plan: report.PlanTweakIds,
             Result: result,
-            RankTier: CheckupRanker.Current(report)?.Tier,
-            RankScore: CheckupRanker.Current(report)?.Score,
-            BaselineRankTier: report.AfterAnalysis is not null
+            Rank: CheckupRanker.Current(report)?.Tier,
+            Score: CheckupRanker.Current(report)?.Score,
+            BeforeRank: report.AfterAnalysis is not null
                 ? CheckupRanker.Before(report)?.Tier : null,
             CapFps: report.CapFps,
             LimitFps: analysis.LimitFps is { } lim ? (int)Math.Round(lim) : null,
-            LimitIsUserCap: analysis.LimitFps is not null ? analysis.LimitIsUserCap : null);
+            LimitIsCap: analysis.LimitFps is not null ? analysis.LimitIsUserCap : null);
     }
 }

@@ -6,7 +6,12 @@ public sealed record CheckupFinding(
     CheckupFindingKind Kind,
     CheckupLane Lane,
     HardwareClass? Upgrade,
-    IReadOnlyDictionary<string, double> Evidence);
+    IReadOnlyDictionary<string, double> Evidence)
+{
+    /// <summary>A finding in the hardware lane points at the hardware; every other lane is a software fix.</summary>
+    [JsonIgnore]
+    public FindingSource Source => Lane == CheckupLane.Hardware ? FindingSource.Hardware : FindingSource.Software;
+}
 
 public sealed record BottleneckAnalysis(
     IReadOnlyList<CheckupFinding> Findings,

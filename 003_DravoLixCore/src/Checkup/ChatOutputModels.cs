@@ -15,32 +15,16 @@ public sealed record ChatReportDto(
     [property: JsonPropertyName("game")] string? Game,
     [property: JsonPropertyName("stage")] string? Stage,
     [property: JsonPropertyName("profile")] ChatReportProfileDto Profile,
-    [property: JsonPropertyName("baseline")] ChatReportBaselineDto Baseline,
+    [property: JsonPropertyName("baseline")] ChatReportBaselineDto? Baseline,
     [property: JsonPropertyName("findings")] IReadOnlyList<ChatReportFindingDto> Findings,
     [property: JsonPropertyName("plan")] IReadOnlyList<string> Plan,
-    [property: JsonPropertyName("result")] ChatReportResultDto Result,
+    [property: JsonPropertyName("result")] ChatReportResultDto? Result,
     [property: JsonPropertyName("rank")] int? Rank = null,
     [property: JsonPropertyName("score")] int? Score = null,
     [property: JsonPropertyName("beforeRank")] int? BeforeRank = null,
     [property: JsonPropertyName("capFps")] int? CapFps = null,
     [property: JsonPropertyName("limitFps")] int? LimitFps = null,
     [property: JsonPropertyName("limitIsCap")] bool? LimitIsCap = null);
-
-/// <summary>
-/// Unlike the other records, these fields carry no JsonPropertyName, so their JSON names come from
-/// the serializer options in use. Without a camel-case naming policy they are written as
-/// ApuDetected, RamSpeedMts and so on.
-/// </summary>
-public sealed record ChatReportProfileDto(
-    bool ApuDetected,
-    bool RamFastEnough,
-    double? CpuSecondsPerFrame,
-    double? GpuSecondsPerFrame,
-    double? VramPercent,
-    double? CpuMaxMhz,
-    double? GpuEffectiveMhz,
-    double? GpuMaxMhz,
-    double? RamSpeedMts);
 
 /// <summary>
 /// FpsPerSecond is optional and serializes as null when it is omitted.
@@ -58,7 +42,7 @@ public sealed record ChatReportBaselineDto(
 public sealed record ChatReportFindingDto(
     [property: JsonPropertyName("kind")] string Kind,
     [property: JsonPropertyName("lane")] string Lane,
-    [property: JsonPropertyName("upgrade")] string Upgrade,
+    [property: JsonPropertyName("upgrade")] string? Upgrade,
     [property: JsonPropertyName("evidence")] IReadOnlyDictionary<string, double> Evidence);
 
 public sealed record ChatReportResultDto(

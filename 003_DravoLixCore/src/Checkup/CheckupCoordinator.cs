@@ -166,13 +166,13 @@ public sealed class CheckupCoordinator
 
         var analysis = BottleneckClassifier.Classify(profile, goalFps, baseline: null, capFps: capFps);
         var report = new CheckupReport(
-            FormatVersion: 1,
-            StartedUtc: _time.GetUtcNow(),
+            SchemaVersion: CheckupReport.CurrentSchemaVersion,
+            CreatedUtc: _time.GetUtcNow(),
             Stage: CheckupStage.AwaitingBaseline,
             GameId: game?.Id,
             GoalFps: goalFps,
             Profile: profile,
-            CatalogCount: recommendations.Count,
+            RecommendationCount: recommendations.Count,
             BaselineMode: null,
             Baseline: null,
             BaselineUtc: null,
@@ -655,8 +655,8 @@ public sealed class CheckupCoordinator
         {
             return new CheckupResult(
                 EfficacyVerdict.NotMeasured,
-                BaselineFps: null,
-                AfterFps: null,
+                BeforeOnePercentLowFps: null,
+                AfterOnePercentLowFps: null,
                 RelativeChange: null,
                 Explanation: "Not measured — " + (before is null
                     ? "there was no baseline to compare against."
@@ -694,16 +694,16 @@ public sealed class CheckupCoordinator
         {
             return new CheckupResult(
                 result.Verdict,
-                BaselineFps: null,
-                AfterFps: null,
+                BeforeOnePercentLowFps: null,
+                AfterOnePercentLowFps: null,
                 RelativeChange: null,
                 Explanation: result.Explanation);
         }
 
         return new CheckupResult(
             result.Verdict,
-            BaselineFps: Math.Round(before.OnePercentLowFps),
-            AfterFps: Math.Round(after.OnePercentLowFps),
+            BeforeOnePercentLowFps: Math.Round(before.OnePercentLowFps),
+            AfterOnePercentLowFps: Math.Round(after.OnePercentLowFps),
             RelativeChange: result.RelativeChange,
             Explanation: result.Explanation);
     }

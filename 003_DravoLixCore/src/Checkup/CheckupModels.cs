@@ -51,6 +51,16 @@ public enum CheckupFindingKind
     SystemDriveHdd = 5,
     LowRam = 6,
     SingleStickRam = 7,
+    /// <summary>The game engine or its shader work caps the frame rate below the goal.</summary>
+    EngineOrShaderLimit = 8,
+    /// <summary>Frames wait on the game engine or shader compilation rather than the GPU or CPU.</summary>
+    EngineOrShaderBound = 9,
 }
+
+/// <summary>
+/// Where a finding points: at the PC's hardware, or at something software (a setting, a tweak,
+/// the game's options) can change.
+/// </summary>
+public enum FindingSource { Software = 0, Hardware = 1 }
 
 public enum CheckupApplyOutcome { Applied = 0, RequiresPro = 1, NothingToApply = 2, Failed = 3 }

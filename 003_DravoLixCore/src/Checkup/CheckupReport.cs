@@ -16,21 +16,23 @@ public sealed record CheckupReport(
     int SchemaVersion,
     DateTimeOffset CreatedUtc,
     CheckupStage Stage,
-    string GameId,
+    string? GameId,
     int GoalFps,
     SystemProfile Profile,
     int RecommendationCount,
     CheckupBaselineMode? BaselineMode,
     FrameCaptureSummary? Baseline,
     DateTimeOffset? BaselineUtc,
-    string BaselineGameId,
+    string? BaselineGameId,
     BottleneckAnalysis Analysis,
     IReadOnlyList<string> PlanTweakIds,
-    string AppliedTransactionId,
+    string? AppliedTransactionId,
     FrameCaptureSummary? After,
     BottleneckAnalysis? AfterAnalysis,
-    CheckupResult Result,
+    CheckupResult? Result,
     CheckupShare? Share = null,
+    // The hardware class whose held-back upgrade card was offered, if any.
+    HardwareClass? HardwareOfferClass = null,
     // The game the measurement actually came from: exe + display name and the cap
     // that was applied — so the verdict speaks a game's language ("X" instead of a
     // bare exe) and the GUI's honest multi-monitor "measured at <cap>" label shows.

@@ -5,6 +5,6 @@ namespace DravoLix.Core.Checkup;
 /// </summary>
 public interface ICheckupReportStore
 {
-    CheckupReport Load();
+    CheckupReport? Load();
     void Save(CheckupReport report);
 }

@@ -10,11 +10,6 @@ public enum AdvisorChatStatus
     Unavailable = 2,
 }
 
-public interface IAdvisorChatClient
-{
-    Task<AdvisorChatOutcome> SendAsync(AdvisorChatRequest request, CancellationToken ct = default);
-}
-
 /// <summary>
 /// Parallels the advisor chat status values: success, quota reached, unavailable.
 /// </summary>
