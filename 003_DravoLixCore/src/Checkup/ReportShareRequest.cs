@@ -10,7 +10,7 @@ namespace DravoLix.Core.Checkup;
 /// </summary>
 public sealed record ReportShareRequest(
     [property: JsonPropertyName("licenseKey")] string? LicenseKey,
-    [property: JsonPropertyName("instanceId")] string InstanceId,
+    [property: JsonPropertyName("instanceId")] string? InstanceId,
     [property: JsonPropertyName("anonId")] string AnonId,
     [property: JsonPropertyName("schemaVersion")] int SchemaVersion,
     [property: JsonPropertyName("report")] ChatReportDto Report);
