@@ -677,16 +677,16 @@ public sealed class CheckupCoordinator
             notes.Add("The game was paused or minimised during a measurement.");
 
         var result = EfficacyPolicy.Evaluate(
-            id: "checkup.plan",
+            tweakId: "checkup.plan",
             metric: FrameTimeMetric,
             design: EfficacyDesign.Sequential,
-            baseline: EfficacySampleSet.From(before.WindowP99FrameTimeMs),
+            before: EfficacySampleSet.From(before.WindowP99FrameTimeMs),
             after: EfficacySampleSet.From(after.WindowP99FrameTimeMs),
-            presentation: null,
+            pairedDifferences: null,
             contamination: RunContamination.From(notes),
             options: EfficacyRunOptions.Default,
-            improvementDirection: null,
-            completedAt: _time.GetUtcNow());
+            explanationOverride: null,
+            completedAtUtc: _time.GetUtcNow());
 
         // NotMeasured (too small) is measured work with nothing to report — its quiet
         // sentence is the whole line, no number was rendered.
