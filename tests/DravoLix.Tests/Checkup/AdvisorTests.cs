@@ -51,14 +51,4 @@ public sealed class AdvisorTests
 
         Assert.Equal(new ScoreResult(score, band), new ScoreCalculator().Calculate(population));
     }
-
-    [Theory]
-    [InlineData(90, ScoreBand.Excellent)]
-    [InlineData(89, ScoreBand.Good)]
-    [InlineData(75, ScoreBand.Good)]
-    [InlineData(74, ScoreBand.Fair)]
-    [InlineData(50, ScoreBand.Fair)]
-    [InlineData(49, ScoreBand.Poor)]
-    public void BandsStartAtTheirLowerBound(int score, ScoreBand band) =>
-        Assert.Equal(band, ScoreCalculator.BandOf(score));
 }

@@ -1,5 +1,5 @@
-using System.Reflection;
 using DravoLix.Core.Checkup;
+using DravoLix.Core.Licensing;
 using DravoLix.Core.Measurement;
 using DravoLix.Core.Platform;
 using DravoLix.Core.TweakEngine;
@@ -27,18 +27,18 @@ internal sealed class FakeTweak(string id, TweakState state, TweakRisk risk = Tw
     public Task<TweakApplyResult> RevertAsync(CancellationToken ct = default) => throw new NotSupportedException();
 }
 
-/// <summary>A detect-only tweak: the same tweak without the apply side.</summary>
-internal sealed class FakeReportOnlyTweak(string id, TweakState state, TweakRisk risk = TweakRisk.Safe) : ITweak
+/// <summary>A detect-only tweak: detection without the apply side.</summary>
+internal sealed class FakeReportOnlyTweak(string id, TweakState state) : ITweak
 {
-    private readonly FakeTweak _inner = new(id, state, risk);
     public string Id => id;
     public string Name => id;
     public TweakCategory Category => TweakCategory.SystemFacts;
-    public TweakRisk Risk => risk;
+    public TweakRisk Risk => TweakRisk.Safe;
     public string Explanation => string.Empty;
     public string ArticleUrl => string.Empty;
     public TweakImpact? LastMeasuredImpact => null;
-    public Task<TweakDetectionResult> DetectAsync(CancellationToken ct = default) => _inner.DetectAsync(ct);
+    public Task<TweakDetectionResult> DetectAsync(CancellationToken ct = default) =>
+        Task.FromResult(new TweakDetectionResult(state, id + " is " + state + ".", DateTimeOffset.UtcNow));
 }
 
 internal sealed class FakeCapture(FrameCaptureSummary summary) : IFrameCaptureRequester
@@ -114,15 +114,6 @@ internal sealed class FakeTransport(params object[] replies) : IHttpTransport
         new() { IsSuccess = status is >= 200 and < 300, StatusCode = status, Body = body };
 }
 
-/// <summary>A dependency the path under test must not touch: any call fails the test.</summary>
-internal class Untouched<T> : DispatchProxy where T : class
-{
-    public static T Create() => DispatchProxy.Create<T, Untouched<T>>();
-
-    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-        throw new InvalidOperationException(typeof(T).Name + "." + targetMethod?.Name + " was not expected here.");
-}
-
 internal static class Captures
 {
     public static FrameCaptureSummary Of(double avgFps, double lowFps, double? gpuBusyMs) =>
@@ -147,4 +138,39 @@ internal static class Captures
             Os = "Windows 11", DisplayHz = displayHz, DisplayMaxHz = displayMaxHz,
             RamGb = ramGb, RamSticks = ramSticks, DriveType = driveType,
         };
+}
+
+internal sealed class FakeLicense : ILicenseService
+{
+    public LicenseStatus CurrentStatus { get; set; } = LicenseStatus.Free;
+    public string? LicenseKey => null;
+    public string? InstanceId => "inst-1";
+    public LicenseEntitlementSource? CurrentEntitlementSource => null;
+    public string? LastEntitlementDiagnostic => null;
+    public Task<(bool Ok, string Detail)> ActivateAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<ActivationAttempt> ActivateForClaimAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<(bool Ok, string Detail)> DeactivateAsync(CancellationToken ct = default) => throw new NotSupportedException();
+}
+
+/// <summary>Commits every batch as one transaction and records what it was handed.</summary>
+internal sealed class RecordingEngine : ITweakEngine
+{
+    public List<IReadOnlyList<string>> Applied { get; } = new();
+    public List<string> Reverted { get; } = new();
+    public IReadOnlyList<ITweakTransaction> History => [];
+
+    public Task<ITweakTransaction> ApplyAsync(IReadOnlyList<IApplicableTweak> tweaks, CancellationToken ct = default)
+    {
+        Applied.Add(tweaks.Select(t => t.Id).ToList());
+        return Task.FromResult<ITweakTransaction>(new TweakTransaction(
+            this, "tx-" + Applied.Count, DateTimeOffset.UtcNow, Applied[^1], isCommitted: true));
+    }
+
+    public Task<TweakApplyResult> RevertTransactionAsync(string transactionId, CancellationToken ct = default)
+    {
+        Reverted.Add(transactionId);
+        return Task.FromResult(new TweakApplyResult(true, "reverted"));
+    }
+
+    public Task<TweakApplyResult> RevertAllAsync(CancellationToken ct = default) => throw new NotSupportedException();
 }

@@ -12,8 +12,12 @@ public sealed class CheckupTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    [Fact]
-    public async Task CheckupTurnsAProfileAndABaselineIntoFindingsAndAPlan()
+    private readonly FakeCapture _capture = new(Captures.Of(avgFps: 100, lowFps: 80, gpuBusyMs: 9.5));
+    private readonly MemoryReportStore _store = new();
+    private readonly RecordingEngine _engine = new();
+    private readonly FakeLicense _license = new();
+
+    private CheckupCoordinator Coordinator()
     {
         var catalog = new TweakCatalog();
         foreach (var tweak in new ITweak[]
@@ -26,12 +30,16 @@ public sealed class CheckupTests : IDisposable
                      new FakeTweak("windows.vbs", TweakState.NotApplied),
                  })
             catalog.Register(tweak);
-        var capture = new FakeCapture(Captures.Of(avgFps: 100, lowFps: 80, gpuBusyMs: 9.5));
-        var store = new MemoryReportStore();
-        var coordinator = new CheckupCoordinator(
+        return new CheckupCoordinator(
             new FixedProfile(Captures.Profile(displayHz: 60, displayMaxHz: 144, ramSticks: 1)),
-            catalog, new Advisor(new NotElevated()), capture, Untouched<ITweakEngine>.Create(),
-            Untouched<ILicenseService>.Create(), store, new NullTelemetry(), new NullLog());
+            catalog, new Advisor(new NotElevated()), _capture, _engine, _license, _store,
+            new NullTelemetry(), new NullLog());
+    }
+
+    [Fact]
+    public async Task CheckupTurnsAProfileAndABaselineIntoFindingsAndAPlan()
+    {
+        var coordinator = Coordinator();
 
         var begun = await coordinator.BeginAsync(144, game: null, "test", gameExe: "game.exe");
         Assert.Equal(CheckupStage.AwaitingBaseline, begun.Stage);
@@ -41,7 +49,7 @@ public sealed class CheckupTests : IDisposable
 
         var report = await coordinator.CaptureBaselineAsync();
 
-        Assert.Equal(["game.exe"], capture.Requested);
+        Assert.Equal(["game.exe"], _capture.Requested);
         Assert.Equal(CheckupStage.Reported, report.Stage);
         Assert.Equal(
             [CheckupFindingKind.RefreshBelowMonitorMax, CheckupFindingKind.GpuBound, CheckupFindingKind.SingleStickRam],
@@ -50,8 +58,28 @@ public sealed class CheckupTests : IDisposable
         // GPU-bound focus first, in its own order; the rest of the applicable set follows as extras.
         Assert.Equal(["latency.hags", "latency.game-dvr", "windows.power-plan", "windows.background-apps"],
             report.PlanTweakIds);
-        Assert.Same(report, store.Saved[^1]);
+        Assert.Same(report, _store.Saved[^1]);
         Assert.Equal([CheckupFindingKind.SingleStickRam], report.HardwareFindings.Select(f => f.Kind));
+    }
+
+    [Fact]
+    public async Task PlanIsAppliedAsOneTransactionForProOnlyAndUndoneInOne()
+    {
+        var coordinator = Coordinator();
+        await coordinator.BeginAsync(144, game: null, "test", gameExe: "game.exe");
+        var plan = (await coordinator.CaptureBaselineAsync()).PlanTweakIds;
+
+        Assert.Equal(CheckupApplyOutcome.RequiresPro, await coordinator.ApplyPlanAsync());
+        Assert.Empty(_engine.Applied);
+
+        _license.CurrentStatus = new LicenseStatus(LicenseTier.Pro, DateTime.UtcNow, false);
+        Assert.Equal(CheckupApplyOutcome.Applied, await coordinator.ApplyPlanAsync());
+        Assert.Equal(plan, _engine.Applied.Single());
+        Assert.Equal((CheckupStage.Applied, "tx-1"), (coordinator.Current!.Stage, coordinator.Current.AppliedTransactionId));
+
+        Assert.True(await coordinator.UndoAsync());
+        Assert.Equal(["tx-1"], _engine.Reverted);
+        Assert.Equal(CheckupStage.Undone, coordinator.Current!.Stage);
     }
 
     [Theory]
