@@ -456,7 +456,7 @@ public static class ServiceRegistration
                 sp.GetRequiredService<ISettingsStore>(),
                 sp.GetRequiredService<ITelemetryService>(),
                 sp.GetRequiredService<ILog>(),
-                momentSource: () =>
+                moment: () =>
                 {
                     // Resolved lazily: the moment is sampled by the background update check, which can run before DI has
                     // constructed the job view.
@@ -514,10 +514,10 @@ public static class ServiceRegistration
         // Machine-change detection: state store + detector + the local log.
         services.AddSingleton(sp => new MachineStateStore(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<ILog>()));
         services.AddSingleton(sp => new MachineChangeDetector(
-            builds: sp.GetRequiredService<IWindowsBuildReader>(),
-            drivers: sp.GetRequiredService<IGpuDriverReader>(),
+            windows: sp.GetRequiredService<IWindowsBuildReader>(),
+            gpus: sp.GetRequiredService<IGpuDriverReader>(),
             sp.GetRequiredService<IGameVersionReader>(),
-            games: sp.GetRequiredService<IGameCatalog>(),
+            catalog: sp.GetRequiredService<IGameCatalog>(),
             store: sp.GetRequiredService<MachineStateStore>(),
             log: sp.GetRequiredService<ILog>()));
         services.AddSingleton(sp => new UpkeepLog(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<ILog>()));

@@ -61,15 +61,6 @@ public interface IUpdateInstaller
     Task<UpdateInstallOutcome> InstallAsync(bool relaunchVisible, CancellationToken ct = default);
 }
 
-public interface IBrokerUpdateOps
-{
-    Task<UpdateStageOutcome> StageAsync(CancellationToken ct);
-    /// <summary>
-    /// Unlike IUpdateInstaller, install needs a BrokerCaller, while staging does not.
-    /// </summary>
-    Task<UpdateInstallOutcome> InstallAsync(BrokerCaller caller, bool relaunchVisible, CancellationToken ct);
-}
-
 public interface IUpdateDownloader
 {
     /// <summary>
@@ -96,13 +87,4 @@ public interface IInstallerLauncher
 public interface IUserSessionLauncher
 {
     bool Launch(int sessionId, string exePath, string arguments);
-}
-
-public interface IUpdateRelaunchStore
-{
-    void Write(UpdateRelaunchRequest request);
-    /// <summary>
-    /// Nullable return: there may be no pending relaunch request.
-    /// </summary>
-    UpdateRelaunchRequest? TryTake();
 }

@@ -64,8 +64,8 @@ public interface IBrokerUpdateOps
     Task<UpdateStageOutcome> StageAsync(CancellationToken ct);
 
     /// <summary>
-    /// The caller's session id goes into the relaunch request; its process id goes to the installer
-    /// launcher.
+    /// Unlike IUpdateInstaller, install needs a BrokerCaller, while staging does not. The caller's
+    /// session id goes into the relaunch request; its process id goes to the installer launcher.
     /// </summary>
     Task<UpdateInstallOutcome> InstallAsync(BrokerCaller caller, bool relaunchVisible, CancellationToken ct);
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace DravoLix.Core.Upkeep;
 
-public enum MachineChangeKind { WindowsUpdated, GpuAdded, GpuDriverChanged, GpuRemoved, GameUpdated }
-
 /// <summary>One change from the last snapshot.</summary>
 public sealed record MachineChange(
     MachineChangeKind Kind,
@@ -46,6 +44,9 @@ public static partial class MachineStateDiff
             return;
         changes.Add(new MachineChange(MachineChangeKind.WindowsUpdated, "windows", before.Full, after.Full, at));
     }
+
+    /// <summary>A build is known when its build number was read; the UBR alone does not make one.</summary>
+    private static bool IsKnown(WindowsBuild? build) => !string.IsNullOrWhiteSpace(build?.CurrentBuild);
 
     private static void DiffGpus(IReadOnlyList<GpuDriverState> before, IReadOnlyList<GpuDriverState> after, DateTimeOffset at, List<MachineChange> changes)
     {

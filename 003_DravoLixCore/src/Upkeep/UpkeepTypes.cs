@@ -16,6 +16,10 @@ public enum UpkeepEntryKind
     DriverVerdict,
     AdvisoryMatched,
     AdvisoryActed,
+    // Report line kinds the session card styles (a new item, a fix, a change).
+    New,
+    Fixed,
+    Changed,
 }
 
 public enum MachineChangeKind
@@ -57,11 +61,10 @@ public interface IGameVersionReader
 public interface IGameVersionSource
 {
     /// <summary>
-    /// Tuples are unnamed, so callers rely on element order: Steam gives an int then two strings,
-    /// Epic two strings.
+    /// Steam gives the app id, its install root and build id; Epic the install root and version.
     /// </summary>
-    IReadOnlyList<(int, string, string)> SteamApps();
-    IReadOnlyList<(string, string)> EpicApps();
+    IReadOnlyList<(int AppId, string InstallPath, string? BuildId)> SteamApps();
+    IReadOnlyList<(string InstallPath, string? Version)> EpicApps();
     /// <summary>
     /// Null when no version can be read for that path.
     /// </summary>

@@ -20,9 +20,9 @@ public sealed class WindowsBuildReader : IWindowsBuildReader
     /// Each value is read separately, so one missing or unreadable value leaves the others intact.
     /// </summary>
     public WindowsBuild Read() => new(
-        Build: ReadString("CurrentBuildNumber"),
-        Revision: ReadInt("UBR"),
-        Display: ReadString("DisplayVersion"));
+        CurrentBuild: ReadString("CurrentBuildNumber"),
+        Ubr: ReadInt("UBR"),
+        DisplayVersion: ReadString("DisplayVersion"));
 
     private string? ReadString(string valueName)
     {
