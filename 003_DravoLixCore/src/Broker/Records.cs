@@ -20,8 +20,6 @@ public sealed record BrokerProfileEntry(string Path, bool Exists, string? Sha256
 public sealed record BrokerEdidEntry(string DeviceName, string DeviceID, int WidthPx, int HeightPx, double Refresh, EdidSource Source, decimal? Diagonal = null, bool HasReadError = false);
 public sealed record BrokerManagerEntry(string DeviceName, string DeviceID);
 
-public sealed record BrokerDriftEntry(Resolution Expected, Resolution? Actual, string Reason);
-
 public sealed record BrokerStretchWriteResult(bool Success, string? Route, string? Strategy, string? Error);
 
 public sealed record BrokerWatchdogPolicyResult(bool Accepted, string? Tier);

@@ -1,0 +1,4 @@
+namespace DravoLix.Core.State;
+
+/// <summary>The watchdog part of the broker's report.</summary>
+public sealed record WatchdogStateShape;
