@@ -19,6 +19,16 @@ public sealed record MonitorMeasurementRecord(
         => new(capturedAtUtc, summary.Frames, summary.AverageFps, summary.OnePercentLowFps, summary.P99FrameTimeMs);
 }
 
+/// <summary>Saved Monitor measurements, kept per game id.</summary>
+public interface IMonitorMeasurementHistoryStore
+{
+    /// <summary>The game's saved runs in append order; empty when there are none or the file can't be read.</summary>
+    Task<IReadOnlyList<MonitorMeasurementRecord>> LoadAsync(string gameId, CancellationToken ct = default);
+
+    /// <summary>Adds one run to the game's history.</summary>
+    Task AppendAsync(string gameId, MonitorMeasurementRecord record, CancellationToken ct = default);
+}
+
 public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHistoryStore
 {
     /// <summary>

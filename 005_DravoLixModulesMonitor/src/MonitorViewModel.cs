@@ -11,6 +11,10 @@ using DravoLix.Core.Platform;
 using DravoLix.Modules.Monitor.LatencyBenchmark;
 using DravoLix.Modules.Monitor.SchedulingLatency;
 using DravoLix.Modules.Monitor.FrameTime;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
 
 namespace DravoLix.Modules.Monitor;
 
@@ -352,5 +356,36 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _pollTimer.Stop();
         _benchmark.Dispose();
         _dpcMonitor.Dispose();
+    }
+}
+
+/// <summary>
+/// Immutable snapshot of a completed measurement for the history panel.
+/// Carries the display deltas so the view stays binding-only.
+/// </summary>
+public sealed record MonitorHistoryEntryViewModel(
+    DateTimeOffset CapturedAtUtc,
+    double AverageFps,
+    double OnePercentLowFps,
+    string? DeltaText)
+{
+    /// <summary>
+    /// Builds a history row. Previous is the run just before this one, or null for the first
+    /// run, which leaves DeltaText null.
+    /// </summary>
+    public static MonitorHistoryEntryViewModel From(MonitorMeasurementRecord record, MonitorMeasurementRecord? previous)
+    {
+        string? delta = null;
+        if (previous is not null)
+        {
+            // Only the 1% low is compared. For example, 120.0 now against 112.0 before gives
+            // 8, shown as "+8 FPS 1% low vs previous run".
+            var low = record.OnePercentLowFps - previous.OnePercentLowFps;
+            // Zero also gets "+"; a negative value carries its own minus sign from formatting.
+            var sign = low >= 0 ? "+" : string.Empty;
+            delta = $"{sign}{low:F0} FPS 1% low vs previous run";
+        }
+
+        return new MonitorHistoryEntryViewModel(record.CapturedAtUtc, record.AverageFps, record.OnePercentLowFps, delta);
     }
 }
