@@ -38,6 +38,7 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
     private readonly IMonitorMeasurementHistoryStore _historyStore;
     private readonly System.Windows.Threading.DispatcherTimer _pollTimer;
     private LatencyBenchmarkStats _lastCompletedBenchmark;
+    private SchedulingLatencySnapshot? _lastCompletedSchedulingSnapshot;
 
     public MonitorViewModel(LatencyBenchmark.LatencyBenchmark benchmark,
         DpcLatencyMonitor dpcMonitor,
@@ -258,9 +259,12 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _benchmark.Stop();
         IsBenchmarkRunning = false;
         // The stats are read after Stop so the final summary covers every sample taken, and this
-        // snapshot stays on screen once polling skips the stopped benchmark.
+        // snapshot stays on screen once polling skips the stopped benchmark. The run before it is
+        // the "before" of the comparison line.
+        var previousBenchmark = _lastCompletedBenchmark;
         _lastCompletedBenchmark = _benchmark.GetStats();
-        BenchmarkSummary = SummarizeBenchmark(_lastCompletedBenchmark);
+        BenchmarkSummary = SummarizeBenchmark(_lastCompletedBenchmark)
+            + ImpactLine(MonitorImpactFactory.FromLatencyBenchmark(previousBenchmark, _lastCompletedBenchmark));
         _log.Line($"monitor: latency benchmark stopped ({_lastCompletedBenchmark.SampleCount} samples, mean overshoot {_lastCompletedBenchmark.MeanOvershootUs:F1} µs)");
         _telemetry.Track("monitor_benchmark_stopped", new { _lastCompletedBenchmark.SampleCount });
     }
@@ -294,7 +298,10 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _dpcMonitor.Stop();
         IsMonitorRunning = false;
         // The final snapshot is taken after Stop, so the last summary covers the whole run.
-        SchedulingProxySummary = SummarizeBenchmark(_dpcMonitor.GetSnapshot().SchedulingProxy);
+        var previousSnapshot = _lastCompletedSchedulingSnapshot;
+        _lastCompletedSchedulingSnapshot = _dpcMonitor.GetSnapshot();
+        SchedulingProxySummary = SummarizeBenchmark(_lastCompletedSchedulingSnapshot.SchedulingProxy)
+            + ImpactLine(MonitorImpactFactory.FromSchedulingLatency(previousSnapshot, _lastCompletedSchedulingSnapshot));
         _log.Line("monitor: scheduling-latency monitor stopped");
         _telemetry.Track("monitor_dpc_monitor_stopped");
     }
@@ -343,6 +350,10 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
             $"min {stats.MinOvershootUs:F1}, max {stats.MaxOvershootUs:F1}) — " +
             $"~{stats.InterruptHz:F0} Hz interrupt rate, {stats.SampleCount} samples";
     }
+
+    /// <summary>The comparison with the previous completed run on a line of its own; empty without one.</summary>
+    private static string ImpactLine(DravoLix.Core.TweakEngine.TweakImpact? impact)
+        => impact?.Summary is { } summary ? Environment.NewLine + summary : string.Empty;
 
     private static string FrameTimeReadingText(FrameTimeReading reading)
         => reading.IsAvailable
