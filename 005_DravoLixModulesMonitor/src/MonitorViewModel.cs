@@ -11,6 +11,10 @@ using DravoLix.Core.Platform;
 using DravoLix.Modules.Monitor.LatencyBenchmark;
 using DravoLix.Modules.Monitor.SchedulingLatency;
 using DravoLix.Modules.Monitor.FrameTime;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
 
 namespace DravoLix.Modules.Monitor;
 
@@ -34,6 +38,7 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
     private readonly IMonitorMeasurementHistoryStore _historyStore;
     private readonly System.Windows.Threading.DispatcherTimer _pollTimer;
     private LatencyBenchmarkStats _lastCompletedBenchmark;
+    private SchedulingLatencySnapshot? _lastCompletedSchedulingSnapshot;
 
     public MonitorViewModel(LatencyBenchmark.LatencyBenchmark benchmark,
         DpcLatencyMonitor dpcMonitor,
@@ -254,9 +259,12 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _benchmark.Stop();
         IsBenchmarkRunning = false;
         // The stats are read after Stop so the final summary covers every sample taken, and this
-        // snapshot stays on screen once polling skips the stopped benchmark.
+        // snapshot stays on screen once polling skips the stopped benchmark. The run before it is
+        // the "before" of the comparison line.
+        var previousBenchmark = _lastCompletedBenchmark;
         _lastCompletedBenchmark = _benchmark.GetStats();
-        BenchmarkSummary = SummarizeBenchmark(_lastCompletedBenchmark);
+        BenchmarkSummary = SummarizeBenchmark(_lastCompletedBenchmark)
+            + ImpactLine(MonitorImpactFactory.FromLatencyBenchmark(previousBenchmark, _lastCompletedBenchmark));
         _log.Line($"monitor: latency benchmark stopped ({_lastCompletedBenchmark.SampleCount} samples, mean overshoot {_lastCompletedBenchmark.MeanOvershootUs:F1} µs)");
         _telemetry.Track("monitor_benchmark_stopped", new { _lastCompletedBenchmark.SampleCount });
     }
@@ -290,7 +298,10 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _dpcMonitor.Stop();
         IsMonitorRunning = false;
         // The final snapshot is taken after Stop, so the last summary covers the whole run.
-        SchedulingProxySummary = SummarizeBenchmark(_dpcMonitor.GetSnapshot().SchedulingProxy);
+        var previousSnapshot = _lastCompletedSchedulingSnapshot;
+        _lastCompletedSchedulingSnapshot = _dpcMonitor.GetSnapshot();
+        SchedulingProxySummary = SummarizeBenchmark(_lastCompletedSchedulingSnapshot.SchedulingProxy)
+            + ImpactLine(MonitorImpactFactory.FromSchedulingLatency(previousSnapshot, _lastCompletedSchedulingSnapshot));
         _log.Line("monitor: scheduling-latency monitor stopped");
         _telemetry.Track("monitor_dpc_monitor_stopped");
     }
@@ -340,6 +351,10 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
             $"~{stats.InterruptHz:F0} Hz interrupt rate, {stats.SampleCount} samples";
     }
 
+    /// <summary>The comparison with the previous completed run on a line of its own; empty without one.</summary>
+    private static string ImpactLine(DravoLix.Core.TweakEngine.TweakImpact? impact)
+        => impact?.Summary is { } summary ? Environment.NewLine + summary : string.Empty;
+
     private static string FrameTimeReadingText(FrameTimeReading reading)
         => reading.IsAvailable
             ? $"{reading.FpsValue:F0} FPS ({reading.FrameTimeMs:F2} ms)"
@@ -352,5 +367,36 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
         _pollTimer.Stop();
         _benchmark.Dispose();
         _dpcMonitor.Dispose();
+    }
+}
+
+/// <summary>
+/// Immutable snapshot of a completed measurement for the history panel.
+/// Carries the display deltas so the view stays binding-only.
+/// </summary>
+public sealed record MonitorHistoryEntryViewModel(
+    DateTimeOffset CapturedAtUtc,
+    double AverageFps,
+    double OnePercentLowFps,
+    string? DeltaText)
+{
+    /// <summary>
+    /// Builds a history row. Previous is the run just before this one, or null for the first
+    /// run, which leaves DeltaText null.
+    /// </summary>
+    public static MonitorHistoryEntryViewModel From(MonitorMeasurementRecord record, MonitorMeasurementRecord? previous)
+    {
+        string? delta = null;
+        if (previous is not null)
+        {
+            // Only the 1% low is compared. For example, 120.0 now against 112.0 before gives
+            // 8, shown as "+8 FPS 1% low vs previous run".
+            var low = record.OnePercentLowFps - previous.OnePercentLowFps;
+            // Zero also gets "+"; a negative value carries its own minus sign from formatting.
+            var sign = low >= 0 ? "+" : string.Empty;
+            delta = $"{sign}{low:F0} FPS 1% low vs previous run";
+        }
+
+        return new MonitorHistoryEntryViewModel(record.CapturedAtUtc, record.AverageFps, record.OnePercentLowFps, delta);
     }
 }
