@@ -1,0 +1,192 @@
+using System.Windows;
+using System.Windows.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using DravoLix.Core.Jobs;
+using DravoLix.Core.Licensing.Impl;
+using DravoLix.Core.Licensing.Trial;
+using DravoLix.Core.Licensing.Trial.Summary;
+using DravoLix.Core.Platform;
+using DravoLix.Core.Platform.Impl;
+using DravoLix.Core.Sessions;
+using DravoLix.Core.Updates;
+using DravoLix.Core.Upkeep;
+using DravoLix.Shell.Composition;
+using DravoLix.Shell.Services;
+using DravoLix.Shell.ViewModels;
+using DravoLix.Shell.Views;
+
+namespace DravoLix.Shell;
+
+/// <summary>
+/// The desktop program: builds the container, shows <see cref="MainWindow"/> over
+/// <see cref="MainViewModel"/>, starts the parts that run by themselves and routes the command line.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>The tray relaunch after an update: start without showing the window.</summary>
+    public const string BackgroundArgument = "--background";
+
+    private readonly string[] _args;
+    private ServiceProvider? _services;
+
+    public App(string[] args)
+    {
+        _args = args;
+    }
+
+    /// <summary>The app's container, for the dialogs that open from anywhere.</summary>
+    public static IServiceProvider? Services { get; private set; }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        _services = new ServiceCollection().AddDravoLixShell().BuildServiceProvider();
+        Services = _services;
+        var log = _services.GetRequiredService<ILog>();
+        ArmCrashFilter(log);
+
+        // The licence and the trial are read before any page asks for CurrentStatus.
+        var license = _services.GetRequiredService<LicenseService>();
+        license.Initialize();
+        var trial = _services.GetRequiredService<TrialService>();
+        trial.Initialize();
+
+        var main = _services.GetRequiredService<MainViewModel>();
+        var window = new MainWindow(main);
+        MainWindow = window;
+        var presence = _services.GetRequiredService<MainWindowPresence>();
+        window.IsVisibleChanged += (_, _) => presence.IsVisible = window.IsVisible;
+        if (!_args.Contains(BackgroundArgument, StringComparer.Ordinal))
+        {
+            window.Show();
+        }
+
+        _ = StartAsync(license, trial, main, log);
+        RouteCommandLine(main, log);
+    }
+
+    /// <summary>Starts everything that runs by itself, each through the call its own code offers.</summary>
+    private async Task StartAsync(LicenseService license, TrialService trial, MainViewModel main, ILog log)
+    {
+        var services = _services!;
+        try
+        {
+            // The local engine reads its history and recovers a transaction a crash left open.
+            await services.GetRequiredService<DravoLix.Core.TweakEngine.TweakEngine>().InitializeAsync().ConfigureAwait(true);
+
+            trial.StartTicking();
+            _ = trial.CheckAsync();
+            await license.RevalidateAtStartupAsync().ConfigureAwait(true);
+
+            services.GetRequiredService<IStartupRegistration>().Apply();
+            services.GetRequiredService<WatchdogPolicySync>().SyncInBackground();
+
+            // Resolving the tracker also creates both auto-mode controllers and joins them to it.
+            services.GetRequiredService<GameSessionTracker>().Start();
+            services.GetRequiredService<UpkeepCoordinator>().Start();
+            StartCardPresenters(services, main, log);
+
+            var autoUpdate = services.GetRequiredService<AutoUpdateCoordinator>();
+            autoUpdate.ReadyToInstall += version => Dispatcher.InvokeAsync(() => main.ShowUpdateReady(version));
+            autoUpdate.ShutdownRequested += _ => Dispatcher.InvokeAsync(Shutdown);
+            var checkedAtStart = await main.CheckForUpdatesAsync().ConfigureAwait(true);
+            autoUpdate.Start(checkedAtStart);
+        }
+        catch (Exception ex)
+        {
+            log.Line($"[app] start failed: {ex}");
+        }
+    }
+
+    private void StartCardPresenters(IServiceProvider services, MainViewModel main, ILog log)
+    {
+        new TrialCardPresenter(
+            services.GetRequiredService<ITrialService>(),
+            services.GetRequiredService<ISettingsStore>(),
+            services.GetRequiredService<DravoLix.Core.Licensing.ILicenseService>(),
+            services.GetRequiredService<ITelemetryService>(),
+            log,
+            Dispatcher,
+            services.GetRequiredService<Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(),
+            ShowMainWindow).Start();
+        new UpkeepCardPresenter(
+            services.GetRequiredService<IUpkeepService>(),
+            services.GetRequiredService<ISettingsStore>(),
+            services.GetRequiredService<DravoLix.Core.Licensing.ILicenseService>(),
+            services.GetRequiredService<ITelemetryService>(),
+            log,
+            Dispatcher,
+            () =>
+            {
+                ShowMainWindow();
+                main.NavigateCommand.Execute("news");
+            }).Start();
+    }
+
+    private void ShowMainWindow()
+    {
+        MainWindow?.Show();
+        MainWindow?.Activate();
+    }
+
+    /// <summary>
+    /// A <c>dravolix://job/…</c> link opens the job; <c>--elevated-restart</c> resumes the job that
+    /// asked for administrator rights; <c>--after-update=</c> (or a relaunch request the update
+    /// left behind) reports an update that didn't take.
+    /// </summary>
+    private void RouteCommandLine(MainViewModel main, ILog log)
+    {
+        var services = _services!;
+        var link = _args.FirstOrDefault(a => a.StartsWith("dravolix:", StringComparison.OrdinalIgnoreCase));
+        if (link is not null)
+        {
+            main.HandleActivation(link);
+        }
+
+        if (_args.Contains(ProcessElevationRelauncher.ElevatedRestartArgument, StringComparer.Ordinal)
+            && services.GetRequiredService<JobViewModel>().TryTakeElevatedResume(out var request, out var values))
+        {
+            _ = ResumeJobAsync(main, request, values, log);
+        }
+
+        var paths = services.GetRequiredService<IAppPaths>();
+        var target = UpdateRelauncher.FindAfterUpdateTarget(_args)
+            ?? new FileUpdateRelaunchStore(paths.MachineDataDirectory, log).TryTake()?.TargetVersion;
+        var current = services.GetRequiredService<IUpdateService>().CurrentVersion;
+        if (target is not null && !string.Equals(target, current, StringComparison.Ordinal))
+        {
+            main.ShowUpdateDidNotApply(target);
+        }
+    }
+
+    private static async Task ResumeJobAsync(MainViewModel main, JobRequest request, Dictionary<string, string> values, ILog log)
+    {
+        try
+        {
+            await main.ResumeJobAsync(request, values).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            log.Line($"[jobs] resume after the elevated restart failed: {ex}");
+        }
+    }
+
+    /// <summary>Records an exception nothing else caught; the trial's timer needs this armed first.</summary>
+    private void ArmCrashFilter(ILog log)
+    {
+        DispatcherUnhandledException += (_, e) => log.Line($"[app] unhandled: {e.Exception}");
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => log.Line($"[app] unhandled: {e.ExceptionObject}");
+        TaskScheduler.UnobservedTaskException += (_, e) =>
+        {
+            log.Line($"[app] unobserved: {e.Exception}");
+            e.SetObserved();
+        };
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _services?.GetService<AutoUpdateCoordinator>()?.Dispose();
+        _services?.Dispose();
+        base.OnExit(e);
+    }
+}
