@@ -85,6 +85,9 @@ public sealed class BrokerServer : BackgroundService
             if (clientImage is null || !BrokerClientAuthorization.IsAuthorized(clientImage, _expectedClientImagePath))
             {
                 TryLog("[broker] refused a client: " + (clientImage ?? "unknown image"));
+                // The request is read (never parsed) before the refusal, so closing leaves no unread
+                // bytes behind that would reset the connection before the client reads why.
+                await BrokerLineProtocol.ReadLineAsync(pipe, ct).ConfigureAwait(false);
                 await WriteAsync(pipe, new BrokerReply { Ok = false, Error = "not_authorized" }, ct).ConfigureAwait(false);
                 return;
             }
