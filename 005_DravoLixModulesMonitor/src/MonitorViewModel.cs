@@ -37,7 +37,7 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
     private readonly ILicenseService _license;
     private readonly IMonitorMeasurementHistoryStore _historyStore;
     private readonly System.Windows.Threading.DispatcherTimer _pollTimer;
-    private LatencyBenchmarkStats _lastCompletedBenchmark;
+    private LatencyBenchmarkStats? _lastCompletedBenchmark;
     private SchedulingLatencySnapshot? _lastCompletedSchedulingSnapshot;
 
     public MonitorViewModel(LatencyBenchmark.LatencyBenchmark benchmark,
