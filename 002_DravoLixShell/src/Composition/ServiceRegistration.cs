@@ -160,8 +160,8 @@ public static class ServiceRegistration
                 sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(),
                 // Thaw/buy CTAs deep-link to the License dialog — one dialog owns the start/checkout/claim handoff.
                 surface => LicenseWindow.ShowDialogFor(sp.GetRequiredService<ILicenseService>(), telemetry, surface, () => { }),
-                activeSessionDetector: () => false,
-                telemetry: new System.Action<string, object?>((name, args) => telemetry.Track(name, args)));
+                userIsBusy: () => false,
+                track: new System.Action<string, object?>((name, args) => telemetry.Track(name, args)));
         });
         services.AddSingleton<ITrialService>(sp => sp.GetRequiredService<TrialService>());
         // One lock policy instance gates both the stretch and the timer auto-mode controllers.
@@ -198,7 +198,7 @@ public static class ServiceRegistration
                 new GameLibraryLocator(),
                 sp.GetRequiredService<ILog>(),
                 null,
-                ownerExe: processPath != null ? System.IO.Path.GetFileName(processPath) : null,
+                ownExeName: processPath != null ? System.IO.Path.GetFileName(processPath) : null,
                 sp.GetRequiredService<IGameIgnoreList>());
         });
         // IGameIgnoreList, which GameDiscovery and GameCatalog take, is registered on the next
@@ -210,7 +210,7 @@ public static class ServiceRegistration
             sp.GetRequiredService<Core.Sessions.IGameSessionHistoryStore>(),
             sp.GetRequiredService<IGameProfileStore>(),
             log: sp.GetRequiredService<ILog>(),
-            ignore: sp.GetRequiredService<IGameIgnoreList>()));
+            ignored: sp.GetRequiredService<IGameIgnoreList>()));
         services.AddSingleton<IGameDetectionService>(sp => new ProcessGameDetectionService(
             log: sp.GetRequiredService<ILog>(),
             discovery: sp.GetRequiredService<IGameDiscovery>()));
@@ -397,8 +397,8 @@ public static class ServiceRegistration
                 sp.GetRequiredService<ITelemetryService>(),
                 sp.GetRequiredService<ILog>(),
                 sp.GetRequiredService<IFrameCaptureRequester>(),
-                activityWindowSource: sp.GetRequiredService<IWatchdogActivitySource>(),
-                catalog: sp.GetRequiredService<IGameCatalog>());
+                watchdog: sp.GetRequiredService<IWatchdogActivitySource>(),
+                gameCatalog: sp.GetRequiredService<IGameCatalog>());
             // These handlers attach only when the tracker is first resolved, and resolving it here
             // also creates both auto-mode controllers. Profiles applied before that moment are
             // never recorded as timer or stretch applications.
@@ -546,7 +546,7 @@ public static class ServiceRegistration
             sp.GetRequiredService<IUpkeepService>(),
             sp.GetRequiredService<ILicenseService>(),
             sp.GetRequiredService<ITelemetryService>(),
-            trial: sp.GetRequiredService<TrialCardViewModel>()));
+            trialCard: sp.GetRequiredService<TrialCardViewModel>()));
     }
 
     private static void AddViewModels(IServiceCollection services)

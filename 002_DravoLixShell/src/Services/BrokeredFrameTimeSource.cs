@@ -55,8 +55,8 @@ public sealed class BrokeredFrameTimeSource : IContaminationAwareMetricSource
     }
 
     public EfficacyMetricDescriptor Descriptor { get; } =
-        new(id: "frame-time-p99-ms", title: "Frame time (99th percentile)", unit: "ms",
-            lowerIsBetter: true);
+        new(Id: "frame-time-p99-ms", MetricName: "Frame time (99th percentile)", Unit: "ms",
+            LowerIsBetter: true);
 
     /// <summary>
     /// Needs both the service and a running process with that name, so the source reports

@@ -142,8 +142,8 @@ public sealed class TrialCardPresenter
         var lines = summary.Lines.Select(text => new SessionCardLine(KindFor(text), text, null)).ToList();
         var content = new SessionCardContent(
             summary.Title, summary.Footer, lines,
-            ShowGet: true, ExpiringEmphasis: false, ShowDetails: false,
-            GetLabel: "See plans", DismissLabel: "Continue with Free");
+            OffersPro: true, IsNothingChanged: summary.IsEmpty,
+            ProLabel: "See plans");
 
         // Only one summary card stays open; a newer one supersedes whatever is showing.
         _current?.Supersede();

@@ -132,7 +132,9 @@ public sealed class UpkeepCardPresenter
             new[]
             {
                 new SessionCardLine(SessionCardLineKind.Info, item.Summary, null),
-            });
+            },
+            OffersPro: false,
+            IsNothingChanged: false);
     }
 
     internal static SessionCardContent ToCard(UpkeepReport report)
@@ -142,8 +144,8 @@ public sealed class UpkeepCardPresenter
             report.Title,
             report.Headline,
             report.Lines.Select(l => new SessionCardLine(LineKind(l.Kind), l.Text, l.Detail)).ToList(),
-            offersPro: report.OffersPro,
-            quiet: report.IsQuiet);
+            OffersPro: report.OffersPro,
+            IsNothingChanged: report.IsQuiet);
     }
 
     /// <summary>
