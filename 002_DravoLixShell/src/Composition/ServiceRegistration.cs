@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using DravoLix.Core.Advisor;
 using DravoLix.Core.Advisor.Scoring;
@@ -568,5 +569,56 @@ public static class ServiceRegistration
         services.AddSingleton<CheckupViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddTransient<FeedbackViewModel>();   // a fresh instance each time it is opened
+    }
+
+    /// <summary>
+    /// Starts the shell services that run by themselves once the main window exists; the program's
+    /// start calls this once, on the UI thread. <paramref name="showMainWindow"/> brings the main
+    /// window up; the cards use it to open their page.
+    /// </summary>
+    public static void StartShellServices(this IServiceProvider sp, Dispatcher dispatcher, Action showMainWindow)
+    {
+        var settings = sp.GetRequiredService<ISettingsStore>();
+        var license = sp.GetRequiredService<ILicenseService>();
+        var telemetry = sp.GetRequiredService<ITelemetryService>();
+        var log = sp.GetRequiredService<ILog>();
+        var main = sp.GetRequiredService<MainViewModel>();
+        var tracker = sp.GetRequiredService<GameSessionTracker>();
+        Action open(string page) => () =>
+        {
+            showMainWindow();
+            main.NavigateCommand.Execute(page);
+        };
+
+        sp.GetRequiredService<IStartupRegistration>().Sync();
+        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), telemetry, log);
+        new TrialCardPresenter(sp.GetRequiredService<ITrialService>(), settings, license, telemetry, log, dispatcher,
+            sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(), showMainWindow).Start();
+        var upkeepCards = new UpkeepCardPresenter(sp.GetRequiredService<IUpkeepService>(), settings, license, telemetry, log,
+            dispatcher, open("news"));
+        upkeepCards.Start();
+        new SessionCardPresenter(tracker, sp.GetRequiredService<CheckupCoordinator>(), license, telemetry, log, dispatcher,
+            showMainWindow, open("checkup")).Start();
+        // The monthly upkeep card is offered at each game exit; it shows once per month.
+        tracker.SessionEnded += _ => upkeepCards.TryShowMonthly("game_exit");
+    }
+
+    /// <summary>Probes the service, waiting while Windows is still starting it, and reports what it found.</summary>
+    private static async Task ConnectBrokerAsync(IBrokerClient broker, ITelemetryService telemetry, ILog log)
+    {
+        try
+        {
+            var (status, waited) = await BrokerStartupWait.ConnectAsync(
+                () => broker.ConnectAsync(), BrokerStartupWait.IsServiceStartPending, delay => Task.Delay(delay),
+                BrokerStartupWait.Budget, BrokerStartupWait.Interval).ConfigureAwait(false);
+            telemetry.Track("broker_status", new
+            {
+                status = BrokerStatusTelemetryNames.ForStatus(status), waitedSeconds = (int)waited.TotalSeconds,
+            });
+        }
+        catch (Exception ex)
+        {
+            log.Line("[broker] startup probe failed: " + ex.Message);
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using DravoLix.Core.Broker;
 
 namespace DravoLix.Shell.Services;
@@ -48,4 +50,76 @@ public static class BrokerStartupWait
 
         return (status, waited);
     }
+
+    /// <summary>
+    /// The installed service is still starting: start-pending, or set to start automatically
+    /// and not started yet since boot (stopped with <see cref="ServiceNeverStarted"/>, as a
+    /// delayed automatic start reports until its turn). False when it can't be read.
+    /// </summary>
+    public static bool IsServiceStartPending()
+    {
+        try
+        {
+            using var service = new ServiceController(BrokerClient.ServiceName);
+            return service.Status == ServiceControllerStatus.StartPending
+                || (service.Status == ServiceControllerStatus.Stopped
+                    && service.StartType == ServiceStartMode.Automatic
+                    && ExitCode(BrokerClient.ServiceName) == ServiceNeverStarted);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    // The service's last Win32 exit code, read with query-status rights only.
+    private static int ExitCode(string serviceName)
+    {
+        IntPtr manager = OpenSCManager(null, null, ScManagerConnect);
+        if (manager == IntPtr.Zero) return 0;
+        try
+        {
+            IntPtr service = OpenService(manager, serviceName, ServiceQueryStatus);
+            if (service == IntPtr.Zero) return 0;
+            try
+            {
+                return QueryServiceStatus(service, out var status) ? status.Win32ExitCode : 0;
+            }
+            finally
+            {
+                CloseServiceHandle(service);
+            }
+        }
+        finally
+        {
+            CloseServiceHandle(manager);
+        }
+    }
+
+    private const int ScManagerConnect = 0x0001;
+    private const int ServiceQueryStatus = 0x0004;
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct ServiceStatus
+    {
+        public int ServiceType;
+        public int CurrentState;
+        public int ControlsAccepted;
+        public int Win32ExitCode;
+        public int ServiceSpecificExitCode;
+        public int CheckPoint;
+        public int WaitHint;
+    }
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr OpenSCManager(string? machineName, string? databaseName, int access);
+
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern IntPtr OpenService(IntPtr manager, string serviceName, int access);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool QueryServiceStatus(IntPtr service, out ServiceStatus status);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool CloseServiceHandle(IntPtr handle);
 }
