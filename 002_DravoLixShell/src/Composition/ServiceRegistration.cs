@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using DravoLix.Core.Advisor;
 using DravoLix.Core.Advisor.Scoring;
@@ -160,8 +161,8 @@ public static class ServiceRegistration
                 sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(),
                 // Thaw/buy CTAs deep-link to the License dialog — one dialog owns the start/checkout/claim handoff.
                 surface => LicenseWindow.ShowDialogFor(sp.GetRequiredService<ILicenseService>(), telemetry, surface, () => { }),
-                activeSessionDetector: () => false,
-                telemetry: new System.Action<string, object?>((name, args) => telemetry.Track(name, args)));
+                userIsBusy: () => false,
+                track: new System.Action<string, object?>((name, args) => telemetry.Track(name, args)));
         });
         services.AddSingleton<ITrialService>(sp => sp.GetRequiredService<TrialService>());
         // One lock policy instance gates both the stretch and the timer auto-mode controllers.
@@ -198,7 +199,7 @@ public static class ServiceRegistration
                 new GameLibraryLocator(),
                 sp.GetRequiredService<ILog>(),
                 null,
-                ownerExe: processPath != null ? System.IO.Path.GetFileName(processPath) : null,
+                ownExeName: processPath != null ? System.IO.Path.GetFileName(processPath) : null,
                 sp.GetRequiredService<IGameIgnoreList>());
         });
         // IGameIgnoreList, which GameDiscovery and GameCatalog take, is registered on the next
@@ -210,7 +211,7 @@ public static class ServiceRegistration
             sp.GetRequiredService<Core.Sessions.IGameSessionHistoryStore>(),
             sp.GetRequiredService<IGameProfileStore>(),
             log: sp.GetRequiredService<ILog>(),
-            ignore: sp.GetRequiredService<IGameIgnoreList>()));
+            ignored: sp.GetRequiredService<IGameIgnoreList>()));
         services.AddSingleton<IGameDetectionService>(sp => new ProcessGameDetectionService(
             log: sp.GetRequiredService<ILog>(),
             discovery: sp.GetRequiredService<IGameDiscovery>()));
@@ -397,8 +398,8 @@ public static class ServiceRegistration
                 sp.GetRequiredService<ITelemetryService>(),
                 sp.GetRequiredService<ILog>(),
                 sp.GetRequiredService<IFrameCaptureRequester>(),
-                activityWindowSource: sp.GetRequiredService<IWatchdogActivitySource>(),
-                catalog: sp.GetRequiredService<IGameCatalog>());
+                watchdog: sp.GetRequiredService<IWatchdogActivitySource>(),
+                gameCatalog: sp.GetRequiredService<IGameCatalog>());
             // These handlers attach only when the tracker is first resolved, and resolving it here
             // also creates both auto-mode controllers. Profiles applied before that moment are
             // never recorded as timer or stretch applications.
@@ -546,7 +547,7 @@ public static class ServiceRegistration
             sp.GetRequiredService<IUpkeepService>(),
             sp.GetRequiredService<ILicenseService>(),
             sp.GetRequiredService<ITelemetryService>(),
-            trial: sp.GetRequiredService<TrialCardViewModel>()));
+            trialCard: sp.GetRequiredService<TrialCardViewModel>()));
     }
 
     private static void AddViewModels(IServiceCollection services)
@@ -568,5 +569,56 @@ public static class ServiceRegistration
         services.AddSingleton<CheckupViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddTransient<FeedbackViewModel>();   // a fresh instance each time it is opened
+    }
+
+    /// <summary>
+    /// Starts the shell services that run by themselves once the main window exists; the program's
+    /// start calls this once, on the UI thread. <paramref name="showMainWindow"/> brings the main
+    /// window up; the cards use it to open their page.
+    /// </summary>
+    public static void StartShellServices(this IServiceProvider sp, Dispatcher dispatcher, Action showMainWindow)
+    {
+        var settings = sp.GetRequiredService<ISettingsStore>();
+        var license = sp.GetRequiredService<ILicenseService>();
+        var telemetry = sp.GetRequiredService<ITelemetryService>();
+        var log = sp.GetRequiredService<ILog>();
+        var main = sp.GetRequiredService<MainViewModel>();
+        var tracker = sp.GetRequiredService<GameSessionTracker>();
+        Action open(string page) => () =>
+        {
+            showMainWindow();
+            main.NavigateCommand.Execute(page);
+        };
+
+        sp.GetRequiredService<IStartupRegistration>().Sync();
+        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), telemetry, log);
+        new TrialCardPresenter(sp.GetRequiredService<ITrialService>(), settings, license, telemetry, log, dispatcher,
+            sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(), showMainWindow).Start();
+        var upkeepCards = new UpkeepCardPresenter(sp.GetRequiredService<IUpkeepService>(), settings, license, telemetry, log,
+            dispatcher, open("news"));
+        upkeepCards.Start();
+        new SessionCardPresenter(tracker, sp.GetRequiredService<CheckupCoordinator>(), license, telemetry, log, dispatcher,
+            showMainWindow, open("checkup")).Start();
+        // The monthly upkeep card is offered at each game exit; it shows once per month.
+        tracker.SessionEnded += _ => upkeepCards.TryShowMonthly("game_exit");
+    }
+
+    /// <summary>Probes the service, waiting while Windows is still starting it, and reports what it found.</summary>
+    private static async Task ConnectBrokerAsync(IBrokerClient broker, ITelemetryService telemetry, ILog log)
+    {
+        try
+        {
+            var (status, waited) = await BrokerStartupWait.ConnectAsync(
+                () => broker.ConnectAsync(), BrokerStartupWait.IsServiceStartPending, delay => Task.Delay(delay),
+                BrokerStartupWait.Budget, BrokerStartupWait.Interval).ConfigureAwait(false);
+            telemetry.Track("broker_status", new
+            {
+                status = BrokerStatusTelemetryNames.ForStatus(status), waitedSeconds = (int)waited.TotalSeconds,
+            });
+        }
+        catch (Exception ex)
+        {
+            log.Line("[broker] startup probe failed: " + ex.Message);
+        }
     }
 }
