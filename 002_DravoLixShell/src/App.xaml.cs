@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using DravoLix.Core.Jobs;
 using DravoLix.Core.Licensing.Impl;
 using DravoLix.Core.Licensing.Trial;
-using DravoLix.Core.Licensing.Trial.Summary;
 using DravoLix.Core.Platform;
 using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.Sessions;
@@ -78,13 +77,13 @@ public partial class App : Application
             _ = trial.CheckAsync();
             await license.RevalidateAtStartupAsync().ConfigureAwait(true);
 
-            services.GetRequiredService<IStartupRegistration>().Apply();
             services.GetRequiredService<WatchdogPolicySync>().SyncInBackground();
 
             // Resolving the tracker also creates both auto-mode controllers and joins them to it.
             services.GetRequiredService<GameSessionTracker>().Start();
             services.GetRequiredService<UpkeepCoordinator>().Start();
-            StartCardPresenters(services, main, log);
+            // The startup entry, the broker probe and the trial, upkeep and session cards.
+            services.StartShellServices(Dispatcher, ShowMainWindow);
 
             var autoUpdate = services.GetRequiredService<AutoUpdateCoordinator>();
             autoUpdate.ReadyToInstall += version => Dispatcher.InvokeAsync(() => main.ShowUpdateReady(version));
@@ -96,31 +95,6 @@ public partial class App : Application
         {
             log.Line($"[app] start failed: {ex}");
         }
-    }
-
-    private void StartCardPresenters(IServiceProvider services, MainViewModel main, ILog log)
-    {
-        new TrialCardPresenter(
-            services.GetRequiredService<ITrialService>(),
-            services.GetRequiredService<ISettingsStore>(),
-            services.GetRequiredService<DravoLix.Core.Licensing.ILicenseService>(),
-            services.GetRequiredService<ITelemetryService>(),
-            log,
-            Dispatcher,
-            services.GetRequiredService<Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(),
-            ShowMainWindow).Start();
-        new UpkeepCardPresenter(
-            services.GetRequiredService<IUpkeepService>(),
-            services.GetRequiredService<ISettingsStore>(),
-            services.GetRequiredService<DravoLix.Core.Licensing.ILicenseService>(),
-            services.GetRequiredService<ITelemetryService>(),
-            log,
-            Dispatcher,
-            () =>
-            {
-                ShowMainWindow();
-                main.NavigateCommand.Execute("news");
-            }).Start();
     }
 
     private void ShowMainWindow()

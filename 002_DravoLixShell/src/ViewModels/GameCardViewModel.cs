@@ -36,7 +36,7 @@ public sealed partial class GameCardViewModel : ObservableObject
     public static readonly IReadOnlyList<ProfileOption<(int Width, int Height)>> StretchOptions =
         new[] { new ProfileOption<(int Width, int Height)>("Don't change", null) }
             .Concat(StretchCandidates.All.Select(
-                c => new ProfileOption<(int Width, int Height)>($"{c.Width} × {c.Height}", (c.Width, c.Height))))
+                c => new ProfileOption<(int Width, int Height)>($"{c.w} × {c.h}", (c.w, c.h))))
             .ToList();
 
     /// <summary>

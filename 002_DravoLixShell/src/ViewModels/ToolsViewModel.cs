@@ -40,7 +40,7 @@ public sealed partial class ToolsViewModel : ObservableObject
         try
         {
             foreach (var tile in Modules)
-                await tile.InitializeAsync().ConfigureAwait(true);
+                await tile.InitializeAsync(CancellationToken.None).ConfigureAwait(true);
         }
         finally { IsInitializing = false; }
     }
