@@ -64,37 +64,67 @@ public partial class App : Application
         RouteCommandLine(main, log);
     }
 
-    /// <summary>Starts everything that runs by itself, each through the call its own code offers.</summary>
+    /// <summary>
+    /// Starts everything that runs by itself, each through the call its own code offers. Each part
+    /// is started on its own, so one that fails is logged and the others still start.
+    /// </summary>
     private async Task StartAsync(LicenseService license, TrialService trial, MainViewModel main, ILog log)
     {
         var services = _services!;
-        try
-        {
-            // The local engine reads its history and recovers a transaction a crash left open.
-            await services.GetRequiredService<DravoLix.Core.TweakEngine.TweakEngine>().InitializeAsync().ConfigureAwait(true);
 
+        async Task Run(string part, Func<Task> start)
+        {
+            try
+            {
+                await start().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                log.Line($"[app] starting {part} failed: {ex}");
+            }
+        }
+
+        // The local engine reads its history and recovers a transaction a crash left open.
+        await Run("tweak engine", () => services.GetRequiredService<DravoLix.Core.TweakEngine.TweakEngine>().InitializeAsync()).ConfigureAwait(true);
+        await Run("trial", () =>
+        {
             trial.StartTicking();
             _ = trial.CheckAsync();
-            await license.RevalidateAtStartupAsync().ConfigureAwait(true);
-
+            return Task.CompletedTask;
+        }).ConfigureAwait(true);
+        var revalidation = Run("licence", () => license.RevalidateAtStartupAsync());
+        await Run("watchdog policy", () =>
+        {
             services.GetRequiredService<WatchdogPolicySync>().SyncInBackground();
-
+            return Task.CompletedTask;
+        }).ConfigureAwait(true);
+        // The startup entry, the broker probe and the trial, upkeep and session cards; the cards
+        // listen before the tracker and the upkeep coordinator start.
+        await Run("shell services", () =>
+        {
+            services.StartShellServices(Dispatcher, ShowMainWindow);
+            return Task.CompletedTask;
+        }).ConfigureAwait(true);
+        await Run("sessions", () =>
+        {
             // Resolving the tracker also creates both auto-mode controllers and joins them to it.
             services.GetRequiredService<GameSessionTracker>().Start();
+            return Task.CompletedTask;
+        }).ConfigureAwait(true);
+        await Run("upkeep", () =>
+        {
             services.GetRequiredService<UpkeepCoordinator>().Start();
-            // The startup entry, the broker probe and the trial, upkeep and session cards.
-            services.StartShellServices(Dispatcher, ShowMainWindow);
-
+            return Task.CompletedTask;
+        }).ConfigureAwait(true);
+        await Run("updates", async () =>
+        {
             var autoUpdate = services.GetRequiredService<AutoUpdateCoordinator>();
             autoUpdate.ReadyToInstall += version => Dispatcher.InvokeAsync(() => main.ShowUpdateReady(version));
             autoUpdate.ShutdownRequested += _ => Dispatcher.InvokeAsync(Shutdown);
             var checkedAtStart = await main.CheckForUpdatesAsync().ConfigureAwait(true);
             autoUpdate.Start(checkedAtStart);
-        }
-        catch (Exception ex)
-        {
-            log.Line($"[app] start failed: {ex}");
-        }
+        }).ConfigureAwait(true);
+        await revalidation.ConfigureAwait(true);
     }
 
     private void ShowMainWindow()
