@@ -6,6 +6,7 @@ using DravoLix.Core.Advisor.Scoring;
 using DravoLix.Core.Licensing;
 using DravoLix.Core.Platform;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Modules.Tune.Licensing;
 
 namespace DravoLix.Shell.ViewModels;
 
@@ -25,6 +26,7 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
     private readonly IAdvisorSystemContextProvider _system;
     private readonly ILicenseService _license;
     private readonly ITelemetryService _telemetry;
+    private readonly ITweakTierPolicy _tierPolicy;
     private bool _scanned;
 
     public DashboardViewModel(
@@ -36,7 +38,8 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
         IAdvisorExplainClient explain,
         IAdvisorSystemContextProvider system,
         ILicenseService license,
-        ITelemetryService telemetry)
+        ITelemetryService telemetry,
+        ITweakTierPolicy? tierPolicy = null)
     {
         _advisor = advisor;
         _catalog = catalog;
@@ -47,6 +50,7 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
         _system = system;
         _license = license;
         _telemetry = telemetry;
+        _tierPolicy = tierPolicy ?? new TweakTierPolicy();
     }
 
     /// <summary>The user asked for a PC Checkup from this page.</summary>
@@ -148,6 +152,13 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
     {
         if (item?.Tweak is not IApplicableTweak applicable)
         {
+            return;
+        }
+
+        // The same tier gate as the Tweaks page: a tweak the licence doesn't unlock is not applied.
+        if (!_tierPolicy.IsUnlocked(applicable, _license.CurrentStatus))
+        {
+            item.LastError = "This fix is part of Pro.";
             return;
         }
 

@@ -138,9 +138,19 @@ public sealed partial class JobViewModel : ObservableObject
     [RelayCommand]
     private async Task StartPreloadedAsync()
     {
-        if (_request is { } request && !IsActive)
+        if (_request is not { } request || IsActive)
+        {
+            return;
+        }
+
+        try
         {
             await StartAsync(request).ConfigureAwait(true);
+        }
+        catch (ArgumentException)
+        {
+            // A link can name a job that has no runner here; the page goes back to the picker.
+            Finished?.Invoke();
         }
     }
 
@@ -153,7 +163,16 @@ public sealed partial class JobViewModel : ObservableObject
         ShowJob(request);
         Steps.Clear();
         IsActive = true;
-        await RunAsync(ct => _runner.StartAsync(request, values, ct)).ConfigureAwait(true);
+        try
+        {
+            await RunAsync(ct => _runner.StartAsync(request, values, ct)).ConfigureAwait(true);
+        }
+        catch
+        {
+            // A job that could not start leaves the page free for the next one.
+            IsActive = false;
+            throw;
+        }
     }
 
     /// <summary>
