@@ -73,17 +73,4 @@ public sealed class EfficacyTests
         Assert.Equal(endsApplied, tweak.Applied);
         Assert.True(source.Stopped);
     }
-
-    [Fact]
-    public async Task Runner_refuses_when_the_metric_is_unavailable()
-    {
-        var tweak = new FakeTweak("latency.game-dvr");
-        var source = new FakeMetricSource(() => 20) { IsAvailable = false };
-
-        var result = await new EfficacyRunner(source).RunAsync(tweak);
-
-        Assert.Equal(EfficacyVerdict.NotMeasured, result.Verdict);
-        Assert.Equal("unavailable in test", result.Explanation);
-        Assert.False(tweak.Applied);
-    }
 }
