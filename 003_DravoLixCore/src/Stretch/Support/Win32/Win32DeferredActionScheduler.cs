@@ -10,6 +10,6 @@ public sealed class Win32DeferredActionScheduler : IDeferredActionScheduler
     public IDisposable Schedule(TimeSpan delay, Action action)
     {
         // The timer is kept alive by the handle the caller holds, and runs the action once.
-        return new Timer(_ => action(), null, delay, Timeout.InfiniteTimeSpan);
+        return new System.Threading.Timer(_ => action(), null, delay, Timeout.InfiniteTimeSpan);
     }
 }
