@@ -99,16 +99,16 @@ public static class ChangeImpactAnalyzer
             .ToList();
 
         var report = EfficacyPolicy.Evaluate(
-            evidenceClass: "upkeep.impact",
+            tweakId: "upkeep.impact",
             metric: LowsMetric,
             design: EfficacyDesign.Sequential,
-            main: EfficacySampleSet.From(beforeLows),
-            holdout: EfficacySampleSet.From(afterLows),
-            globalControl: null,
-            golden: RunContamination.Clean,
+            before: EfficacySampleSet.From(beforeLows),
+            after: EfficacySampleSet.From(afterLows),
+            pairedDifferences: null,
+            contamination: RunContamination.Clean,
             options: Options,
-            baseline: null,
-            observedUtc: boundary.DetectedUtc);
+            explanationOverride: null,
+            completedAtUtc: boundary.DetectedUtc);
 
         // Any other efficacy verdict is shown as NotEnoughData.
         var verdict = report.Verdict switch
@@ -223,10 +223,10 @@ public static class ChangeImpactAnalyzer
         text.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     private static readonly EfficacyMetricDescriptor LowsMetric = new(
-        MetricId: "one_percent_low_fps",
-        DisplayName: "1% low fps",
+        Id: "one_percent_low_fps",
+        MetricName: "1% low fps",
         Unit: "fps",
-        HigherIsBetter: false);
+        LowerIsBetter: false);
 
     /// <summary>
     /// Ties the engine's per-side minimum to the same floor that Judge checks.
