@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.WindowsServices;
+using DravoLix.Core.Broker;
 using DravoLix.Core.Platform;
 using DravoLix.Core.Platform.Impl;
 
@@ -37,7 +38,7 @@ internal static class ServiceHost
             if (folderSecure)
             {
                 // The journal is non-null here because this branch requires asService.
-                journal!.Begin(AppVersion.Resolve(), isUpdateRestart: false, now: DateTimeOffset.UtcNow);
+                journal!.Begin(AppVersion.Resolve(), background: false, nowUtc: DateTimeOffset.UtcNow);
                 journal.MarkEnded("unsafe_startup", DateTimeOffset.UtcNow, refusal);
             }
             return 1;
@@ -45,13 +46,13 @@ internal static class ServiceHost
 
         // Record the attempt before ANYTHING can throw, so even a host-construction or first-use
         // crash leaves evidence for the installer and the uninstaller.
-        journal?.Begin(AppVersion.Resolve(), isUpdateRestart: false, now: DateTimeOffset.UtcNow);
+        journal?.Begin(AppVersion.Resolve(), background: false, nowUtc: DateTimeOffset.UtcNow);
         if (journal is not null)
         {
             // This records crashes on any thread, including those after the host has started,
             // which the catch below cannot see.
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
-                journal.MarkCrash(e.ExceptionObject, DateTimeOffset.UtcNow, "crash", stackFingerprint: null);
+                journal.MarkCrash(e.ExceptionObject, DateTimeOffset.UtcNow, "crash");
         }
         try
         {
