@@ -8,6 +8,7 @@ using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.Stretch;
 using DravoLix.Core.Stretch.Support;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Core.Updates;
 using DravoLix.Core.Watchdog;
 using DravoLix.Shell.Composition;
 
@@ -45,7 +46,7 @@ internal static class ServiceRegistrationService
         services.AddSingleton<ITweakEngine>(sp => sp.GetRequiredService<TweakEngine>());
         // Registered before the pipe server, so history is loaded and a batch a crash left half
         // applied is rolled back before the first request is served.
-        services.AddHostedService<EngineStartup>();
+        services.AddHostedService<ServiceStartup>();
 
         // The service watches only the tweaks that need elevation; the program's own pass covers the rest.
         services.AddSingleton<IWatchdogReportStore>(sp => new FileWatchdogReportStore(sp.GetRequiredService<IAppPaths>()));
@@ -66,6 +67,26 @@ internal static class ServiceRegistrationService
             watchFilter: t => t.NeedsElevation()));
         services.AddSingleton<ServiceWatchdogOps>();
 
+        // Updates are staged and installed from the service's own staging folder; after an install the
+        // new service relaunches the program in the session that asked for it.
+        services.AddSingleton<IUpdateRelaunchStore>(sp => new FileUpdateRelaunchStore(
+            StagingDirectory(sp.GetRequiredService<IAppPaths>()), sp.GetRequiredService<ILog>()));
+        services.AddSingleton(sp =>
+        {
+            var log = sp.GetRequiredService<ILog>();
+            var relaunch = sp.GetRequiredService<IUpdateRelaunchStore>();
+            return new UpdateStager(
+                new UpdateService(log: log),
+                new HttpUpdateDownloader(),
+                new AuthenticodeSignatureVerifier(ProgramPath),
+                new MsiInstallerLauncher(log),
+                relaunch,
+                () => UpdateRelauncher.TryRelaunch(relaunch, new Win32UserSessionLauncher(), ProgramPath, TimeProvider.System, log),
+                StagingDirectory(sp.GetRequiredService<IAppPaths>()),
+                AppVersion.Resolve(),
+                log);
+        });
+
         services.AddSingleton<IPipeClientIdentity, Win32PipeClientIdentity>();
         services.AddSingleton(sp => new BrokerRequestDispatcher(
             sp.GetRequiredService<ITweakEngine>(),
@@ -74,6 +95,7 @@ internal static class ServiceRegistrationService
             stretchOps: new ServiceStretchOps(() => CreateCustomResolutionCoordinator(sp.GetRequiredService<ILog>())),
             watchdogOps: sp.GetRequiredService<ServiceWatchdogOps>(),
             frameCaptureOps: new FrameCaptureService(sp.GetRequiredService<IAppPaths>(), sp.GetRequiredService<ILog>()),
+            updateOps: sp.GetRequiredService<UpdateStager>(),
             trialIdOps: new ServiceTrialIdOps(sp.GetRequiredService<IAppPaths>().MachineDataDirectory)));
         return services;
     }
@@ -92,10 +114,23 @@ internal static class ServiceRegistrationService
         return new CustomResolutionCoordinator(display, nvScaling, edid, nvCustom, log);
     }
 
-    /// <summary>Loads the engine's history at start, rolling back what a crash left half applied.</summary>
-    private sealed class EngineStartup(TweakEngine engine) : IHostedService
+    /// <summary>The program's executable: the service runs from the same file.</summary>
+    private static string ProgramPath => Environment.ProcessPath ?? string.Empty;
+
+    private static string StagingDirectory(IAppPaths paths) => Path.Combine(paths.MachineDataDirectory, "updates");
+
+    /// <summary>
+    /// At start: loads the engine's history, rolling back what a crash left half applied; drops
+    /// staging leftovers; and, after an update, relaunches the program for the session that installed it.
+    /// </summary>
+    private sealed class ServiceStartup(TweakEngine engine, UpdateStager stager, IUpdateRelaunchStore relaunch, ILog log) : IHostedService
     {
-        public Task StartAsync(CancellationToken cancellationToken) => engine.InitializeAsync(cancellationToken);
+        public async Task StartAsync(CancellationToken cancellationToken)
+        {
+            await engine.InitializeAsync(cancellationToken).ConfigureAwait(false);
+            stager.CleanUpInstalled();
+            UpdateRelauncher.TryRelaunch(relaunch, new Win32UserSessionLauncher(), ProgramPath, TimeProvider.System, log);
+        }
 
         public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
