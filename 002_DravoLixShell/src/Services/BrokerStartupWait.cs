@@ -1,3 +1,5 @@
+using DravoLix.Core.Broker;
+
 namespace DravoLix.Shell.Services;
 
 /// <summary>

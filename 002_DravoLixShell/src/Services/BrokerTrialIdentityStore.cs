@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using DravoLix.Core.Broker;
 using DravoLix.Core.Licensing.Trial;
 using DravoLix.Core.Platform;
 
