@@ -40,7 +40,8 @@ public sealed class BrokerClient : IBrokerClient
 
     public event Action? AvailabilityChanged;
 
-    public BrokerStatus Status { get { lock (_gate) return _status; } }
+    /// <summary>What the last probe or exchange found.</summary>
+    private BrokerStatus Status { get { lock (_gate) return _status; } }
 
     public bool IsAvailable => Status == BrokerStatus.Running;
 

@@ -7,9 +7,6 @@ namespace DravoLix.Core.Broker;
 /// </summary>
 public interface IBrokerClient : IBrokerAvailability
 {
-    /// <summary>What the last probe or exchange found.</summary>
-    BrokerStatus Status { get; }
-
     /// <summary>Probes the service with a hello and records what it found.</summary>
     Task<BrokerStatus> ConnectAsync(CancellationToken ct = default);
 
