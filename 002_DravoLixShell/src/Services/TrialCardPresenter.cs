@@ -142,8 +142,8 @@ public sealed class TrialCardPresenter
         var lines = summary.Lines.Select(text => new SessionCardLine(KindFor(text), text, null)).ToList();
         var content = new SessionCardContent(
             summary.Title, summary.Footer, lines,
-            OffersPro: true, IsNothingChanged: summary.IsEmpty,
-            ProLabel: "See plans");
+            OffersPro: true, IsNothingChanged: false,
+            ProLabel: "See plans", DismissLabel: "Continue with Free");
 
         // Only one summary card stays open; a newer one supersedes whatever is showing.
         _current?.Supersede();

@@ -21,6 +21,7 @@ namespace DravoLix.Core.Sessions;
 /// silently-closing card reads as broken — but says plainly that nothing
 /// changed and points at Auto Mode rather than Pro.
 /// </param>
+/// <param name="DismissLabel">The dismiss button's text; null keeps the window's own.</param>
 public sealed record SessionCardContent(
     string Title,
     string Subtitle,
@@ -29,7 +30,8 @@ public sealed record SessionCardContent(
     bool IsNothingChanged,
     bool OpensCheckup = false,
     string? ProLabel = null,
-    string? OpenLabel = null)
+    string? OpenLabel = null,
+    string? DismissLabel = null)
 {
     /// <summary>
     /// A measured change below this is "about the same" and is never
