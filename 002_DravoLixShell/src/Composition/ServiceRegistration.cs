@@ -591,7 +591,7 @@ public static class ServiceRegistration
         };
 
         sp.GetRequiredService<IStartupRegistration>().Sync();
-        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), telemetry, log);
+        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), sp.GetRequiredService<WatchdogPolicySync>(), telemetry, log);
         new TrialCardPresenter(sp.GetRequiredService<ITrialService>(), settings, license, telemetry, log, dispatcher,
             sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(), showMainWindow).Start();
         var upkeepCards = new UpkeepCardPresenter(sp.GetRequiredService<IUpkeepService>(), settings, license, telemetry, log,
@@ -603,8 +603,11 @@ public static class ServiceRegistration
         tracker.SessionEnded += _ => upkeepCards.TryShowMonthly("game_exit");
     }
 
-    /// <summary>Probes the service, waiting while Windows is still starting it, and reports what it found.</summary>
-    private static async Task ConnectBrokerAsync(IBrokerClient broker, ITelemetryService telemetry, ILog log)
+    /// <summary>
+    /// Probes the service, waiting while Windows is still starting it, reports what it found and
+    /// hands a reachable service the watchdog policy.
+    /// </summary>
+    private static async Task ConnectBrokerAsync(IBrokerClient broker, WatchdogPolicySync policy, ITelemetryService telemetry, ILog log)
     {
         try
         {
@@ -615,6 +618,7 @@ public static class ServiceRegistration
             {
                 status = BrokerStatusTelemetryNames.ForStatus(status), waitedSeconds = (int)waited.TotalSeconds,
             });
+            policy.SyncInBackground();
         }
         catch (Exception ex)
         {
