@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using DravoLix.Core.Jobs;
 using DravoLix.Core.Licensing.Impl;
@@ -44,11 +43,10 @@ public partial class App : Application
         var log = _services.GetRequiredService<ILog>();
         ArmCrashFilter(log);
 
-        // The licence and the trial are read before any page asks for CurrentStatus.
+        // The licence (and with it the trial) is read before any page asks for CurrentStatus.
         var license = _services.GetRequiredService<LicenseService>();
         license.Initialize();
         var trial = _services.GetRequiredService<TrialService>();
-        trial.Initialize();
 
         var main = _services.GetRequiredService<MainViewModel>();
         var window = new MainWindow(main);
@@ -93,13 +91,9 @@ public partial class App : Application
             return Task.CompletedTask;
         }).ConfigureAwait(true);
         var revalidation = Run("licence", () => license.RevalidateAtStartupAsync());
-        await Run("watchdog policy", () =>
-        {
-            services.GetRequiredService<WatchdogPolicySync>().SyncInBackground();
-            return Task.CompletedTask;
-        }).ConfigureAwait(true);
-        // The startup entry, the broker probe and the trial, upkeep and session cards; the cards
-        // listen before the tracker and the upkeep coordinator start.
+        // The startup entry, the broker probe (which hands a reachable service the watchdog policy)
+        // and the trial, upkeep and session cards; the cards listen before the tracker and the
+        // upkeep coordinator start.
         await Run("shell services", () =>
         {
             services.StartShellServices(Dispatcher, ShowMainWindow);
