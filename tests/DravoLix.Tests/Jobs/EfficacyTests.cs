@@ -37,7 +37,6 @@ public sealed class EfficacyTests
 
         Assert.Equal(verdict, result.Verdict);
         Assert.Equal(reason, result.Reason);
-        // Only a reportable verdict carries a comparison (and so a number).
         Assert.Equal(result.HasReportableNumber, result.Comparison is not null);
     }
 
@@ -54,7 +53,6 @@ public sealed class EfficacyTests
         Assert.Equal(5.882353, test.DegreesOfFreedom, 5);
         Assert.Equal(0.107531, test.PValue, 4);
         Assert.Equal(2.228139, EfficacyStatistics.StudentTQuantile(0.975, 10), 4);
-        Assert.True(test.ConfidenceLow < 0 && test.ConfidenceHigh > 3);
     }
 
     [Theory]

@@ -1,7 +1,9 @@
 using DravoLix.Core.Diagnostics;
 using DravoLix.Core.Efficacy;
 using DravoLix.Core.Jobs;
+using DravoLix.Core.Licensing;
 using DravoLix.Core.Platform;
+using DravoLix.Core.Timer;
 using DravoLix.Core.TweakEngine;
 
 namespace DravoLix.Tests.Jobs;
@@ -13,7 +15,6 @@ internal sealed class RecordingTelemetry : ITelemetryService
     public void Track(string eventName, object? properties = null) => Events.Add((eventName, properties));
 }
 
-/// <summary>A tweak whose state lives in memory.</summary>
 internal sealed class FakeTweak(string id, bool applied = false) : IApplicableTweak
 {
     public bool Applied { get; private set; } = applied;
@@ -41,7 +42,7 @@ internal sealed class FakeTweak(string id, bool applied = false) : IApplicableTw
     }
 }
 
-/// <summary>Applies through the tweaks themselves; <see cref="Commit"/> false makes every batch fail.</summary>
+// Commit false makes every batch fail.
 internal sealed class FakeEngine : ITweakEngine
 {
     private readonly Dictionary<string, IReadOnlyList<IApplicableTweak>> _applied = new();
@@ -81,7 +82,6 @@ internal sealed class FakeEngine : ITweakEngine
 
 internal sealed class FakeEventLog(Dictionary<string, EventEvidence[]> byProvider) : IEventLogSource
 {
-    // Keyed by the provider the query names, so each rule's query gets its own records.
     public IReadOnlyList<EventEvidence> Query(string log, string xpath, int maxEvents) =>
         byProvider.FirstOrDefault(kv => xpath.Contains($"@Name='{kv.Key}'")).Value ?? Array.Empty<EventEvidence>();
 }
@@ -92,7 +92,6 @@ internal sealed class FakeDpcProbe(DpcProbeVerdict verdict) : IDpcLatencyProbe
         Task.FromResult(new DpcProbeResult(verdict, 1500));
 }
 
-/// <summary>A metric whose readings come from a function of the moment (e.g. whether a tweak is applied).</summary>
 internal sealed class FakeMetricSource(Func<double> read, bool lowerIsBetter = true) : IContaminationAwareMetricSource, IInputLagMetricSource
 {
     private int _reads;
@@ -105,7 +104,6 @@ internal sealed class FakeMetricSource(Func<double> read, bool lowerIsBetter = t
 
     public Task<EfficacySample> SampleAsync(CancellationToken ct = default)
     {
-        // A little alternating spread so the readings have a variance.
         double jitter = _reads++ % 2 == 0 ? 0.2 : -0.2;
         return Task.FromResult(EfficacySample.Measured(read() + jitter, DateTimeOffset.UtcNow));
     }
@@ -121,4 +119,38 @@ internal sealed class FakeFrameTimeFactory(IContaminationAwareMetricSource sourc
 {
     public bool IsAvailable => true;
     public IContaminationAwareMetricSource Create(string processName) => source;
+}
+
+internal sealed class FakeTimerApi : ITimerResolutionApi
+{
+    public bool Set { get; private set; }
+
+    public int SetTimerResolution(uint desired100ns, bool set, out uint current100ns)
+    {
+        Set = set;
+        current100ns = set ? desired100ns : 156_250;
+        return 0;
+    }
+}
+
+internal sealed class FreeLicense : ILicenseService
+{
+    public LicenseStatus CurrentStatus => LicenseStatus.Free;
+    public string? LicenseKey => null;
+    public string? InstanceId => null;
+    public LicenseEntitlementSource? CurrentEntitlementSource => null;
+    public string? LastEntitlementDiagnostic => null;
+    public Task<(bool Ok, string Detail)> ActivateAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<ActivationAttempt> ActivateForClaimAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<(bool Ok, string Detail)> DeactivateAsync(CancellationToken ct = default) => throw new NotSupportedException();
+}
+
+internal sealed class NoLockGate : IJobTweakGate
+{
+    public bool IsLocked(string tweakId, LicenseStatus status) => false;
+}
+
+internal sealed class QuietLog : ILog
+{
+    public void Line(string message) { }
 }

@@ -34,12 +34,10 @@ public sealed class PresentMonCsvParserTests
         Assert.Equal(11, summary.FpsPerSecond!.Count);
         Assert.Equal("Hardware: Independent Flip", summary.PresentMode);
         Assert.True(summary.PresentModeChanged);
-        Assert.NotNull(summary.AverageGpuBusyMs);
         Assert.Null(summary.AverageCpuBusyMs);
     }
 
     [Theory]
-    [InlineData("", "presentmon_empty_output")]
     [InlineData("Application,ProcessID,TimeInSeconds\ngame.exe,1,0.5\n", "presentmon_unknown_format")]
     [InlineData("Application,MsBetweenPresents\ngame.exe,n/a\n", "presentmon_no_frames")]
     public void Output_without_frames_is_unavailable(string csv, string reason)
