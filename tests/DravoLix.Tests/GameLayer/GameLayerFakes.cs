@@ -20,8 +20,8 @@ internal sealed class FakeDiscovery(string? exe) : IGameDiscovery
         exe is null ? null : new DiscoveredGame(exe, exe, null, GameDiscoverySource.Fullscreen);
 }
 
-/// <summary>A clock whose timers never fire: the test polls by hand.</summary>
-internal sealed class NoTimers : TimeProvider
+/// <summary>A clock the test moves by hand, whose timers never fire: the test polls by hand.</summary>
+internal class NoTimers : TimeProvider
 {
     public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) => new Idle();
 
@@ -31,6 +31,13 @@ internal sealed class NoTimers : TimeProvider
         public void Dispose() { }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
+}
+
+internal sealed class ManualClock(DateTimeOffset start) : NoTimers
+{
+    public DateTimeOffset Now { get; set; } = start;
+
+    public override DateTimeOffset GetUtcNow() => Now;
 }
 
 internal sealed class FakeTimerApi : ITimerResolutionApi
