@@ -151,6 +151,11 @@ internal sealed class FakeDetection : IGameDetectionService
 {
     public event Action<string>? GameDetected;
     public event Action<string>? GameExited;
+    public event Action<string>? DiscoveredGameDetected { add { } remove { } }
+    public event Action<string>? DiscoveredGameExited { add { } remove { } }
+    public void SetWatchedExes(IEnumerable<string> exeNames) { }
+    public void Start() { }
+    public void Stop() { }
     public void Start(string exe) => GameDetected?.Invoke(exe);
     public void Exit(string exe) => GameExited?.Invoke(exe);
 }
