@@ -62,8 +62,8 @@ public static class EfficacyPolicy
         }
 
         var test = (paired
-            ? EfficacyStatistics.Paired(pairedDifferences!, options.ConfidenceLevel)
-            : EfficacyStatistics.Welch(before, after, options.ConfidenceLevel))!;
+            ? EfficacyStatistics.Paired(pairedDifferences!)
+            : EfficacyStatistics.Welch(before, after))!;
 
         double baseline = Math.Abs(before.Mean);
         // Relative to the baseline; a baseline of zero has no relative scale, so only the

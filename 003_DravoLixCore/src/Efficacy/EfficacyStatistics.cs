@@ -12,19 +12,15 @@ public static class EfficacyStatistics
     /// <param name="DegreesOfFreedom">Degrees of freedom of the t statistic.</param>
     /// <param name="TStatistic">MeanDifference / StandardError.</param>
     /// <param name="PValue">Two-sided p-value.</param>
-    /// <param name="ConfidenceLow">Lower end of the confidence interval of the difference.</param>
-    /// <param name="ConfidenceHigh">Upper end of the confidence interval of the difference.</param>
     public sealed record TTestResult(
         double MeanDifference,
         double StandardError,
         double DegreesOfFreedom,
         double TStatistic,
-        double PValue,
-        double ConfidenceLow,
-        double ConfidenceHigh);
+        double PValue);
 
     /// <summary>Welch's unequal-variance t-test of after − before; null with fewer than two valid readings a side.</summary>
-    public static TTestResult? Welch(EfficacySampleSet before, EfficacySampleSet after, double confidenceLevel)
+    public static TTestResult? Welch(EfficacySampleSet before, EfficacySampleSet after)
     {
         if (before.Count < 2 || after.Count < 2)
         {
@@ -39,11 +35,11 @@ public static class EfficacyStatistics
         double df = se > 0
             ? (vb + va) * (vb + va) / (vb * vb / (before.Count - 1) + va * va / (after.Count - 1))
             : Math.Min(before.Count, after.Count) - 1;
-        return Build(after.Mean - before.Mean, se, df, confidenceLevel);
+        return Build(after.Mean - before.Mean, se, df);
     }
 
     /// <summary>One-sample t-test of the paired differences against zero; null with fewer than two.</summary>
-    public static TTestResult? Paired(IReadOnlyList<double> differences, double confidenceLevel)
+    public static TTestResult? Paired(IReadOnlyList<double> differences)
     {
         var valid = differences.Where(double.IsFinite).ToArray();
         if (valid.Length < 2)
@@ -53,10 +49,10 @@ public static class EfficacyStatistics
 
         double mean = valid.Average();
         double sd = Math.Sqrt(valid.Sum(d => (d - mean) * (d - mean)) / (valid.Length - 1));
-        return Build(mean, sd / Math.Sqrt(valid.Length), valid.Length - 1, confidenceLevel);
+        return Build(mean, sd / Math.Sqrt(valid.Length), valid.Length - 1);
     }
 
-    private static TTestResult Build(double difference, double se, double df, double confidenceLevel)
+    private static TTestResult Build(double difference, double se, double df)
     {
         if (se <= 0)
         {
@@ -64,14 +60,12 @@ public static class EfficacyStatistics
             return new TTestResult(
                 difference, 0, df,
                 difference == 0 ? 0 : Math.CopySign(double.PositiveInfinity, difference),
-                difference == 0 ? 1 : 0,
-                difference, difference);
+                difference == 0 ? 1 : 0);
         }
 
         double t = difference / se;
         double p = 2 * (1 - StudentTCdf(Math.Abs(t), df));
-        double margin = StudentTQuantile(1 - (1 - confidenceLevel) / 2, df) * se;
-        return new TTestResult(difference, se, df, t, Math.Clamp(p, 0, 1), difference - margin, difference + margin);
+        return new TTestResult(difference, se, df, t, Math.Clamp(p, 0, 1));
     }
 
     /// <summary>P(T ≤ t) for Student's t with <paramref name="df"/> degrees of freedom.</summary>
@@ -80,26 +74,6 @@ public static class EfficacyStatistics
         double x = df / (df + t * t);
         double tail = 0.5 * RegularizedIncompleteBeta(df / 2, 0.5, x);
         return t >= 0 ? 1 - tail : tail;
-    }
-
-    /// <summary>The t value below which probability <paramref name="p"/> lies (0 &lt; p &lt; 1).</summary>
-    public static double StudentTQuantile(double p, double df)
-    {
-        double low = -1e4, high = 1e4;
-        for (int i = 0; i < 200; i++)
-        {
-            double mid = (low + high) / 2;
-            if (StudentTCdf(mid, df) < p)
-            {
-                low = mid;
-            }
-            else
-            {
-                high = mid;
-            }
-        }
-
-        return (low + high) / 2;
     }
 
     /// <summary>I_x(a, b), by the continued fraction (modified Lentz).</summary>

@@ -10,13 +10,12 @@ namespace DravoLix.Core.Jobs;
 public sealed class JobMeasurement
 {
     private readonly IEfficacyMetricSource _source;
-    private readonly EfficacyRunOptions _options;
+    private readonly EfficacyRunOptions _options = EfficacyRunOptions.Default;
     private EfficacySampleSet _before = EfficacySampleSet.Empty;
 
-    public JobMeasurement(IEfficacyMetricSource source, EfficacyRunOptions? options = null)
+    public JobMeasurement(IEfficacyMetricSource source)
     {
         _source = source ?? throw new ArgumentNullException(nameof(source));
-        _options = options ?? EfficacyRunOptions.Default;
     }
 
     /// <summary>Whether the metric can be measured right now.</summary>

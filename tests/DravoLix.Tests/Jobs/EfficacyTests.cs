@@ -45,14 +45,13 @@ public sealed class EfficacyTests
     {
         var test = EfficacyStatistics.Welch(
             EfficacySampleSet.From(new double[] { 1, 2, 3, 4, 5 }),
-            EfficacySampleSet.From(new double[] { 2, 4, 6, 8, 10 }),
-            confidenceLevel: 0.95)!;
+            EfficacySampleSet.From(new double[] { 2, 4, 6, 8, 10 }))!;
 
         Assert.Equal(3, test.MeanDifference, 9);
         Assert.Equal(1.897367, test.TStatistic, 5);
         Assert.Equal(5.882353, test.DegreesOfFreedom, 5);
         Assert.Equal(0.107531, test.PValue, 4);
-        Assert.Equal(2.228139, EfficacyStatistics.StudentTQuantile(0.975, 10), 4);
+        Assert.Equal(0.975, EfficacyStatistics.StudentTCdf(2.228139, 10), 5);
     }
 
     [Theory]
