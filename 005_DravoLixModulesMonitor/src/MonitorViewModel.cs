@@ -66,8 +66,9 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
 
         // The tick runs on the dispatcher thread at Background priority, twice a second (500 ms),
         // so the bound properties set in RefreshLiveReadouts are always changed from the UI
-        // thread.
-        _pollTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
+        // thread. The module is initialized on a pool thread, so the UI dispatcher is named.
+        _pollTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background,
+            Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher) { Interval = TimeSpan.FromMilliseconds(500) };
         _pollTimer.Tick += (_, _) => RefreshLiveReadouts();
         _pollTimer.Start();
     }
