@@ -105,6 +105,8 @@ public partial class App : Application
             services.GetRequiredService<GameSessionTracker>().Start();
             return Task.CompletedTask;
         }).ConfigureAwait(true);
+        // The modules restore their persisted Auto Mode choices when they initialize.
+        await Run("modules", () => services.GetRequiredService<ToolsViewModel>().EnsureInitializedAsync()).ConfigureAwait(true);
         await Run("upkeep", () =>
         {
             services.GetRequiredService<UpkeepCoordinator>().Start();
