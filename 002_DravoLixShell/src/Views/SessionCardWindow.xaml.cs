@@ -17,6 +17,7 @@ public partial class SessionCardWindow : Window
         DataContext = content;
         OpenButton.Content = content.OpenLabel ?? "Open";
         ProButton.Content = content.ProLabel ?? "Get Pro";
+        DismissButton.Content = content.DismissLabel ?? "Close";
         ProButton.Visibility = content.OffersPro ? Visibility.Visible : Visibility.Collapsed;
         // The window's own close box dismisses the card as the Close button does.
         Closing += (_, _) => Dismiss("closed");
