@@ -148,8 +148,9 @@ public partial class App : Application
         }
 
         var paths = services.GetRequiredService<IAppPaths>();
+        // The service writes the request into its staging folder, "updates" under the machine data.
         var target = UpdateRelauncher.FindAfterUpdateTarget(_args)
-            ?? new FileUpdateRelaunchStore(paths.MachineDataDirectory, log).TryTake()?.TargetVersion;
+            ?? new FileUpdateRelaunchStore(Path.Combine(paths.MachineDataDirectory, "updates"), log).TryTake()?.TargetVersion;
         var current = services.GetRequiredService<IUpdateService>().CurrentVersion;
         if (target is not null && !string.Equals(target, current, StringComparison.Ordinal))
         {
