@@ -105,6 +105,9 @@ public partial class App : Application
             services.GetRequiredService<GameSessionTracker>().Start();
             return Task.CompletedTask;
         }).ConfigureAwait(true);
+        // The modules restore the Auto Mode the user left on (timer and stretch), which a start at
+        // sign-in is for; the tools page would otherwise initialize them only when first opened.
+        var modules = Run("modules", () => services.GetRequiredService<ToolsViewModel>().EnsureInitializedAsync());
         await Run("upkeep", () =>
         {
             services.GetRequiredService<UpkeepCoordinator>().Start();
@@ -118,6 +121,7 @@ public partial class App : Application
             var checkedAtStart = await main.CheckForUpdatesAsync().ConfigureAwait(true);
             autoUpdate.Start(checkedAtStart);
         }).ConfigureAwait(true);
+        await modules.ConfigureAwait(true);
         await revalidation.ConfigureAwait(true);
     }
 
