@@ -105,8 +105,9 @@ public partial class App : Application
             services.GetRequiredService<GameSessionTracker>().Start();
             return Task.CompletedTask;
         }).ConfigureAwait(true);
-        // The modules restore their persisted Auto Mode choices when they initialize.
-        await Run("modules", () => services.GetRequiredService<ToolsViewModel>().EnsureInitializedAsync()).ConfigureAwait(true);
+        // The modules restore the Auto Mode the user left on (timer and stretch), which a start at
+        // sign-in is for; the tools page would otherwise initialize them only when first opened.
+        var modules = Run("modules", () => services.GetRequiredService<ToolsViewModel>().EnsureInitializedAsync());
         await Run("upkeep", () =>
         {
             services.GetRequiredService<UpkeepCoordinator>().Start();
@@ -120,6 +121,7 @@ public partial class App : Application
             var checkedAtStart = await main.CheckForUpdatesAsync().ConfigureAwait(true);
             autoUpdate.Start(checkedAtStart);
         }).ConfigureAwait(true);
+        await modules.ConfigureAwait(true);
         await revalidation.ConfigureAwait(true);
     }
 
@@ -150,8 +152,9 @@ public partial class App : Application
         }
 
         var paths = services.GetRequiredService<IAppPaths>();
+        // The service writes the request into its staging folder, "updates" under the machine data.
         var target = UpdateRelauncher.FindAfterUpdateTarget(_args)
-            ?? new FileUpdateRelaunchStore(paths.MachineDataDirectory, log).TryTake()?.TargetVersion;
+            ?? new FileUpdateRelaunchStore(Path.Combine(paths.MachineDataDirectory, "updates"), log).TryTake()?.TargetVersion;
         var current = services.GetRequiredService<IUpdateService>().CurrentVersion;
         if (target is not null && !string.Equals(target, current, StringComparison.Ordinal))
         {
