@@ -217,7 +217,9 @@ public sealed class CheckupCoordinator
             // Any known exe name can hold the game's process — try them all (observation only).
             var summary = await CaptureAnyExeAsync(chosen, ct).ConfigureAwait(false);
             TrackBaseline(CheckupBaselineMode.Live, summary);
-            return CompleteBaseline(CheckupBaselineMode.Live, summary, gameId: chosen.Id);
+            return summary.UnavailableReason == "process_not_running"
+                ? report
+                : CompleteBaseline(CheckupBaselineMode.Live, summary, gameId: chosen.Id);
         }
 
         // An id is set but not known, so there are no exe names to observe. This throws instead of

@@ -1,5 +1,6 @@
 using DravoLix.Core.Advisor;
 using DravoLix.Core.Checkup;
+using DravoLix.Core.GameLayer;
 using DravoLix.Core.Licensing;
 using DravoLix.Core.Measurement;
 using DravoLix.Core.TweakEngine;
@@ -17,7 +18,7 @@ public sealed class CheckupTests : IDisposable
     private readonly RecordingEngine _engine = new();
     private readonly FakeLicense _license = new();
 
-    private CheckupCoordinator Coordinator()
+    private CheckupCoordinator Coordinator(FakeCapture? capture = null)
     {
         var catalog = new TweakCatalog();
         foreach (var tweak in new ITweak[]
@@ -32,7 +33,7 @@ public sealed class CheckupTests : IDisposable
             catalog.Register(tweak);
         return new CheckupCoordinator(
             new FixedProfile(Captures.Profile(displayHz: 60, displayMaxHz: 144, ramSticks: 1)),
-            catalog, new Advisor(new NotElevated()), _capture, _engine, _license, _store,
+            catalog, new Advisor(new NotElevated()), capture ?? _capture, _engine, _license, _store,
             new NullTelemetry(), new NullLog());
     }
 
@@ -60,6 +61,20 @@ public sealed class CheckupTests : IDisposable
             report.PlanTweakIds);
         Assert.Same(report, _store.Saved[^1]);
         Assert.Equal([CheckupFindingKind.SingleStickRam], report.HardwareFindings.Select(f => f.Kind));
+    }
+
+    [Fact]
+    public async Task LiveBaselineOfAChosenGameThatIsNotRunningKeepsWaiting()
+    {
+        var capture = new FakeCapture(FrameCaptureSummary.Unavailable("process_not_running"));
+        var coordinator = Coordinator(capture);
+        var game = KnownGames.FindById("cs2")!;
+        await coordinator.BeginAsync(144, game, "test");
+
+        var report = await coordinator.CaptureBaselineAsync();
+
+        Assert.Equal(CheckupStage.AwaitingBaseline, report.Stage);
+        Assert.Equal(game.ExeNames, capture.Requested);
     }
 
     [Fact]
