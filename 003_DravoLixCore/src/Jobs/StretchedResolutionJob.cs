@@ -540,7 +540,7 @@ public sealed class StretchedResolutionJob : IJob
             // the step is skipped, not failed.
             if (!_license.CurrentStatus.HasRecurringPro())
             {
-                _telemetry.Track("license_upsell_shown", ValueTuple.Create("job_stretch"));
+                _telemetry.Track("license_upsell_shown", new { feature = "job_stretch" });
                 return Task.FromResult(new JobStepResult(JobStepStatus.Skipped,
                     "Pro keeps this applied automatically for every game."));
             }
