@@ -149,7 +149,7 @@ public partial class App : Application
 
         var paths = services.GetRequiredService<IAppPaths>();
         var target = UpdateRelauncher.FindAfterUpdateTarget(_args)
-            ?? new FileUpdateRelaunchStore(paths.MachineDataDirectory, log).TryTake()?.TargetVersion;
+            ?? new FileUpdateRelaunchStore(Service.ServiceRegistrationService.StagingDirectory(paths), log).TryTake()?.TargetVersion;
         var current = services.GetRequiredService<IUpdateService>().CurrentVersion;
         if (target is not null && !string.Equals(target, current, StringComparison.Ordinal))
         {

@@ -117,7 +117,7 @@ internal static class ServiceRegistrationService
     /// <summary>The program's executable: the service runs from the same file.</summary>
     private static string ProgramPath => Environment.ProcessPath ?? string.Empty;
 
-    private static string StagingDirectory(IAppPaths paths) => Path.Combine(paths.MachineDataDirectory, "updates");
+    internal static string StagingDirectory(IAppPaths paths) => Path.Combine(paths.MachineDataDirectory, "updates");
 
     /// <summary>
     /// At start: loads the engine's history, rolling back what a crash left half applied; drops
