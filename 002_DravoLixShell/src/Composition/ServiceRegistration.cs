@@ -591,7 +591,8 @@ public static class ServiceRegistration
         };
 
         sp.GetRequiredService<IStartupRegistration>().Sync();
-        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), sp.GetRequiredService<WatchdogPolicySync>(), telemetry, log);
+        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), sp.GetRequiredService<WatchdogPolicySync>(),
+            sp.GetRequiredService<ITweakEngine>() as BrokeredTweakEngine, telemetry, log);
         new TrialCardPresenter(sp.GetRequiredService<ITrialService>(), settings, license, telemetry, log, dispatcher,
             sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(), showMainWindow).Start();
         var upkeepCards = new UpkeepCardPresenter(sp.GetRequiredService<IUpkeepService>(), settings, license, telemetry, log,
@@ -605,9 +606,10 @@ public static class ServiceRegistration
 
     /// <summary>
     /// Probes the service, waiting while Windows is still starting it, reports what it found and
-    /// hands a reachable service the watchdog policy.
+    /// hands a reachable service the watchdog policy, and reads the service's transaction history.
     /// </summary>
-    private static async Task ConnectBrokerAsync(IBrokerClient broker, WatchdogPolicySync policy, ITelemetryService telemetry, ILog log)
+    private static async Task ConnectBrokerAsync(IBrokerClient broker, WatchdogPolicySync policy, BrokeredTweakEngine? engine,
+        ITelemetryService telemetry, ILog log)
     {
         try
         {
@@ -619,6 +621,8 @@ public static class ServiceRegistration
                 status = BrokerStatusTelemetryNames.ForStatus(status), waitedSeconds = (int)waited.TotalSeconds,
             });
             policy.SyncInBackground();
+            // History then lists the machine-wide transactions of earlier runs, so they can be reverted.
+            if (engine is not null) await engine.RefreshMachineHistoryAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
