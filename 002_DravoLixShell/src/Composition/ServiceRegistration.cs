@@ -602,6 +602,8 @@ public static class ServiceRegistration
             showMainWindow, open("checkup")).Start();
         // The monthly upkeep card is offered at each game exit; it shows once per month.
         tracker.SessionEnded += _ => upkeepCards.TryShowMonthly("game_exit");
+        // A game exit refreshes Upkeep too; the coordinator fetches the feed for it only when due.
+        tracker.SessionEnded += ended => _ = sp.GetRequiredService<IUpkeepService>().RefreshAsync("session", CancellationToken.None);
     }
 
     /// <summary>
