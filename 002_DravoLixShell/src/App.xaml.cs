@@ -154,7 +154,7 @@ public partial class App : Application
         var paths = services.GetRequiredService<IAppPaths>();
         // The service writes the request into its staging folder, "updates" under the machine data.
         var target = UpdateRelauncher.FindAfterUpdateTarget(_args)
-            ?? new FileUpdateRelaunchStore(Path.Combine(paths.MachineDataDirectory, "updates"), log).TryTake()?.TargetVersion;
+            ?? new FileUpdateRelaunchStore(Service.ServiceRegistrationService.StagingDirectory(paths), log).TryTake()?.TargetVersion;
         var current = services.GetRequiredService<IUpdateService>().CurrentVersion;
         if (target is not null && !string.Equals(target, current, StringComparison.Ordinal))
         {

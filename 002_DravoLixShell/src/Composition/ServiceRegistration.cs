@@ -591,7 +591,8 @@ public static class ServiceRegistration
         };
 
         sp.GetRequiredService<IStartupRegistration>().Sync();
-        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), sp.GetRequiredService<WatchdogPolicySync>(), telemetry, log);
+        _ = ConnectBrokerAsync(sp.GetRequiredService<IBrokerClient>(), sp.GetRequiredService<WatchdogPolicySync>(),
+            sp.GetRequiredService<ITweakEngine>() as BrokeredTweakEngine, telemetry, log);
         new TrialCardPresenter(sp.GetRequiredService<ITrialService>(), settings, license, telemetry, log, dispatcher,
             sp.GetRequiredService<System.Func<DateTimeOffset, DateTimeOffset, TrialActivityCounts>>(), showMainWindow).Start();
         var upkeepCards = new UpkeepCardPresenter(sp.GetRequiredService<IUpkeepService>(), settings, license, telemetry, log,
@@ -601,13 +602,16 @@ public static class ServiceRegistration
             showMainWindow, open("checkup")).Start();
         // The monthly upkeep card is offered at each game exit; it shows once per month.
         tracker.SessionEnded += _ => upkeepCards.TryShowMonthly("game_exit");
+        // A game exit refreshes Upkeep too; the coordinator fetches the feed for it only when due.
+        tracker.SessionEnded += ended => _ = sp.GetRequiredService<IUpkeepService>().RefreshAsync("session", CancellationToken.None);
     }
 
     /// <summary>
     /// Probes the service, waiting while Windows is still starting it, reports what it found and
-    /// hands a reachable service the watchdog policy.
+    /// hands a reachable service the watchdog policy, and reads the service's transaction history.
     /// </summary>
-    private static async Task ConnectBrokerAsync(IBrokerClient broker, WatchdogPolicySync policy, ITelemetryService telemetry, ILog log)
+    private static async Task ConnectBrokerAsync(IBrokerClient broker, WatchdogPolicySync policy, BrokeredTweakEngine? engine,
+        ITelemetryService telemetry, ILog log)
     {
         try
         {
@@ -619,6 +623,8 @@ public static class ServiceRegistration
                 status = BrokerStatusTelemetryNames.ForStatus(status), waitedSeconds = (int)waited.TotalSeconds,
             });
             policy.SyncInBackground();
+            // History then lists the machine-wide transactions of earlier runs, so they can be reverted.
+            if (engine is not null) await engine.RefreshMachineHistoryAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
