@@ -69,7 +69,7 @@ public sealed partial class TweakRowViewModel : ObservableObject
     public string ImpactSummary { get; }
 
     /// <summary>True for detect-only tweaks — no Apply surface at all.</summary>
-    public bool IsDetectOnly => _tweak.Category == TweakCategory.DetectOnly;
+    public bool IsDetectOnly => _tweak is not IApplicableTweak;
 
     /// <summary>True when this row's tweak needs an unlock the license doesn't grant (§34).</summary>
     public bool IsLocked => !_tierPolicy.IsUnlocked(_tweak, _license.CurrentStatus);
