@@ -1,6 +1,7 @@
 using DravoLix.Core.Advisor;
 using DravoLix.Core.Advisor.Scoring;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Checkup;
 
@@ -19,7 +20,7 @@ public sealed class AdvisorTests
             new FakeTweak("missing.safe", TweakState.NotApplied),
         };
 
-        var scan = await new Advisor(new NotElevated()).ScanFullAsync(tweaks);
+        var scan = await new Advisor(new FakeElevation(false)).ScanFullAsync(tweaks);
 
         // Not applied before partly applied, Safe before Advanced, actionable before report-only.
         Assert.Equal(["missing.safe", "missing.safe.reportonly", "missing.advanced", "partial.safe"],

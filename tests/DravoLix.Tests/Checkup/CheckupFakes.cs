@@ -1,5 +1,4 @@
 using DravoLix.Core.Checkup;
-using DravoLix.Core.Licensing;
 using DravoLix.Core.Measurement;
 using DravoLix.Core.Platform;
 using DravoLix.Core.TweakEngine;
@@ -61,33 +60,6 @@ internal sealed class MemoryReportStore : ICheckupReportStore
     public void Save(CheckupReport report) => Saved.Add(report);
 }
 
-internal sealed class NullTelemetry : ITelemetryService
-{
-    public string AnonId => "anon-test";
-    public void Track(string eventName, object? properties = null) { }
-}
-
-internal sealed class NullLog : ILog
-{
-    public void Line(string message) { }
-}
-
-internal sealed class NotElevated : IElevationService
-{
-    public bool IsElevated => false;
-}
-
-internal sealed class TempAppPaths(string root) : IAppPaths
-{
-    public string InstallDirectory => root;
-    public string DataDirectory => root;
-    public string MachineDataDirectory => root;
-    public string LogFilePath => Path.Combine(root, "log.txt");
-    public string RestorePointDirectory => root;
-    public string GetModuleDataDirectory(string moduleId) => Path.Combine(root, "modules", moduleId);
-    public void EnsureDataDirectories() { }
-}
-
 /// <summary>
 /// Answers each POST with the next queued response (or throws it when it is an exception) and
 /// records what was sent.
@@ -138,18 +110,6 @@ internal static class Captures
             Os = "Windows 11", DisplayHz = displayHz, DisplayMaxHz = displayMaxHz,
             RamGb = ramGb, RamSticks = ramSticks, DriveType = driveType,
         };
-}
-
-internal sealed class FakeLicense : ILicenseService
-{
-    public LicenseStatus CurrentStatus { get; set; } = LicenseStatus.Free;
-    public string? LicenseKey => null;
-    public string? InstanceId => "inst-1";
-    public LicenseEntitlementSource? CurrentEntitlementSource => null;
-    public string? LastEntitlementDiagnostic => null;
-    public Task<(bool Ok, string Detail)> ActivateAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<ActivationAttempt> ActivateForClaimAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<(bool Ok, string Detail)> DeactivateAsync(CancellationToken ct = default) => throw new NotSupportedException();
 }
 
 /// <summary>Commits every batch as one transaction and records what it was handed.</summary>

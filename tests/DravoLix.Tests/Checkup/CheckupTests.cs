@@ -4,6 +4,7 @@ using DravoLix.Core.GameLayer;
 using DravoLix.Core.Licensing;
 using DravoLix.Core.Measurement;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Checkup;
 
@@ -33,7 +34,7 @@ public sealed class CheckupTests : IDisposable
             catalog.Register(tweak);
         return new CheckupCoordinator(
             new FixedProfile(Captures.Profile(displayHz: 60, displayMaxHz: 144, ramSticks: 1)),
-            catalog, new Advisor(new NotElevated()), capture ?? _capture, _engine, _license, _store,
+            catalog, new Advisor(new FakeElevation(false)), capture ?? _capture, _engine, _license, _store,
             new NullTelemetry(), new NullLog());
     }
 

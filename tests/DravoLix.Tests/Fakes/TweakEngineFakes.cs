@@ -1,4 +1,3 @@
-using DravoLix.Core.Platform;
 using DravoLix.Core.TweakEngine;
 using DravoLix.Core.Watchdog;
 
@@ -59,11 +58,6 @@ internal sealed class FakeServices : IServiceControlFacade
     }
 }
 
-internal sealed class FakeElevation(bool elevated) : IElevationService
-{
-    public bool IsElevated => elevated;
-}
-
 internal sealed class FakeRestorePoints : IRestorePointService
 {
     public Task<RestorePointResult> CreateAsync(string description, CancellationToken ct = default)
@@ -73,23 +67,4 @@ internal sealed class FakeRestorePoints : IRestorePointService
 internal sealed class FakeTierGate(bool isPro) : IWatchdogTierGate
 {
     public bool IsPro => isPro;
-}
-
-internal sealed class NullLog : ILog
-{
-    public void Line(string message)
-    {
-    }
-}
-
-/// <summary>App paths under one temporary directory.</summary>
-internal sealed class TempAppPaths(string root) : IAppPaths
-{
-    public string InstallDirectory => root;
-    public string DataDirectory => Path.Combine(root, "data");
-    public string MachineDataDirectory => Path.Combine(root, "machine");
-    public string LogFilePath => Path.Combine(root, "log.txt");
-    public string RestorePointDirectory => Path.Combine(root, "restore-points");
-    public string GetModuleDataDirectory(string moduleId) => Directory.CreateDirectory(Path.Combine(DataDirectory, moduleId)).FullName;
-    public void EnsureDataDirectories() => Directory.CreateDirectory(DataDirectory);
 }

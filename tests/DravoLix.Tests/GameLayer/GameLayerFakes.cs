@@ -1,7 +1,6 @@
 using DravoLix.Core.GameLayer;
 using DravoLix.Core.Licensing.Trial;
 using DravoLix.Core.Platform;
-using DravoLix.Core.Timer;
 
 namespace DravoLix.Tests.GameLayer;
 
@@ -40,27 +39,6 @@ internal sealed class ManualClock(DateTimeOffset start) : NoTimers
     public override DateTimeOffset GetUtcNow() => Now;
 }
 
-internal sealed class FakeTimerApi : ITimerResolutionApi
-{
-    public List<(uint Desired, bool Set)> Calls { get; } = new();
-
-    public int SetTimerResolution(uint desired100ns, bool set, out uint current100ns)
-    {
-        Calls.Add((desired100ns, set));
-        current100ns = set ? desired100ns : 156_250;
-        return 0;
-    }
-}
-
-internal sealed class MemoryProfiles(params GameProfile[] profiles) : IGameProfileStore
-{
-    private IReadOnlyList<GameProfile> _profiles = profiles;
-
-    public IReadOnlyList<GameProfile> Load() => _profiles;
-
-    public void Save(IReadOnlyList<GameProfile> profiles) => _profiles = profiles.ToList();
-}
-
 /// <summary>Every profile but the one for <paramref name="allowedExe"/> is locked.</summary>
 internal sealed class OnlyOneUsable(string allowedExe) : IProfileLockPolicy
 {
@@ -79,11 +57,3 @@ internal sealed class ListLog : ILog
     public void Line(string message) => Lines.Add(message);
 }
 
-internal sealed class CountingTelemetry : ITelemetryService
-{
-    public List<string> Events { get; } = new();
-
-    public string AnonId => "test";
-
-    public void Track(string eventName, object? properties = null) => Events.Add(eventName);
-}

@@ -2,6 +2,7 @@ using DravoLix.Core.GameLayer;
 using DravoLix.Core.GameLayer.Impl;
 using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.Timer;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.GameLayer;
 
@@ -98,7 +99,7 @@ public sealed class GameLayerTests : IDisposable
             new GameProfile("first.exe", new Dictionary<string, string> { ["stretch"] = "1280x960" }),
             new GameProfile("game.exe", new Dictionary<string, string> { ["timer"] = TimerModuleSettingsCodec.Encode(0.5) }));
         var controller = new TimerAutoModeController(new GameWatchList(detection), profiles,
-            new TimerResolutionService(api, new ListLog()), new CountingTelemetry(), new ListLog(), 1d,
+            new TimerResolutionService(api, new ListLog()), new NullTelemetry(), new ListLog(), 1d,
             profileLockPolicy: new OnlyOneUsable(locked ? "first.exe" : "game.exe"));
         var applied = new List<(string, double)>();
         controller.GameProfileApplied += (exe, ms) => applied.Add((exe, ms));
@@ -129,7 +130,7 @@ public sealed class GameLayerTests : IDisposable
         var api = new FakeTimerApi();
         var controller = new TimerAutoModeController(new GameWatchList(detection),
             new MemoryProfiles(new GameProfile("game.exe", new Dictionary<string, string> { ["timer"] = "junk" })),
-            new TimerResolutionService(api, new ListLog()), new CountingTelemetry(), new ListLog(), 1d);
+            new TimerResolutionService(api, new ListLog()), new NullTelemetry(), new ListLog(), 1d);
 
         controller.SetEnabled(true);
         processes.Running = ["game.exe"];

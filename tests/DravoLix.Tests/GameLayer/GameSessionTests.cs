@@ -1,6 +1,5 @@
 using DravoLix.Core.GameLayer;
 using DravoLix.Core.GameLayer.Impl;
-using DravoLix.Core.Licensing;
 using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.Sessions;
 using DravoLix.Core.TweakEngine;
@@ -25,7 +24,7 @@ public sealed class GameSessionTests : IDisposable
         var paths = new TempAppPaths(_dir);
         var tracker = new GameSessionTracker(new GameWatchList(detection), new MemoryProfiles(),
             new FileGameSessionHistoryStore(paths, new ListLog()), new TweakCatalog(),
-            new JsonSettingsStore(Path.Combine(_dir, "settings.json")), new FreeLicense(), new CountingTelemetry(),
+            new JsonSettingsStore(Path.Combine(_dir, "settings.json")), new FakeLicense(), new NullTelemetry(),
             new ListLog(), time: clock);
         var ended = new List<GameSessionSummary>();
         tracker.SessionEnded += ended.Add;
@@ -51,17 +50,5 @@ public sealed class GameSessionTests : IDisposable
             Assert.Empty(history);
             Assert.Empty(ended);
         }
-    }
-
-    private sealed class FreeLicense : ILicenseService
-    {
-        public LicenseStatus CurrentStatus => LicenseStatus.Free;
-        public string? LicenseKey => null;
-        public string? InstanceId => null;
-        public LicenseEntitlementSource? CurrentEntitlementSource => null;
-        public string? LastEntitlementDiagnostic => null;
-        public Task<(bool Ok, string Detail)> ActivateAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<ActivationAttempt> ActivateForClaimAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<(bool Ok, string Detail)> DeactivateAsync(CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

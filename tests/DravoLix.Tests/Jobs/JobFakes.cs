@@ -3,7 +3,6 @@ using DravoLix.Core.Efficacy;
 using DravoLix.Core.Jobs;
 using DravoLix.Core.Licensing;
 using DravoLix.Core.Platform;
-using DravoLix.Core.Timer;
 using DravoLix.Core.TweakEngine;
 
 namespace DravoLix.Tests.Jobs;
@@ -121,36 +120,8 @@ internal sealed class FakeFrameTimeFactory(IContaminationAwareMetricSource sourc
     public IContaminationAwareMetricSource Create(string processName) => source;
 }
 
-internal sealed class FakeTimerApi : ITimerResolutionApi
-{
-    public bool Set { get; private set; }
-
-    public int SetTimerResolution(uint desired100ns, bool set, out uint current100ns)
-    {
-        Set = set;
-        current100ns = set ? desired100ns : 156_250;
-        return 0;
-    }
-}
-
-internal sealed class FreeLicense : ILicenseService
-{
-    public LicenseStatus CurrentStatus => LicenseStatus.Free;
-    public string? LicenseKey => null;
-    public string? InstanceId => null;
-    public LicenseEntitlementSource? CurrentEntitlementSource => null;
-    public string? LastEntitlementDiagnostic => null;
-    public Task<(bool Ok, string Detail)> ActivateAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<ActivationAttempt> ActivateForClaimAsync(string licenseKey, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<(bool Ok, string Detail)> DeactivateAsync(CancellationToken ct = default) => throw new NotSupportedException();
-}
-
 internal sealed class NoLockGate : IJobTweakGate
 {
     public bool IsLocked(string tweakId, LicenseStatus status) => false;
 }
 
-internal sealed class QuietLog : ILog
-{
-    public void Line(string message) { }
-}

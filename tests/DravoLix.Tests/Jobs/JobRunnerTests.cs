@@ -3,6 +3,7 @@ using DravoLix.Core.GameLayer;
 using DravoLix.Core.Jobs;
 using DravoLix.Core.Timer;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Jobs;
 
@@ -96,8 +97,8 @@ public sealed class JobRunnerTests
         _engine.Commit = commits;
         var timerApi = new FakeTimerApi();
         var source = new FakeMetricSource(() => timerApi.Set ? 500 : 1000);
-        var job = new InputLagJob(source, new TimerResolutionService(timerApi, new QuietLog()), _catalog, _engine,
-            new FreeLicense(), new NoLockGate(), _telemetry);
+        var job = new InputLagJob(source, new TimerResolutionService(timerApi, new NullLog()), _catalog, _engine,
+            new FakeLicense(), new NoLockGate(), _telemetry);
         var runner = new JobRunner(new IJob[] { job }, _telemetry);
 
         var outcome = await runner.StartAsync(new JobRequest(JobKind.Latency, null, JobSource.Picker));

@@ -3,6 +3,7 @@ using DravoLix.Core.Platform;
 using DravoLix.Core.Stretch;
 using DravoLix.Core.Stretch.Support;
 using DravoLix.Tests.Stretch;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Jobs;
 
@@ -34,8 +35,8 @@ public sealed class StretchJobTests
             new EdidOverrideService(new FakeEdidRegistry(), log), new NvCustomDisplayService(new NoNvidiaAdapter(), log), log);
         var scheduler = new FakeScheduler();
         var job = new StretchedResolutionJob(display, coordinator, new ScalingService(new FakeGpuProbe(), new FakeScalingRegistry()),
-            nv, new AutoRevertGuard(scheduler), new StretchTierPolicy(), new FreeLicense(), new ElevatedPrompt(),
-            new FakeProfileStore(), new RecordingTelemetry());
+            nv, new AutoRevertGuard(scheduler), new StretchTierPolicy(), new FakeLicense(), new ElevatedPrompt(),
+            new MemoryProfiles(), new RecordingTelemetry());
         var runner = new JobRunner(new IJob[] { job }, new RecordingTelemetry());
 
         // Applied, then waiting for keep or revert.

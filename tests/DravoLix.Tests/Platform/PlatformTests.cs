@@ -2,6 +2,7 @@ using System.ComponentModel;
 using DravoLix.Core.Platform;
 using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.TweakEngine;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Platform;
 
@@ -95,6 +96,4 @@ public sealed class PlatformTests : IDisposable
             Started = (fileName, arguments);
         }
     }
-
-    private sealed record FakeElevation(bool IsElevated) : IElevationService;
 }

@@ -1,5 +1,4 @@
 using DravoLix.Core.GameLayer;
-using DravoLix.Core.Platform;
 using DravoLix.Core.Stretch;
 using DravoLix.Core.Stretch.Support;
 
@@ -136,17 +135,6 @@ internal sealed class NoNvidiaAdapter : INvidiaAdapterRegistryFacade
     public bool RestartAdapter(string sub, out string error) { error = ""; return false; }
 }
 
-internal sealed class NullLog : ILog
-{
-    public void Line(string message) { }
-}
-
-internal sealed class NullTelemetry : ITelemetryService
-{
-    public string AnonId => "test";
-    public void Track(string eventName, object? properties = null) { }
-}
-
 internal sealed class FakeDetection : IGameDetectionService
 {
     public event Action<string>? GameDetected;
@@ -160,9 +148,3 @@ internal sealed class FakeDetection : IGameDetectionService
     public void Exit(string exe) => GameExited?.Invoke(exe);
 }
 
-internal sealed class FakeProfileStore : IGameProfileStore
-{
-    public List<GameProfile> Profiles = new();
-    public IReadOnlyList<GameProfile> Load() => Profiles;
-    public void Save(IReadOnlyList<GameProfile> profiles) => Profiles = profiles.ToList();
-}

@@ -2,6 +2,7 @@ using DravoLix.Core.GameLayer;
 using DravoLix.Core.Licensing;
 using DravoLix.Core.Stretch;
 using DravoLix.Core.Stretch.Support;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Stretch;
 
@@ -184,7 +185,7 @@ public sealed class StretchTests
         var display = Display(api);
         var detection = new FakeDetection();
         var settings = blob is null ? new Dictionary<string, string>() : new Dictionary<string, string> { ["stretch"] = blob };
-        var store = new FakeProfileStore { Profiles = { new GameProfile("cs2.exe", settings) } };
+        var store = new MemoryProfiles(new GameProfile("cs2.exe", settings));
         var scaling = new ScalingService(new FakeGpuProbe(), new FakeScalingRegistry());
         var nv = new NvScalingService(new UnavailableNvApi());
         using var controller = new StretchAutoModeController(new GameWatchList(detection), store, display, scaling, nv,

@@ -3,6 +3,7 @@ using System.Text;
 using DravoLix.Core.Broker;
 using DravoLix.Core.Platform;
 using DravoLix.Core.Updates;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Upkeep;
 
@@ -99,7 +100,7 @@ public sealed class UpdateTests : IDisposable
 
         var settings = new Core.Platform.Impl.JsonSettingsStore(Path.Combine(_paths.DataDirectory, "settings.json"));
         var auto = new AutoUpdateCoordinator(new Check(new UpdateCheckResult(UpdateStatus.UpdateAvailable, "2.0.0", Url, "", GoodHash)),
-            installer, settings, new ListTelemetry(), new NullLog(), Look, (_, _) => Task.CompletedTask);
+            installer, settings, new NullTelemetry(), new NullLog(), Look, (_, _) => Task.CompletedTask);
         string? shutdownFor = null;
         auto.ShutdownRequested += v => shutdownFor = v;
 

@@ -30,18 +30,6 @@ public class Stub<T> : DispatchProxy where T : class
     }
 }
 
-public sealed class NullLog : ILog
-{
-    public void Line(string message) { }
-}
-
-public sealed class ListTelemetry : ITelemetryService
-{
-    public List<string> Events { get; } = new();
-    public string AnonId => "test";
-    public void Track(string eventName, object? properties = null) => Events.Add(eventName);
-}
-
 public sealed class TempPaths : IAppPaths, IDisposable
 {
     public TempPaths() => DataDirectory = Directory.CreateTempSubdirectory("dravolix-upkeep-").FullName;

@@ -7,6 +7,7 @@ using DravoLix.Core.Platform;
 using DravoLix.Core.Platform.Impl;
 using DravoLix.Core.Watchdog;
 using static DravoLix.Tests.Upkeep.Games;
+using DravoLix.Tests.Fakes;
 
 namespace DravoLix.Tests.Upkeep;
 
@@ -59,7 +60,7 @@ public sealed class UpkeepTests : IDisposable
         UpkeepCoordinator Coordinator(MachineChangeDetector detector) => new(
             detector, new UpkeepLog(_paths, new NullLog()), new FeedClient(http, _paths, new NullLog()), _catalog,
             Stub<IGameSessionHistoryStore>.With(), watchdog, Stub<ILicenseService>.With(), settings,
-            Stub<ITweakCatalog>.With(), new ListTelemetry(), new NullLog(), _time);
+            Stub<ITweakCatalog>.With(), new NullTelemetry(), new NullLog(), _time);
 
         var detector = Detector();
         var upkeep = Coordinator(detector);
