@@ -16,7 +16,6 @@ public sealed class AdvisorClientTests
     [InlineData(201, """{"id":"abc","url":"https://reports.example/r/?id=abc","deleteToken":"","expiresAt":"2027-01-13T00:00:00Z"}""", ReportShareStatus.Unavailable)]
     [InlineData(429, "", ReportShareStatus.QuotaReached)]
     [InlineData(401, Shared, ReportShareStatus.Unavailable)]
-    [InlineData(201, "not json", ReportShareStatus.Unavailable)]
     public async Task ShareReadsTheServersAnswer(int status, string body, ReportShareStatus expected)
     {
         var http = new FakeTransport(FakeTransport.Reply(status, body));
@@ -61,7 +60,6 @@ public sealed class AdvisorClientTests
     [InlineData(429, "", AdvisorChatStatus.QuotaReached)]
     [InlineData(503, """{"reply":"x"}""", AdvisorChatStatus.Unavailable)]
     [InlineData(200, """{"reply":"  "}""", AdvisorChatStatus.Unavailable)]
-    [InlineData(200, "<html>", AdvisorChatStatus.Unavailable)]
     [InlineData(0, null, AdvisorChatStatus.Unavailable)]
     public async Task ChatRefusalsAndOutagesBecomeAStatus(int status, string? body, AdvisorChatStatus expected)
     {

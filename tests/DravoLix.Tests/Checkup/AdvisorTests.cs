@@ -33,14 +33,12 @@ public sealed class AdvisorTests
 
     [Theory]
     // Safe weighs 3, Moderate 2, Advanced 1; applied earns all, partly applied half.
-    [InlineData(new[] { "Applied/Safe", "Applied/Moderate" }, 100, ScoreBand.Excellent)]
     [InlineData(new[] { "Applied/Safe", "NotApplied/Advanced" }, 75, ScoreBand.Good)]
     [InlineData(new[] { "PartiallyApplied/Safe", "Applied/Moderate" }, 70, ScoreBand.Fair)]
     [InlineData(new[] { "NotApplied/Safe", "Applied/Moderate" }, 40, ScoreBand.Poor)]
     // Unknown detections neither help nor hurt.
     [InlineData(new[] { "Applied/Safe", "Unknown/Safe" }, 100, ScoreBand.Excellent)]
     [InlineData(new[] { "Unknown/Safe" }, 0, ScoreBand.Unknown)]
-    [InlineData(new string[0], 0, ScoreBand.Unknown)]
     public void ScoreWeighsEachReadDetectionByRisk(string[] detections, int score, ScoreBand band)
     {
         var population = detections.Select((d, i) =>

@@ -103,10 +103,6 @@ public sealed class CheckupTests : IDisposable
     [InlineData(100, 80, 9.5, 144, null, "GpuBound")]
     // 50% GPU busy below the goal: CPU bound.
     [InlineData(100, 80, 5.0, 144, null, "CpuBound")]
-    // An idle GPU at the refresh rate is the limit, not the CPU.
-    [InlineData(143, 120, 3.0, 240, null, "")]
-    // An idle GPU at the user's cap is the cap, not the CPU.
-    [InlineData(58, 50, 3.0, 60, 60, "")]
     // Goal met on the 1% low: no bound finding even with a busy GPU.
     [InlineData(160, 150, 6.0, 144, null, "")]
     // 1% low under 60% of the average: stutter, whatever the goal.
@@ -124,11 +120,12 @@ public sealed class CheckupTests : IDisposable
     [Fact]
     public void ClassifierReportsTheLimitItFoundAndTheProfileWithoutACapture()
     {
+        // An idle GPU at the user's cap or at the refresh rate is that limit, not the CPU.
         var capped = BottleneckClassifier.Classify(Captures.Profile(), 144, Captures.Of(58, 50, 3.0), capFps: 60);
-        Assert.Equal(((double?)60.0, true), (capped.LimitFps, capped.LimitIsUserCap));
+        Assert.Equal(((double?)60.0, true, 0), (capped.LimitFps, capped.LimitIsUserCap, capped.Findings.Count));
 
         var refresh = BottleneckClassifier.Classify(Captures.Profile(), 240, Captures.Of(143, 120, 3.0));
-        Assert.Equal(((double?)144.0, false), (refresh.LimitFps, refresh.LimitIsUserCap));
+        Assert.Equal(((double?)144.0, false, 0), (refresh.LimitFps, refresh.LimitIsUserCap, refresh.Findings.Count));
 
         var profileOnly = BottleneckClassifier.Classify(
             Captures.Profile(displayHz: 60, displayMaxHz: 60, ramGb: 8, ramSticks: 1, driveType: "hdd"), 60,

@@ -71,3 +71,23 @@ internal sealed class FakeTimerApi : ITimerResolutionApi
         return 0;
     }
 }
+
+/// <summary>A clock the test moves by hand, whose timers never fire: the test polls by hand.</summary>
+internal class NoTimers : TimeProvider
+{
+    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) => new Idle();
+
+    private sealed class Idle : ITimer
+    {
+        public bool Change(TimeSpan dueTime, TimeSpan period) => true;
+        public void Dispose() { }
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
+
+internal sealed class ManualClock(DateTimeOffset start) : NoTimers
+{
+    public DateTimeOffset Now { get; set; } = start;
+
+    public override DateTimeOffset GetUtcNow() => Now;
+}

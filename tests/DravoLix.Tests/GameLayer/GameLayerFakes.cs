@@ -19,26 +19,6 @@ internal sealed class FakeDiscovery(string? exe) : IGameDiscovery
         exe is null ? null : new DiscoveredGame(exe, exe, null, GameDiscoverySource.Fullscreen);
 }
 
-/// <summary>A clock the test moves by hand, whose timers never fire: the test polls by hand.</summary>
-internal class NoTimers : TimeProvider
-{
-    public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) => new Idle();
-
-    private sealed class Idle : ITimer
-    {
-        public bool Change(TimeSpan dueTime, TimeSpan period) => true;
-        public void Dispose() { }
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-}
-
-internal sealed class ManualClock(DateTimeOffset start) : NoTimers
-{
-    public DateTimeOffset Now { get; set; } = start;
-
-    public override DateTimeOffset GetUtcNow() => Now;
-}
-
 /// <summary>Every profile but the one for <paramref name="allowedExe"/> is locked.</summary>
 internal sealed class OnlyOneUsable(string allowedExe) : IProfileLockPolicy
 {

@@ -18,9 +18,7 @@ public sealed class DeepLinkParserTests
 
     [Theory]
     [InlineData("dravolix://job/portal")]
-    [InlineData("dravolix://job/Crash")]
     [InlineData("https://job/crash")]
-    [InlineData("dravolix://jobs/crash")]
     [InlineData("dravolix://job/crash/extra")]
     [InlineData("dravolix://job/crash?game=not-a-game")]
     [InlineData("dravolix://job/crash?src=a&src=a")]

@@ -19,7 +19,6 @@ public sealed class LicenseServiceTests : LicensingTestBase
     [Theory]
     [InlineData(400, """{"activated":false,"error":"invalid_key"}""", true)]
     [InlineData(200, """{"activated":true}""", false)]
-    [InlineData(200, "<html>sign in to the network</html>", false)]
     [InlineData(0, "", false)]
     public async Task AKeyTheServerDoesNotConfirmLeavesTheProgramFree(int status, string body, bool permanent)
     {

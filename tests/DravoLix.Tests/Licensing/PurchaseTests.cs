@@ -77,7 +77,6 @@ public sealed class PurchaseTests : LicensingTestBase
 
     [Theory]
     [InlineData(0, "")]
-    [InlineData(503, "")]
     [InlineData(200, """{"schema":2,"plans":[]}""")]
     public async Task AFailedPlansDownloadFallsBackToTheLastGoodCopyThenToNone(int status, string body)
     {

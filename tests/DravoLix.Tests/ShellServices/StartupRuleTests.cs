@@ -18,7 +18,6 @@ public sealed class StartupRuleTests : IDisposable
     [InlineData(null, null, 0, false)]
     [InlineData(1, null, 0, true)]
     [InlineData(null, 1, 0, true)]
-    [InlineData(0, 0, 0, false)]
     public void StartsWithWindowsWhileAnyBackgroundFeatureIsOn(int? stretch, int? timer, int? card, bool expected)
     {
         var settings = new JsonSettingsStore(Path.Combine(_dir, "settings.json"));

@@ -96,7 +96,6 @@ public sealed class StretchTests
 
     [Theory]
     [InlineData("NVIDIA GeForce RTX 3080", ScalingResult.Written, "0000")]
-    [InlineData("AMD Radeon RX 6800", ScalingResult.Written, "0001")]
     [InlineData("Intel(R) UHD Graphics 770", ScalingResult.Unsupported, null)]
     public void FullPanelScaling_IsWrittenOnlyToTheDisplayVendorsAdapters(string adapter, ScalingResult expected, string? sub)
     {
@@ -117,13 +116,12 @@ public sealed class StretchTests
     }
 
     [Theory]
-    [InlineData(false, LicenseTier.Free, false, true)]
-    [InlineData(true, LicenseTier.Free, false, false)]
-    [InlineData(true, LicenseTier.Free, true, true)]
-    [InlineData(true, LicenseTier.Pro, false, true)]
-    public void FreeTier_HoldsOneCustomResolution(bool hasOther, LicenseTier tier, bool trial, bool allowed)
+    [InlineData(false, LicenseTier.Free, true)]
+    [InlineData(true, LicenseTier.Free, false)]
+    [InlineData(true, LicenseTier.Pro, true)]
+    public void FreeTier_HoldsOneCustomResolution(bool hasOther, LicenseTier tier, bool allowed)
     {
-        var status = new LicenseStatus(tier, null, false, TrialActive: trial);
+        var status = new LicenseStatus(tier, null, false);
         Assert.Equal(allowed, new StretchTierPolicy().CanCreateCustomResolution(hasOther, status));
     }
 

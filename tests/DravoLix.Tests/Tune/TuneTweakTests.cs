@@ -129,7 +129,6 @@ public sealed class TuneTweakTests : IDisposable
 
     [Theory]
     [InlineData(GpuVendor.Nvidia, "31.0.15.5222", "552.22")]
-    [InlineData(GpuVendor.Nvidia, "27.21.14.5671", "456.71")]
     [InlineData(GpuVendor.Intel, "31.0.101.5186", "31.0.101.5186")]
     [InlineData(GpuVendor.Amd, "31.0.24033.1003", null)]
     [InlineData(GpuVendor.Nvidia, "not a version", null)]

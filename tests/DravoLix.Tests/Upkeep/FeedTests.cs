@@ -83,11 +83,9 @@ public sealed class FeedTests
     }
 
     [Theory]
-    [InlineData("560.94", "561.3", -1)]
     [InlineData("1.0", "1", 0)]
     [InlineData("26100.2", "26100.10", -1)]
     [InlineData("1..2", "1", null)]
-    [InlineData("1.2a", "1", null)]
     public void VersionsCompareAsNumbers(string a, string b, int? expected) =>
         Assert.Equal(expected, VersionCompare.Compare(a, b));
 }

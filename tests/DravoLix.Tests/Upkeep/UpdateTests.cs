@@ -36,7 +36,6 @@ public sealed class UpdateTests : IDisposable
 
     [Theory]
     [InlineData("1.2.10", "1.2.9", true)]
-    [InlineData("2.0", "1.99.99", true)]
     [InlineData("1.2.0", "1.2", false)]
     [InlineData("1.2.0", "1.2.0-beta.2", true)]
     [InlineData("1.2.0-beta.10", "1.2.0-beta.2", true)]

@@ -72,12 +72,6 @@ public sealed class FakeWatchdog : IUpkeepWatchdogBridge
     public Task<IReadOnlyList<WatchdogDriftRecord>> OutstandingAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<WatchdogDriftRecord>>(Outstanding);
 }
 
-public sealed class ManualTime : TimeProvider
-{
-    public DateTimeOffset Now { get; set; } = new(2026, 3, 12, 18, 0, 0, TimeSpan.Zero);
-    public override DateTimeOffset GetUtcNow() => Now;
-}
-
 public static class Games
 {
     public static CatalogGame Game(string exe, string name, DateTimeOffset? played, string? knownId = null) =>

@@ -15,7 +15,7 @@ public sealed class UpkeepTests : IDisposable
 {
     private readonly TempPaths _paths = new();
     private readonly FakeMachine _machine = new();
-    private readonly ManualTime _time = new();
+    private readonly ManualClock _time = new(new DateTimeOffset(2026, 3, 12, 18, 0, 0, TimeSpan.Zero));
     private readonly IGameCatalog _catalog = Stub<IGameCatalog>.With(
         ("GetGames", _ => new[] { Game("cs2.exe", "Counter-Strike 2", new DateTimeOffset(2026, 3, 9, 20, 0, 0, TimeSpan.Zero)) }));
 
