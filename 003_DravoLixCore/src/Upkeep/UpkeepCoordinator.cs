@@ -511,7 +511,10 @@ public sealed class UpkeepCoordinator : IUpkeepService, IDisposable
         IReadOnlyList<CatalogGame> games = Array.Empty<CatalogGame>();
         try
         {
-            games = _catalog.GetGames() ?? Array.Empty<CatalogGame>();
+            // The catalog lists every known title; only those this PC shows a sign of having count.
+            games = (_catalog.GetGames() ?? Array.Empty<CatalogGame>())
+                .Where(g => g.ExePath is not null || g.LastPlayedUtc is not null || g.IsRunning || g.HasProfile)
+                .ToList();
         }
         catch (Exception ex)
         {

@@ -89,4 +89,28 @@ public sealed class UpkeepTests : IDisposable
         Assert.Contains(new UpkeepLog(_paths, new NullLog()).Load(),
             e => e.Kind == UpkeepEntryKind.AdvisoryActed && e.Subject == "adv-nv" && e.Detail == "not_relevant");
     }
+
+    [Fact]
+    public async Task NewsForAKnownGameIsMatchedOnlyOnceThisPcShowsASignOfIt()
+    {
+        var valorant = new CatalogGame("VALORANT-Win64-Shipping.exe", "VALORANT", "valorant", GameSourceKind.Known, null, null, false, false);
+        var catalog = Stub<IGameCatalog>.With(("GetGames", _ => new[] { valorant }));
+        var http = new FakeHttp { Get = _ => FakeHttp.Ok("""
+            { "feedVersion": 1, "games": [ { "slug": "valorant", "name": "VALORANT" } ],
+              "items": [ { "id": "guide-val", "type": "guide", "title": "VALORANT tips", "games": ["valorant"] } ] }
+            """) };
+        var upkeep = new UpkeepCoordinator(
+            Detector(), new UpkeepLog(_paths, new NullLog()), new FeedClient(http, _paths, new NullLog()), catalog,
+            Stub<IGameSessionHistoryStore>.With(), new FakeWatchdog(), Stub<ILicenseService>.With(),
+            new JsonSettingsStore(Path.Combine(_paths.DataDirectory, "settings.json")),
+            Stub<ITweakCatalog>.With(), new NullTelemetry(), new NullLog(), _time);
+
+        await upkeep.RefreshAsync("manual", CancellationToken.None);
+        Assert.Empty(upkeep.Current.ForYourGames);   // listed by the catalog, never installed or played
+
+        valorant = valorant with { ExePath = @"C:\Games\VALORANT-Win64-Shipping.exe" };
+        await upkeep.RefreshAsync("manual", CancellationToken.None);
+        var item = Assert.Single(upkeep.Current.ForYourGames);
+        Assert.Equal(("guide-val", "You have VALORANT installed."), (item.Id, item.Why));
+    }
 }
