@@ -111,10 +111,11 @@ public sealed partial class StretchViewModel : ObservableObject
 
     private void RebuildTiles()
     {
-        // Tiles are cleared and rebuilt from the display service, so a created or removed custom
-        // resolution appears or disappears on the next rebuild.
+        // Tiles are cleared and rebuilt from the display service over the fixed candidates and the
+        // custom sizes, each once, so a created or removed custom resolution appears or disappears
+        // on the next rebuild.
         Tiles.Clear();
-        foreach (var mode in _display.GetAvailableStretchModes(StretchCandidates.All))
+        foreach (var mode in _display.GetAvailableStretchModes(StretchCandidates.All.Union(_coordinator.CustomSizes)))
         {
             Tiles.Add(new StretchModeTile(
                 Mode: mode,

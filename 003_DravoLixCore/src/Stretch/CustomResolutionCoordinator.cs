@@ -44,6 +44,10 @@ public sealed class CustomResolutionCoordinator
         _edid.ListCustom().Any(m => m.Width == width && m.Height == height) ||
         _nvCustom.ListCustomModes().Any(m => m.Width == width && m.Height == height);
 
+    /// <summary>The sizes of the custom modes either route holds; refresh rate is not compared.</summary>
+    public IEnumerable<(int Width, int Height)> CustomSizes =>
+        _edid.ListCustom().Select(m => (m.Width, m.Height)).Concat(_nvCustom.ListCustomModes());
+
     /// <summary>
     /// True when either route holds a custom mode whose size differs from the given one; refresh
     /// rate is not compared.

@@ -148,16 +148,8 @@ public sealed class StretchTests
     [Fact]
     public void CustomResolution_OnNonNvidiaPanel_GoesThroughTheEdidOverride_AndIsRemoved()
     {
-        var api = Api(Native144);
-        var display = Display(api);
         var registry = new FakeEdidRegistry { Edid = EdidWith(dummySlots: 3, ctaBlocks: 0) };
-        var edid = new EdidOverrideService(registry, new NullLog());
-        edid.Initialize(display.PrimaryDeviceName);
-        var nvCustom = new NvCustomDisplayService(new NoNvidiaAdapter(), new NullLog());
-        nvCustom.Initialize(display.PrimaryDeviceString);
-        var nv = new NvScalingService(new UnavailableNvApi());
-        nv.Initialize();
-        var coordinator = new CustomResolutionCoordinator(display, nv, edid, nvCustom, new NullLog());
+        var coordinator = EdidCoordinator(Display(Api(Native144)), registry, out var nv);
 
         var created = coordinator.Create(1152, 864, 0);
 
@@ -172,6 +164,33 @@ public sealed class StretchTests
         Assert.True(coordinator.Remove().Success);
         Assert.Null(registry.Override);
         Assert.False(coordinator.HasActiveCustomResolution);
+    }
+
+    [Fact]
+    public void CreatedCustomResolution_IsOfferedAsAStretchMode_UntilRemoved()
+    {
+        var api = Api(Native144);
+        var display = Display(api);
+        var coordinator = EdidCoordinator(display, new FakeEdidRegistry { Edid = EdidWith(dummySlots: 3, ctaBlocks: 0) }, out _);
+        var created = new RawDisplayMode(1280, 1080, 32, 144);
+        api.Modes.Add(created);   // the display lists the size once the override is written
+
+        Assert.True(coordinator.Create(1280, 1080, 0).Success);
+        Assert.Contains(created, display.GetAvailableStretchModes(StretchCandidates.All.Union(coordinator.CustomSizes)));
+
+        Assert.True(coordinator.Remove().Success);
+        Assert.DoesNotContain(created, display.GetAvailableStretchModes(StretchCandidates.All.Union(coordinator.CustomSizes)));
+    }
+
+    private static CustomResolutionCoordinator EdidCoordinator(DisplayService display, FakeEdidRegistry registry, out NvScalingService nv)
+    {
+        var edid = new EdidOverrideService(registry, new NullLog());
+        edid.Initialize(display.PrimaryDeviceName);
+        var nvCustom = new NvCustomDisplayService(new NoNvidiaAdapter(), new NullLog());
+        nvCustom.Initialize(display.PrimaryDeviceString);
+        nv = new NvScalingService(new UnavailableNvApi());
+        nv.Initialize();
+        return new CustomResolutionCoordinator(display, nv, edid, nvCustom, new NullLog());
     }
 
     [Theory]
