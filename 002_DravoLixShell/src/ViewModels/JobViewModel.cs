@@ -101,7 +101,9 @@ public sealed partial class JobViewModel : ObservableObject
 
     [ObservableProperty] private bool _offersFeedback;
 
-    [ObservableProperty] private string _guideUrl = string.Empty;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasGuide))] private string _guideUrl = string.Empty;
+
+    public bool HasGuide => !string.IsNullOrEmpty(GuideUrl);
 
     public bool AsksForResolution => WaitingStepId == "stretch.pick";
 
