@@ -70,16 +70,17 @@ public static class CheckupPlanner
         // The plan follows focus-list order, not advisor rank. Focus ids that did not survive the
         // filter are dropped silently.
         var plan = focusIds.Where(applicableIds.Contains).Distinct(StringComparer.Ordinal).ToList();
+        var focusedCount = plan.Count;
 
         // Extras are Safe-risk only and follow advisor rank. Focus entries may be any non-Advanced
         // risk.
         foreach (var r in applicable.Where(r => r.Tweak.Risk == TweakRisk.Safe))
         {
             if (plan.Count >= MaxPlanSize) break;
-            // The extras budget is measured against the unfiltered focus count. For example, if 5
-            // of 9 CPU focus ids are applicable, the limit is 9 + 3 = 12, so MaxPlanSize stops the
-            // plan at 10 after 5 extras.
-            if (plan.Count >= focusIds.Count + MaxGeneralExtras) break;
+            // The extras budget is measured against the applicable focus count. For example, if 5
+            // of 9 CPU focus ids are applicable, the limit is 5 + 3 = 8, so the plan stops after
+            // 3 extras.
+            if (plan.Count >= focusedCount + MaxGeneralExtras) break;
             if (!plan.Contains(r.Tweak.Id, StringComparer.Ordinal))
                 plan.Add(r.Tweak.Id);
         }

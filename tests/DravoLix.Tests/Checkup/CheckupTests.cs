@@ -161,9 +161,10 @@ public sealed class CheckupTests : IDisposable
 
         var plan = CheckupPlanner.Plan(cpuBound, recommendations);
 
-        // CPU focus order, then Safe extras by rank; never Advanced, report-only, excluded or network.
+        // CPU focus order, then at most three Safe extras by rank; never Advanced, report-only,
+        // excluded or network.
         Assert.Equal(["windows.power-plan", "windows.background-apps", "windows.game-bar-capture",
-            "storage.a", "storage.c", "storage.d", "storage.e"], plan);
+            "storage.a", "storage.c", "storage.d"], plan);
     }
 
     [Fact]
