@@ -122,10 +122,21 @@ public sealed class EfficacyRunner
         }
 
         // Same count as the baseline, so both sides aim for TargetSamplesPerSide.
-        var after = await CollectAsync(options.TargetSamplesPerSide, ct).ConfigureAwait(false);
+        ct.ThrowIfCancellationRequested();
+        var afterSamples = new List<EfficacySample>(Math.Max(1, options.TargetSamplesPerSide))
+        {
+            await _source.SampleAsync(ct).ConfigureAwait(false),
+        };
+        var firstPostApplyGap = FirstSampleGap(lastBeforeSample);
+        for (var i = 1; i < Math.Max(1, options.TargetSamplesPerSide); i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            afterSamples.Add(await _source.SampleAsync(ct).ConfigureAwait(false));
+        }
+
+        var after = EfficacySampleSet.FromSamples(afterSamples);
 
         var environmentAfter = _environment.Capture();
-        var firstPostApplyGap = FirstSampleGap(lastBeforeSample);
 
         var contamination = RunContamination.Evaluate(
             environmentBefore, environmentAfter, firstPostApplyGap, before, after, options);
