@@ -81,7 +81,7 @@ public sealed class GameCatalog : IGameCatalog
             var exe = Path.GetFileName(g.ExePath!);
             var known = KnownGames.FindByExe(exe);
             // The launcher's name wins over the known-game one.
-            Merge(exe, g.DisplayName, known?.Id, known is null ? g.Source : GameSourceKind.Known, g.ExePath);
+            Merge(exe, g.DisplayName, known?.Id, g.Source, g.ExePath);
         }
         foreach (var known in KnownGames.All)                       // every known title is listed, installed or not
             foreach (var exe in known.ExeNames)
