@@ -329,10 +329,11 @@ public sealed class TweakEngine : ITweakEngine
             return new TweakApplyResult(true, $"Transaction '{transactionId}' was already reverted.");
         }
 
-        if (record.Status != TransactionRecordStatus.Committed)
+        if (record.Status != TransactionRecordStatus.Committed
+            && !(record.Status == TransactionRecordStatus.Failed && record.Steps.Any(s => s.Status == TweakStepStatus.RevertFailed)))
         {
-            // A Failed transaction already rolled back whatever applied when it failed - there's
-            // nothing further to revert here.
+            // A Failed transaction with no RevertFailed step already rolled back whatever applied
+            // when it failed - there's nothing further to revert here.
             return new TweakApplyResult(true, $"Transaction '{transactionId}' status is {record.Status} (not committed); nothing further to revert.");
         }
 
@@ -341,9 +342,9 @@ public sealed class TweakEngine : ITweakEngine
 
         for (var i = steps.Count - 1; i >= 0; i--)
         {
-            // Only Applied steps are reverted. Steps already Reverted, RevertFailed, failed or
+            // Applied and RevertFailed steps are reverted. Steps already Reverted, failed or
             // skipped are passed over.
-            if (steps[i].Status != TweakStepStatus.Applied)
+            if (steps[i].Status is not (TweakStepStatus.Applied or TweakStepStatus.RevertFailed))
             {
                 continue;
             }
@@ -383,7 +384,7 @@ public sealed class TweakEngine : ITweakEngine
         var success = failures.Count == 0;
         // Any failed step leaves the status Committed, so the transaction is still listed as
         // committed.
-        if (success)
+        if (success && record.Status == TransactionRecordStatus.Committed)
         {
             record = record with { Status = TransactionRecordStatus.Reverted };
             await _transactionStore.SaveAsync(record, CancellationToken.None).ConfigureAwait(false);

@@ -67,6 +67,14 @@ public sealed class TweakEngineTests : IDisposable
         Assert.False(_registry.Has(TweakRegistryHive.CurrentUser, Key, "B"));
         Assert.Equal(TweakServiceStartMode.Automatic, _services.Modes["SysMain"]);
         Assert.Equal(TransactionRecordStatus.Reverted, (await _transactions.LoadAsync(tx.Id))!.Status);
+
+        // A revert that fails for one tweak is retried by the next revert, which then restores it.
+        var again = await engine.ApplyAsync(new[] { (IApplicableTweak)_catalog.Find("a")! });
+        _registry.Refused.Add("A");
+        Assert.False((await engine.RevertTransactionAsync(again.Id)).Success);
+        _registry.Refused.Clear();
+        Assert.True((await engine.RevertTransactionAsync(again.Id)).Success);
+        Assert.Equal(5, _registry.Get(TweakRegistryHive.CurrentUser, Key, "A"));
     }
 
     [Fact]
