@@ -220,31 +220,40 @@ public sealed class AutoUpdateCoordinator : IDisposable
         // starting its own.
         SetState(AutoUpdateState.Staging, null);
         var busySeen = 0;
-        // One first try plus MaxBusyRetries retries: up to 7 attempts, each busy answer followed
-        // by WaitInterval, so about 35 minutes before giving up.
-        while (busySeen <= MaxBusyRetries)
+        try
         {
-            var outcome = await _installer.StageAsync(ct).ConfigureAwait(false);
-            if (outcome.IsStaged)
+            // One first try plus MaxBusyRetries retries: up to 7 attempts, each busy answer followed
+            // by WaitInterval, so about 35 minutes before giving up.
+            while (busySeen <= MaxBusyRetries)
             {
-                // State is set before the event, so a handler already sees ReadyVersion.
-                SetState(AutoUpdateState.Ready, outcome.Version);
-                _telemetry.Track("suite_update_staged", new { Version = outcome.Version });
-                ReadyToInstall?.Invoke(outcome.Version!);
-                return outcome.Version;
-            }
+                var outcome = await _installer.StageAsync(ct).ConfigureAwait(false);
+                if (outcome.IsStaged)
+                {
+                    // State is set before the event, so a handler already sees ReadyVersion.
+                    SetState(AutoUpdateState.Ready, outcome.Version);
+                    _telemetry.Track("suite_update_staged", new { Version = outcome.Version });
+                    ReadyToInstall?.Invoke(outcome.Version!);
+                    return outcome.Version;
+                }
 
-            if (!outcome.IsBusy)
-            {
-                // Any failure other than busy is abandoned at once; the next release check tries
-                // again.
-                SetState(AutoUpdateState.Idle, null);
-                _telemetry.Track("suite_update_stage_failed", new { Outcome = outcome.Failure });
-                return null;
-            }
+                if (!outcome.IsBusy)
+                {
+                    // Any failure other than busy is abandoned at once; the next release check tries
+                    // again.
+                    SetState(AutoUpdateState.Idle, null);
+                    _telemetry.Track("suite_update_stage_failed", new { Outcome = outcome.Failure });
+                    return null;
+                }
 
-            busySeen++;
-            await _delay(WaitInterval, ct).ConfigureAwait(false);
+                busySeen++;
+                await _delay(WaitInterval, ct).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            // A stage that throws leaves nothing in flight, so InstallNowAsync must not keep waiting.
+            SetState(AutoUpdateState.Idle, null);
+            throw;
         }
 
         SetState(AutoUpdateState.Idle, null);

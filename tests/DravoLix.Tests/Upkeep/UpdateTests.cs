@@ -112,6 +112,27 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("2.0.0", shutdownFor);
     }
 
+    [Fact]
+    public async Task InstallNowStagesAfreshOnceAStageHasThrown()
+    {
+        var stages = 0;
+        var installer = Stub<IUpdateInstaller>.With(
+            ("get_CanInstallSilently", _ => true),
+            ("StageAsync", _ => ++stages == 1
+                ? Task.FromException<UpdateStageOutcome>(new HttpRequestException("offline"))
+                : Task.FromResult(UpdateStageOutcome.Staged("2.0.0"))),
+            ("InstallAsync", _ => Task.FromResult(UpdateInstallOutcome.Started("2.0.0"))));
+        var settings = new Core.Platform.Impl.JsonSettingsStore(Path.Combine(_paths.DataDirectory, "settings.json"));
+        var auto = new AutoUpdateCoordinator(new Check(new UpdateCheckResult(UpdateStatus.UpdateAvailable, "2.0.0", Url, "", GoodHash)),
+            installer, settings, new NullTelemetry(), new NullLog(), () => default, async (_, _) => await Task.Yield());
+
+        auto.Start(null);
+        await auto.Completion.WaitAsync(TimeSpan.FromSeconds(10));   // the throw ends the background loop
+
+        Assert.True(await auto.InstallNowAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(2, stages);
+    }
+
     private sealed class Installer(Func<int> looks) : IUpdateInstaller
     {
         public int StagedAtLook { get; private set; }
