@@ -48,7 +48,9 @@ public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHist
     public async Task<IReadOnlyList<MonitorMeasurementRecord>> LoadAsync(string gameId, CancellationToken ct = default)
     {
         // Any failure (missing directory, unreadable or malformed file, cancellation) yields an
-        // empty history. A later append then rewrites the file holding only the new record.
+        // empty history. Appends read the file themselves: a malformed one is rewritten holding
+        // only the new record, and one that can't be read fails the append rather than being
+        // overwritten.
         try
         {
             var path = PathFor(gameId);
@@ -69,7 +71,7 @@ public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHist
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var entries = (await LoadAsync(gameId, ct).ConfigureAwait(false)).ToList();
+            var entries = await ReadExistingAsync(PathFor(gameId), ct).ConfigureAwait(false);
             entries.Add(record);
             // With 51 entries, RemoveRange(0, 1) drops the single oldest.
             if (entries.Count > MaxEntriesPerGame)
@@ -85,6 +87,14 @@ public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHist
             File.Move(temp, path, overwrite: true);
         }
         finally { _gate.Release(); }
+    }
+
+    private static async Task<List<MonitorMeasurementRecord>> ReadExistingAsync(string path, CancellationToken ct)
+    {
+        if (!File.Exists(path)) return new List<MonitorMeasurementRecord>();
+        var json = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
+        try { return JsonSerializer.Deserialize<List<MonitorMeasurementRecord>>(json, JsonOptions) ?? []; }
+        catch (JsonException) { return []; }
     }
 
     private string PathFor(string gameId)

@@ -164,4 +164,19 @@ public sealed class MonitorHistoryStoreTests : IDisposable
         await store.AppendAsync("cs2", Run(7));
         Assert.Equal(new[] { Run(7) }, await store.LoadAsync("cs2"));
     }
+
+    [Fact]
+    public async Task A_locked_file_fails_the_append_and_keeps_the_runs_it_holds()
+    {
+        var paths = new TempAppPaths(_root);
+        var store = new FileMonitorMeasurementHistoryStore(paths);
+        await store.AppendAsync("cs2", Run(1));
+
+        using (File.Open(Path.Combine(paths.GetModuleDataDirectory("monitor"), "cs2.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            await Assert.ThrowsAsync<IOException>(() => store.AppendAsync("cs2", Run(2)));
+        }
+
+        Assert.Equal(new[] { Run(1) }, await store.LoadAsync("cs2"));
+    }
 }
