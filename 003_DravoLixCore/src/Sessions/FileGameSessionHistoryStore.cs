@@ -35,9 +35,9 @@ public sealed class FileGameSessionHistoryStore : IGameSessionHistoryStore
             try
             {
                 // Keeps the newest MaxRecords entries. With 200 already stored, the oldest is
-                // dropped, so the file never holds more than 200. If the load failed, the history
-                // restarts with only this record.
-                var records = LoadUnlocked().Append(record).TakeLast(MaxRecords).ToList();
+                // dropped, so the file never holds more than 200. A malformed file restarts the
+                // history with only this record; one that can't be read fails the append instead.
+                var records = LoadUnlocked(appending: true).Append(record).TakeLast(MaxRecords).ToList();
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
                 // A unique temporary file per write means a failed write leaves the existing
                 // history untouched.
@@ -58,7 +58,7 @@ public sealed class FileGameSessionHistoryStore : IGameSessionHistoryStore
     /// Callers must hold _gate; Append reads and rewrites inside one lock so concurrent appends
     /// cannot drop each other's records.
     /// </summary>
-    private List<GameSessionRecord> LoadUnlocked()
+    private List<GameSessionRecord> LoadUnlocked(bool appending = false)
     {
         try
         {
@@ -67,7 +67,7 @@ public sealed class FileGameSessionHistoryStore : IGameSessionHistoryStore
             // A file containing the JSON literal null gives an empty list rather than null.
             return JsonSerializer.Deserialize<List<GameSessionRecord>>(File.ReadAllText(_path), JsonOptions) ?? new List<GameSessionRecord>();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!appending || ex is not (IOException or UnauthorizedAccessException))
         {
             TryLog("[sessions] history unreadable, starting empty: " + ex.Message);
             return new List<GameSessionRecord>();

@@ -35,7 +35,7 @@ public sealed class UpkeepLog
     {
         lock (_gate)
         {
-            return LoadLocked();
+            return LoadLocked()!;
         }
     }
 
@@ -45,7 +45,9 @@ public sealed class UpkeepLog
         ArgumentNullException.ThrowIfNull(entries);
         lock (_gate)
         {
-            var rows = LoadLocked().ToList();
+            var loaded = LoadLocked(appending: true);
+            if (loaded is null) return 0;
+            var rows = loaded.ToList();
             var known = new HashSet<(UpkeepEntryKind, DateTimeOffset, string)>(rows.Select(Key));
             var added = 0;
             foreach (var entry in entries)
@@ -72,7 +74,7 @@ public sealed class UpkeepLog
         }
     }
 
-    private IReadOnlyList<UpkeepEntry> LoadLocked()
+    private IReadOnlyList<UpkeepEntry>? LoadLocked(bool appending = false)
     {
         try
         {
@@ -83,7 +85,8 @@ public sealed class UpkeepLog
         catch (Exception ex)
         {
             TryLog($"[upkeep] log unreadable, reading as empty: {ex.GetType().Name}");
-            return Array.Empty<UpkeepEntry>();
+            // An append must not overwrite a log it could not read; a mangled one starts afresh.
+            return appending && ex is IOException or UnauthorizedAccessException ? null : Array.Empty<UpkeepEntry>();
         }
     }
 
