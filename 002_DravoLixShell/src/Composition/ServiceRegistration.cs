@@ -57,14 +57,14 @@ public static class ServiceRegistration
     {
         AddPlatform(services);
         AddLicensing(services);
-        AddGameLayer(services);       // milestone 2 — detection, installed-game enumeration (registers ProcessGameDetectionService as IGameDetectionService)
-        AddTweakEngine(services);     // milestone 3 — tweak catalog, BrokeredTweakEngine, watchdog (registers IBrokerClient)
-        AddAdvisor(services);         // milestone 4 — engine Advisor, client telemetry
-        AddModules(services);         // Timer (milestone 0), Stretch (milestone 5), Tune (milestone 1+), Monitor
+        AddGameLayer(services);       // detection, installed-game enumeration (registers ProcessGameDetectionService as IGameDetectionService)
+        AddTweakEngine(services);     // tweak catalog, BrokeredTweakEngine, watchdog (registers IBrokerClient)
+        AddAdvisor(services);         // engine Advisor, client telemetry
+        AddModules(services);         // Timer, Stretch, Tune, Monitor
         AddJobs(services);
-        AddSessions(services);        // milestone 6 — per-session history at game exit, checkup
-        AddAutoUpdate(services);      // milestone 6.3 — silent auto-update at boot + daily
-        AddUpkeep(services);          // milestone 6.5 — build-change watcher + periodic news feed
+        AddSessions(services);        // per-session history at game exit, checkup
+        AddAutoUpdate(services);      // silent auto-update at boot + daily
+        AddUpkeep(services);          // build-change watcher + periodic news feed
         AddViewModels(services);
         return services;
     }

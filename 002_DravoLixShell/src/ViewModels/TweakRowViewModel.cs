@@ -74,7 +74,7 @@ public sealed partial class TweakRowViewModel : ObservableObject
     /// <summary>True when this row's tweak needs an unlock the license doesn't grant (§34).</summary>
     public bool IsLocked => !_tierPolicy.IsUnlocked(_tweak, _license.CurrentStatus);
 
-    /// <summary>P0-EL-04: false when this row shows the restart/MSIX prompt instead of Apply.</summary>
+    /// <summary>False when this row shows the restart/MSIX prompt instead of Apply.</summary>
     public bool ShowApplyButton => !NeedsElevation && !NeedsManualFix;
 
     [ObservableProperty]
@@ -92,12 +92,12 @@ public sealed partial class TweakRowViewModel : ObservableObject
     [ObservableProperty]
     private string? _lastError;
 
-    /// <summary>P0-EL-04: true when this row's tweak needs elevation and the shell is not elevated.</summary>
+    /// <summary>True when this row's tweak needs elevation and the shell is not elevated.</summary>
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
     private bool _needsElevation;
 
-    /// <summary>P1.53-4: true when this row's tweak requires a user step in Windows Settings.</summary>
+    /// <summary>True when this row's tweak requires a user step in Windows Settings.</summary>
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplyCommand))]
     private bool _needsManualFix;

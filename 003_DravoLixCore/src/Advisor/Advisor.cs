@@ -19,7 +19,7 @@ namespace DravoLix.Core.Advisor;
 ///  - Detection is run through the safe-block path so a single failing detector (permission,
 ///    WMI/CIM availability, registry type quirk) is converted to an Unknown result
 ///    rather than aborting the whole scan (spec §7.1, the Advisor analogue of the v1.5.2 patch).
-///  - Detectors are I/O bound (registry/services/CIM): irrelevant to the UI thread (deferral #10),
+///  - Detectors are I/O bound (registry/services/CIM): irrelevant to the UI thread,
 ///    so they're run on the thread pool in parallel and await completion with no spin-wait or
 ///    worker-thread blocking.
 ///  - Findings stay factual: priority ordering only, never a health/score/Security claim (spec §7.1).
@@ -50,11 +50,11 @@ public sealed class Advisor : IAdvisor, IAdvisorFullScan
 		=> (await RunFullScanAsync(tweaks, ct).ConfigureAwait(false)).Recommendations;
 
 	/// <summary>
-	/// Pass C's dual-output scan: the actionable, prioritized recommendations (same as
+	/// The dual-output scan: the actionable, prioritized recommendations (same as
 	/// <see cref="ScanAsync(IReadOnlyList{ITweak}, CancellationToken)"/>) PLUS the CLASSIFIED detection
 	/// population, so the UI can render the verdict banner / severity badges / relocated
 	/// already-secure notes without re-running a second scan and without re-deriving the buckets.
-	/// A single detection sweep serves both outputs (PassC.4, Q49).
+	/// A single detection sweep serves both outputs.
 	/// </summary>
 	public Task<AdvisorFullScanResult> ScanFullAsync(IReadOnlyList<ITweak> tweaks, CancellationToken ct = default)
 		=> RunFullScanAsync(tweaks, ct);
@@ -100,7 +100,7 @@ public sealed class Advisor : IAdvisor, IAdvisorFullScan
 		}
 
 		// Run every detector on the thread pool, safe-blocked (parallel). The pool path keeps the
-		// dispatcher thread clear through detection — deferral #10 (no UI↔pool blocking coupling).
+		// dispatcher thread clear through detection (no UI↔pool blocking coupling).
 		// Safe-blocked, so no detector exception can abort the scan.
 		var results = await Task.WhenAll(tweaks.Select(t => Task.Run(() => SafeDetectAsync(t, ct), ct))).ConfigureAwait(false);
 

@@ -9,7 +9,7 @@ using DravoLix.Core.TweakEngine;
 namespace DravoLix.Core.Checkup;
 
 /// <summary>
-/// The 60-second checkup (advisor extension 9): profile the PC once, capture a baseline
+/// The 60-second checkup: profile the PC once, capture a baseline
 /// from the next game session (or skip), classify the bottleneck, plan up to three tweaks,
 /// apply them with one click (Pro), and re-test on the SAME instrument. Every step is
 /// telemetry-counted. The coordinator owns no UI and never polls Steam.
@@ -85,8 +85,8 @@ public sealed class CheckupCoordinator
     }
 
     /// <summary>
-    /// The fast-capture service came online for this elevation (advisor extension 9 —
-    /// elevation unification). Lets the UI reveal "Re-test measured" without restarting
+    /// The fast-capture service came online for this elevation (elevation
+    /// unification). Lets the UI reveal "Re-test measured" without restarting
     /// the app. Forwarded from the capture requester's availability seam.
     /// </summary>
     public event Action? CanMeasureChanged;
@@ -137,7 +137,7 @@ public sealed class CheckupCoordinator
     /// <summary>
     /// Start a checkup: profile the PC, adopt the latest advisor scan, classify against the
     /// goal (and the optional cap target), publish a baseline-pending report. A
-    /// [KnownGame] baselines live (PresentMon) when its process runs; [gameExe] is the I3
+    /// [KnownGame] baselines live (PresentMon) when its process runs; [gameExe] is the
     /// any-game escape hatch (observe that exe live, or arm a next-session capture for it).
     /// </summary>
     public async Task<CheckupReport> BeginAsync(
@@ -227,7 +227,7 @@ public sealed class CheckupCoordinator
         if (report.GameId is not null)
             throw new InvalidOperationException("A live baseline needs a known chosen game or none.");
 
-        // I3 any-game escape hatch: the exe the customer observed in the game list, live.
+        // Any-game escape hatch: the exe the customer observed in the game list, live.
         var chosenExe = report.GameExeName;
         if (chosenExe is not null)
         {
@@ -256,7 +256,7 @@ public sealed class CheckupCoordinator
     }
 
     /// <summary>
-    /// The cross-check (mode none + I3 definition of done): the first known game the
+    /// The cross-check (mode none): the first known game the
     /// optional discovery seam sees running; null when none runs or no discovery is wired.
     /// </summary>
     public DiscoveredGame? DiscoverRunningGame() => _discovery?.FindRunningGame();
@@ -330,7 +330,7 @@ public sealed class CheckupCoordinator
 
     /// <summary>
     /// Skip the baseline entirely: the plan stands on the bottleneck finding alone
-    /// (mode none — I3 definition of done). Terminal, like a captureless live attempt.
+    /// (mode none). Terminal, like a captureless live attempt.
     /// </summary>
     public CheckupReport SkipBaseline()
         => CompleteBaseline(baselineMode: null, summary: null, gameId: null);
@@ -350,7 +350,7 @@ public sealed class CheckupCoordinator
             if (current is null || current.Stage != CheckupStage.WaitingForNextGame)
                 return false;
             // A chosen game accepts ONLY that game's next session (a different game's
-            // session must not become this game's checkup); None → any game; the I3 exe
+            // session must not become this game's checkup); None → any game; the chosen exe
             // only its own sessions. All checked under the lock.
             if (current.GameId is not null
                 && !(discovered is not null && string.Equals(current.GameId, discovered.Id, StringComparison.Ordinal)))
@@ -403,7 +403,7 @@ public sealed class CheckupCoordinator
 
     /// <summary>
     /// Capture the live <b>after</b> measurement now, on the baseline's instrument —
-    /// the baseline session's game (else the chosen game), else the baseline's observed exe (I3).
+    /// the baseline session's game (else the chosen game), else the baseline's observed exe.
     /// No transaction / session id is sent (observation only; never EAC). Throws when there
     /// is no game to re-test.
     /// </summary>
@@ -616,7 +616,7 @@ public sealed class CheckupCoordinator
         // then: nothing of the PC was measured (never a captured=false card).
         var captured = summary is { IsAvailable: true } ? summary : null;
         var analysis = BottleneckClassifier.Classify(current.Profile, current.GoalFps, captured, current.CapFps);
-        // No scan has completed yet ⇒ keep the plan already saved on the report (advisor extension 9 follow-up).
+        // No scan has completed yet ⇒ keep the plan already saved on the report.
         var plan = recommendations.Count > 0
             ? CheckupPlanner.Plan(analysis, recommendations)
             : current.PlanTweakIds;

@@ -47,7 +47,7 @@ public sealed record EfficacyResult(
 
     /// <summary>
     /// Bridges to the existing <see cref="TweakImpact"/> shape so this result can
-    /// flow through TWK-011 filtering, the UI and audit export without special-casing.
+    /// flow through filtering, the UI and audit export without special-casing.
     /// Only populated for a reportable result; a refused measurement produces no
     /// <c>TweakImpact</c> at all rather than one carrying a meaningless zero.
     /// </summary>

@@ -24,7 +24,7 @@ public sealed record EfficacyRunOptions
 
     /// <summary>
     /// Maximum relative standard error of the mean allowed for a verdict. A noisy
-    /// metric (RAM / CPU load is near the 11% floor VRF-002 reported) cannot
+    /// metric (RAM / CPU load is near the 11% floor) cannot
     /// support a confident per-tweak claim, so this stops us making one.
     /// </summary>
     public double MaxRelativeStandardError { get; init; } = 0.15;
@@ -50,7 +50,7 @@ public sealed record EfficacyRunOptions
     /// Maximum time allowed between applying the tweak and taking the first
     /// post-apply sample. A first post-apply sample later than this is measurement
     /// delay, not an effect the tweak produced - it is reported as delayed rather
-    /// than measured (FE-078).
+    /// than measured.
     /// </summary>
     public TimeSpan MaxApplyGap { get; init; } = TimeSpan.FromMinutes(5);
 

@@ -35,8 +35,7 @@ public sealed class EfficacyRunner
 
     /// <summary>
     /// Measures a single tweak. The caller supplies an <see cref="IApplicableTweak"/>
-    /// rather than ad hoc before/after function pairs - this is the seam the
-    /// architecture review asked for, so the runner cannot drift into the concrete
+    /// rather than ad hoc before/after function pairs, so the runner cannot drift into the concrete
     /// checkbox model.
     /// </summary>
     public async Task<EfficacyResult> RunAsync(
@@ -161,7 +160,7 @@ public sealed class EfficacyRunner
         // Whether the tweak is currently applied decides what every "on" block should
         // re-apply and whether the final restore re-applies - never assume it starts
         // clear: a tweak that is already applied would otherwise "measure" as a
-        // ~zero change and be discarded as proven-no-effect wrongly (post-review P1-2).
+        // ~zero change and be discarded as proven-no-effect wrongly.
         var detection = await tweak.DetectAsync(ct).ConfigureAwait(false);
         // Only an Applied detection counts; any other state is treated as clear, and the run then
         // ends reverted.

@@ -14,7 +14,7 @@ namespace DravoLix.Core.Upkeep;
 public static class FeedMatcher
 {
     /// <summary>
-    /// W4a: a guide that names no game, live today, is news for everyone — but it goes
+    /// A guide that names no game, live today, is news for everyone — but it goes
     /// stale while staying live, so untargeted guides expire. 14 days is long enough for
     /// tips to have circulated and short enough that last spring's news stops shouting.
     /// An expired untargeted guide is not a match; if the operator wants it, they pin it.
@@ -22,7 +22,7 @@ public static class FeedMatcher
     public static readonly TimeSpan UntargetedGuideMaxAge = TimeSpan.FromDays(14);
 
     /// <summary>
-    /// W4b: a played-at in this window renders its day of the week ("You played it
+    /// A played-at in this window renders its day of the week ("You played it
     /// on Thursday"); older renders "You played it on Mar 7". Wall clock, so the day
     /// shown is what the operator's calendar shows them.
     /// </summary>
@@ -48,7 +48,7 @@ public static class FeedMatcher
 
         foreach (var item in feed.Items ?? Array.Empty<FeedItem>())
         {
-            // W6: an expired item is dropped on this machine as of now, without a refetch.
+            // An expired item is dropped on this machine as of now, without a refetch.
             if (item.ExpiresUtc is { } expires && expires <= ctx.Now) continue;
 
             switch (item.Type)
@@ -57,7 +57,7 @@ public static class FeedMatcher
                     matched.Add(MatchAdvisory(item, ctx, gamesBySlug, culture));
                     break;
                 case "guide":
-                    // W4a: a guide that matches nothing is not shown — there is no silent
+                    // A guide that matches nothing is not shown — there is no silent
                     // bucket a helpful guide belongs in.
                     var guide = MatchGuide(item, ctx, gamesBySlug, culture);
                     if (guide is not null) matched.Add(guide);
@@ -164,7 +164,7 @@ public static class FeedMatcher
     {
         var applied = MatchedSlugs(item.Games, gamesBySlug);
 
-        // W4: a targeted guide ("Tips for Satisfactory", games: ["satisfactory"]) leads
+        // A targeted guide ("Tips for Satisfactory", games: ["satisfactory"]) leads
         // with the game itself when this PC owns it — this is what puts it in the
         // "Your games" bucket.
         if (applied.Count > 0)
@@ -175,7 +175,7 @@ public static class FeedMatcher
             return new MatchedItem(item, true, Why(null, byGame, null, ctx.Now, culture), applied);
         }
 
-        // W4a: a guide that names no game is news for everyone while it is fresh
+        // A guide that names no game is news for everyone while it is fresh
         // (UntargetedGuideMaxAge): shown in the broad bucket, no badge. A stale one, or
         // one naming only games this PC does not own, is not shown.
         var untargeted = item.Games is not { Count: > 0 };
@@ -296,7 +296,7 @@ public static class FeedMatcher
     }
 
     /// <summary>
-    /// W4b: within <see cref="DayNameWindow"/> → the day of the week ("played on Thursday");
+    /// Within <see cref="DayNameWindow"/> → the day of the week ("played on Thursday");
     /// older → the date ("played on Mar 7").
     /// </summary>
     private static string WhenPlayed(DateTimeOffset played, DateTimeOffset now, CultureInfo culture)

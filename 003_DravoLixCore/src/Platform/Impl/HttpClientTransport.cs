@@ -68,7 +68,7 @@ internal sealed class HttpClientTransport : IHttpTransport
         }
     }
 
-    // #653: an unreadable body (broken stream, oversized response) degrades to an empty body
+    // An unreadable body (broken stream, oversized response) degrades to an empty body
     // rather than turning an otherwise readable status code into a connection-class failure.
     private static async Task<string> ReadBodySafeAsync(HttpResponseMessage response, CancellationToken ct)
     {

@@ -21,7 +21,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     /// <summary>
     /// The registered migration steps, keyed by the version they migrate <b>from</b>
     /// (so <c>DefaultMigrations[1]</c> produces schema 2). Empty at schema 1: the registry
-    /// exists from day one so a future format change is added here (#2449/Karte 09.1).
+    /// exists from day one so a future format change is added here.
     /// Used whenever a store is created without its own migration table.
     /// </summary>
     public static readonly IReadOnlyDictionary<int, SettingsMigrationStep> DefaultMigrations =
@@ -165,7 +165,7 @@ public sealed class JsonSettingsStore : ISettingsStore
             // step registered under 0 runs before the rewrite stamps 1.
             if (document.SchemaVersion < _currentSchemaVersion)
             {
-                // #2449/Karte 09.1: run the registered migrations
+                // Run the registered migrations
                 // sequentially, then rewrite the document once so the next load starts at the
                 // current version. A document written by a newer build is read as-is and is
                 // not rewritten on load.

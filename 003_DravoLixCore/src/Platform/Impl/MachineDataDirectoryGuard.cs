@@ -6,7 +6,7 @@ namespace DravoLix.Core.Platform.Impl;
 
 /// <summary>
 /// The property that has to hold on a shared machine is that everything below the machine data
-/// root was created by SYSTEM or by an administrator (#681).
+/// root was created by SYSTEM or by an administrator.
 /// <para>
 /// <see cref="MachineScopedAppPaths.EnsureDataDirectories"/> applies the protected ACL only when
 /// it <b>creates</b> the directory, so a directory that already existed never gets it.
@@ -244,12 +244,12 @@ public static class MachineDataDirectoryGuard
         try
         {
             bool isDirectory = Directory.Exists(path);
-            var security = isDirectory
+            var owner = isDirectory
                 ? new DirectoryInfo(path).GetAccessControl(AccessControlSections.Owner)
                     .GetOwner(typeof(SecurityIdentifier))
                 : new FileInfo(path).GetAccessControl(AccessControlSections.Owner)
                     .GetOwner(typeof(SecurityIdentifier));
-            return security as SecurityIdentifier;
+            return owner as SecurityIdentifier;
         }
         catch
         {

@@ -7,7 +7,7 @@ namespace DravoLix.Core.Platform.Impl;
 /// <summary>
 /// <see cref="IAppPaths"/> wrapper that redirects the mutable data (catalogue, restore points,
 /// module data, the service's own log) to the inner paths' <c>MachineDataDirectory</c>, a
-/// machine-wide location protected for SYSTEM and administrators (#613/#593, Kartei 09.2).
+/// machine-wide location protected for SYSTEM and administrators.
 /// <c>InstallDirectory</c> passes through to the inner, real paths. Lets a process without an
 /// interactive user profile use the machine location without any call site changing: it simply
 /// receives this wrapper in place of the raw paths.
@@ -59,11 +59,11 @@ public sealed class MachineScopedAppPaths : IAppPaths
     }
 
     /// <summary>
-    /// Test seam (#681): the protected-ACL step <c>EnsureDataDirectories</c> applies
+    /// Test seam: the protected-ACL step <c>EnsureDataDirectories</c> applies
     /// once at directory creation, factored so the DACL shape — SYSTEM Full
     /// Control, Administrators Full Control, Authenticated Users read/traverse —
-    /// is verifiable against a temporary directory. Returns false on any failure
-    /// (#687). Authenticated Users get read access so a standard-user process can
+    /// is verifiable against a temporary directory. Returns false on any failure.
+    /// Authenticated Users get read access so a standard-user process can
     /// still read the catalogue.
     /// </summary>
     public static bool TryApplyMachineAcl(string directory)

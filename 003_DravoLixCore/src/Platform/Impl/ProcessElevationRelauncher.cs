@@ -5,7 +5,7 @@ using DravoLix.Core.TweakEngine;
 namespace DravoLix.Core.Platform.Impl;
 
 /// <summary>
-/// Shell-Execute based relauncher (#250): starts this application again with
+/// Shell-Execute based relauncher: starts this application again with
 /// administrator rights.
 /// </summary>
 public sealed class ProcessElevationRelauncher : IElevationRelauncher
