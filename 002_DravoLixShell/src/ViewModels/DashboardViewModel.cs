@@ -33,7 +33,7 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
         IAdvisor advisor,
         ITweakCatalog catalog,
         ITweakEngine engine,
-        IScoreCalculator score,
+        IScoreCalculator scoreCalculator,
         IAdvisorPercentileClient percentile,
         IAdvisorExplainClient explain,
         IAdvisorSystemContextProvider system,
@@ -44,7 +44,7 @@ public sealed partial class DashboardViewModel : ObservableObject, INavigationAw
         _advisor = advisor;
         _catalog = catalog;
         _engine = engine;
-        _scoreCalculator = score;
+        _scoreCalculator = scoreCalculator;
         _percentile = percentile;
         _explain = explain;
         _system = system;

@@ -371,8 +371,8 @@ public sealed partial class MainViewModel : ObservableObject
         // The install runs on a worker thread, and the continuation returns to the UI thread for
         // the property updates. On success, UpdateInProgress stays true, so the button stays
         // disabled.
-        var copied = await Task.Run(() => _autoUpdate.InstallNowAsync()).ConfigureAwait(true);
-        if (copied)
+        var started = await Task.Run(() => _autoUpdate.InstallNowAsync()).ConfigureAwait(true);
+        if (started)
             return;
         UpdateInProgress = false;
         // Later clicks open the download instead of retrying the silent install.

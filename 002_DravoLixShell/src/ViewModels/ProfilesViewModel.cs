@@ -29,7 +29,7 @@ public sealed partial class ProfilesViewModel : ObservableObject, INavigationAwa
     /// <summary>
     /// Telemetry source key for the Pro upsell from this surface.
     /// </summary>
-    public const string WatchListSourceKey = "profiles";
+    public const string UpsellSourceKey = "profiles";
     /// <summary>
     /// Caps only the catalog games; profiles with no catalog match are appended after the cap, so
     /// the card count can exceed 60.
@@ -114,7 +114,7 @@ public sealed partial class ProfilesViewModel : ObservableObject, INavigationAwa
 
     [RelayCommand]
     private void OpenUpgrade() =>
-        LicenseWindow.ShowDialogFor(_license, _telemetry, WatchListSourceKey, RefreshLicenseState);
+        LicenseWindow.ShowDialogFor(_license, _telemetry, UpsellSourceKey, RefreshLicenseState);
 
     /// <summary>
     /// A controller's auto-mode was toggled elsewhere (possibly off the UI thread): mirror it
@@ -225,7 +225,7 @@ public sealed partial class ProfilesViewModel : ObservableObject, INavigationAwa
         if (settings.Count > 0 && !CanSaveProfileFor(card.ExeName))
         {
             card.ResetChoicesFromStored("The free tier keeps one game profile. Pro gives every game its own.");
-            _telemetry.Track("license_upsell_shown", new { source = WatchListSourceKey });
+            _telemetry.Track("license_upsell_shown", new { source = UpsellSourceKey });
             return false;
         }
         // Removing first keeps at most one profile per exe, compared case-insensitively.
@@ -274,7 +274,7 @@ public sealed partial class ProfilesViewModel : ObservableObject, INavigationAwa
         // The note only shows when the user turned switching on and resolution switching was held
         // back.
         AutoSwitchNote = value && !stretchAllowed ? "Timer switching is on. Switching resolution per game is part of Pro." : "";
-        if (value && !stretchAllowed) _telemetry.Track("license_upsell_shown", new { source = WatchListSourceKey });
+        if (value && !stretchAllowed) _telemetry.Track("license_upsell_shown", new { source = UpsellSourceKey });
     }
 
     /// <summary>Reflects the controllers' flags into the toggle without re-firing the handler.</summary>

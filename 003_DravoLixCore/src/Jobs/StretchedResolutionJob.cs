@@ -246,8 +246,8 @@ public sealed class StretchedResolutionJob : IJob
             // This check is the same-size lookup, while the tier policy below is given the "other
             // custom resolution" lookup. They answer different questions and are not
             // interchangeable.
-            var hadOtherCustom = _coordinator.HasCustomResolution(width, height);
-            context.Diagnostics["leftover"] = hadOtherCustom;
+            var hadCustomAtSize = _coordinator.HasCustomResolution(width, height);
+            context.Diagnostics["leftover"] = hadCustomAtSize;
             if (!_tierPolicy.CanCreateCustomResolution(
                     _coordinator.HasOtherCustomResolution(width, height), _license.CurrentStatus))
             {
@@ -275,7 +275,7 @@ public sealed class StretchedResolutionJob : IJob
             // Which key is set decides undo: only "stretch.createdCustom" makes UndoAsync remove
             // the custom resolution. A mode that already had a custom entry at this size is marked
             // "stretch.customPending" instead, so undo leaves that entry in place.
-            context.Values[hadOtherCustom ? "stretch.customPending" : "stretch.createdCustom"] = "true";
+            context.Values[hadCustomAtSize ? "stretch.customPending" : "stretch.createdCustom"] = "true";
 
             return Task.FromResult(new JobStepResult(
                 JobStepStatus.Succeeded,
@@ -367,10 +367,10 @@ public sealed class StretchedResolutionJob : IJob
                 // display ignores added resolutions.
                 if (mode == default && createdNow)
                 {
-                    // "after" means a custom resolution at this size was already present before
+                    // "wasPending" means a custom resolution at this size was already present before
                     // this run, so a sign-out has likely been tried already, and the message then
                     // asks for a restart.
-                    bool after = context.Values.GetValueOrDefault("stretch.customPending") == "true";
+                    bool wasPending = context.Values.GetValueOrDefault("stretch.customPending") == "true";
                     string stampKey = WrittenAtKeyPrefix + $"{width}x{height}";
                     DateTimeOffset? lastWritten = DateTimeOffset.TryParse(_settings?.GetString(stampKey), out var written)
                         ? written
@@ -379,7 +379,7 @@ public sealed class StretchedResolutionJob : IJob
                     // A restart is proven only when the stamp predates the last boot. For example,
                     // a stamp written at 10:00 with a boot at 10:05 fails here. A stamp written at
                     // 10:06 with that same boot still asks for a restart.
-                    if (after && lastWritten.HasValue && _lastBootUtc() > lastWritten.Value)
+                    if (wasPending && lastWritten.HasValue && _lastBootUtc() > lastWritten.Value)
                     {
                         context.Diagnostics["after_restart"] = true;
                         context.Values["job.offerFeedback"] = "true";
@@ -393,14 +393,14 @@ public sealed class StretchedResolutionJob : IJob
                     // The first stamp is kept on repeat runs, so the "written before last boot"
                     // test measures from when the mode was first added. Rewriting it on every run
                     // would always keep it newer than the boot time.
-                    if (!after || !lastWritten.HasValue)
+                    if (!wasPending || !lastWritten.HasValue)
                     {
                         _settings?.SetString(stampKey, DateTimeOffset.UtcNow.ToString("O"));
                     }
 
                     context.OutcomeOverride = JobOutcome.NeedsRestart;
                     context.Values["stretch.needsRestart"] = "true";
-                    string message = after
+                    string message = wasPending
                         ? $"Windows still hasn't listed {width}×{height}. Restart your PC to finish adding it, then run this again. If it's still missing after a restart, pick a different resolution."
                         : $"{width}×{height} was added, but Windows hasn't listed it yet. Sign out or restart to finish adding it, then run this again to apply it.";
                     context.Values["job.resultDetail"] = message;
@@ -423,8 +423,8 @@ public sealed class StretchedResolutionJob : IJob
                         JobStepStatus.Failed, apply.Message, FailureCode: "apply_failed"));
                 }
 
-                var dialog = ApplyFullPanelScaling();
-                context.Diagnostics["scaling"] = dialog;
+                var scaling = ApplyFullPanelScaling();
+                context.Diagnostics["scaling"] = scaling;
 
                 // _applied is set before arming, so a rerun while the guard is counting down
                 // cannot apply the mode and arm the guard again.
@@ -440,7 +440,7 @@ public sealed class StretchedResolutionJob : IJob
                 var pending = "Applied. Reverting automatically in 15s unless kept.";
                 // Both of these outcomes mean full-panel scaling was not set, so the manual steps
                 // are added to the message.
-                if (dialog is "not_written" or "unsupported")
+                if (scaling is "not_written" or "unsupported")
                 {
                     pending += " If you see black bars instead of a stretched picture: " + _scaling.ManualSteps();
                 }

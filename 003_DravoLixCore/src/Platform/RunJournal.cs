@@ -212,8 +212,8 @@ public sealed class RunJournal
         // trimmed the same way.
         if (methodName.StartsWith('<'))
         {
-            var inner = methodName.IndexOf('>');
-            methodName = inner > 1 ? methodName.Substring(1, inner - 1) : methodName;
+            var close = methodName.IndexOf('>');
+            methodName = close > 1 ? methodName.Substring(1, close - 1) : methodName;
         }
 
         return type.FullName + "." + methodName;

@@ -169,23 +169,23 @@ public sealed partial class GameSessionTracker : IDisposable
     /// </summary>
     public void RefreshWatchList()
     {
-        IEnumerable<string> supported;
+        IEnumerable<string> profileExes;
         try
         {
             // ToList forces the load inside the try, so a failure while enumerating also falls
             // back to known games only.
-            supported = _profiles.Load().Select(p => p.ExeName).ToList();
+            profileExes = _profiles.Load().Select(p => p.ExeName).ToList();
         }
         catch (Exception ex)
         {
             TryLog("[sessions] profile load failed, watching known games only: " + ex.Message);
-            supported = Array.Empty<string>();
+            profileExes = Array.Empty<string>();
         }
 
         var exes = KnownGames.All
             .SelectMany(g => g.ExeNames)
             .Concat(StretchGamePresets.AllExeNames)
-            .Concat(supported);
+            .Concat(profileExes);
 
         _games.Contribute(WatchListSourceKey, exes);
     }

@@ -72,15 +72,15 @@ public sealed class CustomResolutionCoordinator
         if (nv)
         {
             NvApiNativeTiming? nativeTiming = _nvScaling.TryGetNativeTiming(out var nt) ? nt : null;
-            string tsrc = nativeTiming.HasValue ? "nvapi" : "none";
+            string nvTimingSource = nativeTiming.HasValue ? "nvapi" : "none";
             if (!nativeTiming.HasValue)
             {
                 var edid = _edid.Edid;
                 if (edid != null && EdidEditor.TryGetPreferredTiming(edid,
-                    out int pc, out int ph, out int phb, out int phfp, out int phs, out int pv, out int pvb, out int pvfp, out int pvs))
+                    out int hVisible, out int hFront, out int hSync, out int hTotal, out int vVisible, out int vFront, out int vSync, out int vTotal, out int edidRefreshHz))
                 {
-                    nativeTiming = new NvApiNativeTiming(pc, ph, phb, phfp, phs, pv, pvb, pvfp, pvs, 1, 1);
-                    tsrc = "edid-dtd";
+                    nativeTiming = new NvApiNativeTiming(hVisible, hFront, hSync, hTotal, vVisible, vFront, vSync, vTotal, edidRefreshHz, 1, 1);
+                    nvTimingSource = "edid-dtd";
                 }
             }
             // Without an explicit rate, the resolved timing keeps its own refresh rate rather than
@@ -88,10 +88,9 @@ public sealed class CustomResolutionCoordinator
             if (nativeTiming.HasValue && refreshHz > 0)
             {
                 // Use the requested rate instead of the panel's native one.
-                var adjusted = nativeTiming.Value with { RefreshHz = refreshHz };
-                nativeTiming = adjusted;
+                nativeTiming = nativeTiming.Value with { RefreshHz = refreshHz };
             }
-            _log.Line($"[stretch] CreateCustom nvapi route: timingSource={tsrc}{(nativeTiming.HasValue ? $" native={nativeTiming.Value.HVisible}x{nativeTiming.Value.VVisible}@{nativeTiming.Value.RefreshHz} hTotal={nativeTiming.Value.HTotal} vTotal={nativeTiming.Value.VTotal}" : "")}");
+            _log.Line($"[stretch] CreateCustom nvapi route: timingSource={nvTimingSource}{(nativeTiming.HasValue ? $" native={nativeTiming.Value.HVisible}x{nativeTiming.Value.VVisible}@{nativeTiming.Value.RefreshHz} hTotal={nativeTiming.Value.HTotal} vTotal={nativeTiming.Value.VTotal}" : "")}");
             var edidBytes = _edid.Edid;
             // An EDID shorter than 12 bytes, or none at all, passes null alternates to the driver
             // call.
@@ -108,7 +107,7 @@ public sealed class CustomResolutionCoordinator
                 if (!enumerated)
                     detail += "\n\nWarning: the mode was written but did not appear in the driver's mode list within 30s. A reboot may be required. If this repeats, report it (suspect pclk rounding or sync-polarity).";
             }
-            timingSource = tsrc;
+            timingSource = nvTimingSource;
         }
         else if (_edid.Available)
         {

@@ -195,12 +195,12 @@ public static partial class EdidEditor
 
         int hTotal = hActive + hBlank, vTotal = vActive + vBlank;
         // Gives the clock in 10 kHz units. Example: 2200×1125×60 / 10000 = 14850.
-        long pcKhz = (long)Math.Round(((double)hTotal * vTotal * m.RefreshHz) / 10_000.0);
-        if (pcKhz < 1) pcKhz = 1;
+        long pixelClock10Khz = (long)Math.Round(((double)hTotal * vTotal * m.RefreshHz) / 10_000.0);
+        if (pixelClock10Khz < 1) pixelClock10Khz = 1;
         // The clamp keeps the value inside the 16-bit field; modes beyond it end up with a lower
         // refresh than requested.
-        if (pcKhz > 65535L) pcKhz = 65535L;
-        block[o] = (byte)(pcKhz & 0xFF); block[o + 1] = (byte)(pcKhz >> 8 & 0xFF);
+        if (pixelClock10Khz > 65535L) pixelClock10Khz = 65535L;
+        block[o] = (byte)(pixelClock10Khz & 0xFF); block[o + 1] = (byte)(pixelClock10Khz >> 8 & 0xFF);
 
         block[o + 2] = (byte)(hActive & 0xFF);
         block[o + 3] = (byte)(hBlank & 0xFF);

@@ -144,13 +144,13 @@ public sealed class AutoUpdateCoordinator : IDisposable
         try
         {
             // A check the caller already made is reused instead of being repeated at startup.
-            var first = initial ?? await _update.CheckAsync(ct).ConfigureAwait(false);
+            var latest = initial ?? await _update.CheckAsync(ct).ConfigureAwait(false);
 
             while (!ct.IsCancellationRequested)
             {
                 // Rechecked on every pass, so switching auto-install off takes effect at the next
                 // release check.
-                if (first.Status == UpdateStatus.UpdateAvailable && AutoInstallEnabled
+                if (latest.Status == UpdateStatus.UpdateAvailable && AutoInstallEnabled
                     && _installer.CanInstallSilently
                     && await RunOneUpdateAsync(ct).ConfigureAwait(false))
                 {
@@ -161,7 +161,7 @@ public sealed class AutoUpdateCoordinator : IDisposable
                 // quietly; any other exception ends it too, after a log line, and nothing restarts
                 // it.
                 await _delay(CheckInterval, ct).ConfigureAwait(false);
-                first = await _update.CheckAsync(ct).ConfigureAwait(false);
+                latest = await _update.CheckAsync(ct).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { }

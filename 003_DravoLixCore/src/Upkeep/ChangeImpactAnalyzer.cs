@@ -141,7 +141,7 @@ public static class ChangeImpactAnalyzer
     {
         // The boundary is excluded by equality. Both ends of the window are inclusive here, unlike
         // the before side in Analyze.
-        var co = otherChanges
+        var overlapping = otherChanges
             .Where(c => c != boundary
                 && c.DetectedUtc >= windowStart
                 && c.DetectedUtc <= windowEnd)
@@ -149,19 +149,19 @@ public static class ChangeImpactAnalyzer
 
         // Check order decides which reason is reported when several apply. A game update counts
         // only when its Subject names this exe.
-        if (co.Any(c => c.Kind == MachineChangeKind.GameUpdated
+        if (overlapping.Any(c => c.Kind == MachineChangeKind.GameUpdated
             && string.Equals(c.Subject, exe, StringComparison.OrdinalIgnoreCase)))
         {
             return GameUpdatedReason;
         }
 
         // Windows updates and driver changes confound every game, whatever their subject.
-        if (co.Any(c => c.Kind == MachineChangeKind.WindowsUpdated))
+        if (overlapping.Any(c => c.Kind == MachineChangeKind.WindowsUpdated))
         {
             return WindowsUpdatedReason;
         }
 
-        if (co.Any(c => c.Kind == MachineChangeKind.GpuDriverChanged))
+        if (overlapping.Any(c => c.Kind == MachineChangeKind.GpuDriverChanged))
         {
             return DriverChangedReason;
         }

@@ -582,7 +582,7 @@ public sealed class UpkeepCoordinator : IUpkeepService, IDisposable
         var verdictSince = now - VerdictLookback;
         var windowSince = now - ConfoundLookback;
 
-        var gpu = new List<MachineChange>();
+        var toJudge = new List<MachineChange>();
         var neighbours = new List<MachineChange>();
 
         // Rows older than ConfoundLookback or with no target version are ignored. Game updates
@@ -611,11 +611,11 @@ public sealed class UpkeepCoordinator : IUpkeepService, IDisposable
             neighbours.Add(change);
             if (change.Kind != MachineChangeKind.GameUpdated && change.DetectedUtc >= verdictSince)
             {
-                gpu.Add(change);
+                toJudge.Add(change);
             }
         }
 
-        if (gpu.Count == 0)
+        if (toJudge.Count == 0)
         {
             return Array.Empty<(GameImpact, string)>();
         }
@@ -626,7 +626,7 @@ public sealed class UpkeepCoordinator : IUpkeepService, IDisposable
 
         // Oldest first matters. byExe is overwritten per game, so the newest change that made a
         // game worse is the one kept.
-        foreach (var change in gpu.OrderBy(c => c.DetectedUtc))
+        foreach (var change in toJudge.OrderBy(c => c.DetectedUtc))
         {
             var impact = ChangeImpactAnalyzer.Analyze(change, sessions, neighbours);
             var changeLabel = ChangeLabel(change);

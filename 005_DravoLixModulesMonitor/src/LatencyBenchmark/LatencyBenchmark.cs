@@ -90,12 +90,12 @@ namespace DravoLix.Modules.Monitor.LatencyBenchmark
                     double elapsedMs = _clock.GetElapsedMilliseconds(start, end);
                     // Milliseconds times 1000 gives microseconds: 2.2 ms elapsed for a 1.0 ms
                     // target stores 1200.
-                    double extraNs = (elapsedMs - targetMs) * 1000.0;
-                    if (extraNs < 0) extraNs = 0; // Cannot wake up faster than requested
+                    double overshootUs = (elapsedMs - targetMs) * 1000.0;
+                    if (overshootUs < 0) overshootUs = 0; // Cannot wake up faster than requested
 
                     lock (_lock)
                     {
-                        _history.Enqueue(extraNs);
+                        _history.Enqueue(overshootUs);
                         // Drops the oldest entries so the history stays bounded at historySize.
                         while (_history.Count > _historySize)
                         {
