@@ -129,8 +129,7 @@ public sealed class StretchModule : ISuiteModule, IDisposable
     /// </summary>
     public object CreateEntryView()
     {
-        var view = new StretchView { DataContext = _viewModel };
-        return view;
+        return new StretchView { DataContext = _viewModel };
     }
 
     /// <summary>

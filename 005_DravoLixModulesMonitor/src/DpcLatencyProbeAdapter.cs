@@ -14,7 +14,7 @@ public sealed class DpcLatencyProbeAdapter : IDpcLatencyProbe
     public async Task<DpcProbeResult> SampleAsync(TimeSpan duration, CancellationToken ct = default)
     {
         using var monitor = new DpcLatencyMonitor();
-        monitor.Start(0.5);
+        monitor.Start(DpcLatencyMonitor.DefaultIntervalMs);
         try { await Task.Delay(duration, ct).ConfigureAwait(false); }
         finally { monitor.Stop(); }
 

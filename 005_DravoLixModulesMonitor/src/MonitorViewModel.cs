@@ -281,7 +281,7 @@ public sealed partial class MonitorViewModel : ObservableObject, IDisposable
             return;
         }
 
-        _dpcMonitor.Start(0.5);
+        _dpcMonitor.Start(DpcLatencyMonitor.DefaultIntervalMs);
         IsMonitorRunning = true;
         SchedulingProxySummary = "Running…";
         _log.Line("monitor: scheduling-latency monitor started");

@@ -172,8 +172,7 @@ public sealed class DisplayService
             {
                 // A mode can be enumerated yet still be refused while the adapter settles, so a
                 // failed apply only moves on to the next attempt.
-                DisplayApplyResult applyResult = Apply(mode);
-                if (applyResult.Success)
+                if (Apply(mode).Success)
                 {
                     return mode;
                 }

@@ -20,7 +20,7 @@ public sealed class EdidOverrideService
     /// <summary>
     /// At least one full 128-byte block is needed before the editor will touch the EDID.
     /// </summary>
-    public bool Available => MonitorClassKeyPath is not null && Edid is { Length: >= 128 };
+    public bool Available => MonitorClassKeyPath is not null && Edid is { Length: >= EdidEditor.BlockSize };
     /// <summary>Diagnostic only: which EdidEditor strategy produced the last write attempt (see
     /// EdidEditor.TryBuildOverride). Not relevant to correctness — kept for logging/diagnostics.</summary>
     public string LastStrategy { get; private set; } = "none";

@@ -227,7 +227,7 @@ public sealed class NvCustomDisplayService
         var tag = System.Text.Encoding.ASCII.GetBytes($"CUST:{t.HVisible}x{t.VVisible}x{t.RefreshHz}.000Hz");
         // The tag is cut off at the end of the record; the cast zeros keep it NUL-terminated
         // whenever it is shorter than the space left.
-        Array.Copy(tag, 0, rec, 0x8C, Math.Min(tag.Length, 0x130 - 0x8C));
+        Array.Copy(tag, 0, rec, 0x8C, Math.Min(tag.Length, RecordSize - 0x8C));
         return rec;
     }
 

@@ -45,8 +45,7 @@ public static class UpdateRelauncher
             return false;
         }
 
-        var args = BuildArguments(request);
-        var ok = launcher.Launch(request.SessionId, exePath, args);
+        var ok = launcher.Launch(request.SessionId, exePath, BuildArguments(request));
         TryLog(log, ok ? "[update] relaunched the app for " + request.TargetVersion : "[update] relaunch failed - the user can start the app themselves");
         return ok;
     }

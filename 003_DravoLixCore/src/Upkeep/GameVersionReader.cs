@@ -284,8 +284,7 @@ public sealed class FileSystemGameVersionSource : IGameVersionSource
             // A missing exe yields null, which the detector turns back into the last known
             // version.
             if (string.IsNullOrWhiteSpace(exePath) || !File.Exists(exePath)) return null;
-            var info = FileVersionInfo.GetVersionInfo(exePath);
-            var version = info.FileVersion;
+            var version = FileVersionInfo.GetVersionInfo(exePath).FileVersion;
             return string.IsNullOrWhiteSpace(version) ? null : version.Trim();
         }
         catch (Exception)

@@ -137,8 +137,7 @@ public sealed class Win32PowerSchemeFacade : IPowerSchemeFacade
         try
         {
             var guid = schemeGuid;
-            var status = PowerDeleteScheme(System.IntPtr.Zero, ref guid);
-            return status == ErrorSuccess;
+            return PowerDeleteScheme(System.IntPtr.Zero, ref guid) == ErrorSuccess;
         }
         catch
         {
