@@ -53,11 +53,7 @@ public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHist
         // overwritten.
         try
         {
-            var path = PathFor(gameId);
-            if (!File.Exists(path)) return Array.Empty<MonitorMeasurementRecord>();
-            var json = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
-            // A file holding JSON null also gives an empty list.
-            return JsonSerializer.Deserialize<List<MonitorMeasurementRecord>>(json, JsonOptions) ?? [];
+            return await ReadExistingAsync(PathFor(gameId), ct).ConfigureAwait(false);
         }
         catch
         {
@@ -93,6 +89,7 @@ public sealed class FileMonitorMeasurementHistoryStore : IMonitorMeasurementHist
     {
         if (!File.Exists(path)) return new List<MonitorMeasurementRecord>();
         var json = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
+        // A file holding JSON null also gives an empty list.
         try { return JsonSerializer.Deserialize<List<MonitorMeasurementRecord>>(json, JsonOptions) ?? []; }
         catch (JsonException) { return []; }
     }

@@ -121,19 +121,11 @@ public sealed class EfficacyRunner
         }
 
         // Same count as the baseline, so both sides aim for TargetSamplesPerSide.
+        // The gap is taken at the first post-apply sample, before the rest are collected.
         ct.ThrowIfCancellationRequested();
-        var afterSamples = new List<EfficacySample>(Math.Max(1, options.TargetSamplesPerSide))
-        {
-            await _source.SampleAsync(ct).ConfigureAwait(false),
-        };
+        var firstAfter = await _source.SampleAsync(ct).ConfigureAwait(false);
         var firstPostApplyGap = FirstSampleGap(lastBeforeSample);
-        for (var i = 1; i < Math.Max(1, options.TargetSamplesPerSide); i++)
-        {
-            ct.ThrowIfCancellationRequested();
-            afterSamples.Add(await _source.SampleAsync(ct).ConfigureAwait(false));
-        }
-
-        var after = EfficacySampleSet.FromSamples(afterSamples);
+        var after = await CollectAsync(options.TargetSamplesPerSide, ct, firstAfter).ConfigureAwait(false);
 
         var environmentAfter = _environment.Capture();
 
@@ -247,11 +239,13 @@ public sealed class EfficacyRunner
             completedAtUtc: _time.GetUtcNow());
     }
 
-    private async Task<EfficacySampleSet> CollectAsync(int targetSamples, CancellationToken ct)
+    private async Task<EfficacySampleSet> CollectAsync(int targetSamples, CancellationToken ct, EfficacySample? first = null)
     {
-        // At least one sample is always taken, even for a zero or negative target.
+        // At least one sample is always taken, even for a zero or negative target. A sample the
+        // caller already took counts toward the target.
         var samples = new List<EfficacySample>(Math.Max(1, targetSamples));
-        for (var i = 0; i < Math.Max(1, targetSamples); i++)
+        if (first is not null) samples.Add(first);
+        for (var i = samples.Count; i < Math.Max(1, targetSamples); i++)
         {
             ct.ThrowIfCancellationRequested();
             samples.Add(await _source.SampleAsync(ct).ConfigureAwait(false));
