@@ -17,7 +17,7 @@ namespace DravoLix.Shell.ViewModels;
 /// <summary>
 /// The Profiles tab / "Your games" surface. The card set is the union of the games from the
 /// <see cref="IGameCatalog"/> that are running, installed, previously played or profiled, and
-/// every saved <see cref="GameProfile"/> (manually-added games included). Each card carries the
+/// every saved <see cref="GameProfile"/> of a game not ignored (manually-added games included). Each card carries the
 /// game's sessions from <see cref="IGameSessionHistoryStore"/>. Profiles are loaded fresh on
 /// every rebuild.
 ///
@@ -163,9 +163,10 @@ public sealed partial class ProfilesViewModel : ObservableObject, INavigationAwa
             .Where(g => g.IsRunning || g.ExePath != null || g.LastPlayedUtc != null || g.HasProfile)
             .Take(MaxCards)
             .ToList();
-        // Saved profiles whose exe matches no catalog game (case-insensitively) become manual
-        // cards, so every profile stays reachable.
-        foreach (var p in _profiles.Where(p => games.All(g => !g.ExeName.Equals(p.ExeName, StringComparison.OrdinalIgnoreCase))))
+        // Saved profiles whose exe matches no catalog game (case-insensitively) and is not
+        // ignored become manual cards, so every profile the user keeps stays reachable.
+        foreach (var p in _profiles.Where(p => games.All(g => !g.ExeName.Equals(p.ExeName, StringComparison.OrdinalIgnoreCase))
+                     && !(_ignored?.IsIgnored(p.ExeName) ?? false)))
             games.Add(new CatalogGame(
                 ProcessGameDetectionService.Normalize(p.ExeName) ?? p.ExeName,
                 GameCatalog.Tidy(p.ExeName), null, GameSourceKind.Manual, null, null, false, true));
