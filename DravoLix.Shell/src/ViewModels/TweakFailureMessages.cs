@@ -21,6 +21,7 @@ namespace DravoLix.Shell.ViewModels
                 TweakFailureReason.NotElevated => "This change affects all users, so Windows needs administrator rights. Restart as administrator to apply it.",
                 TweakFailureReason.Denied => "Windows refused this change. It may be managed by your organisation or blocked by security software.",
                 TweakFailureReason.ProtectedByWindows => "Windows protects this setting from other apps. Change it in Windows Settings instead.",
+                TweakFailureReason.ManualFixRequired => "Windows needs you to make this change yourself in Windows Settings. Nothing was changed.",
                 TweakFailureReason.Canceled => "Cancelled — nothing was changed.",
                 _ => "Something went wrong and nothing was changed. The details are in the DravoLix log file.",
             };
